@@ -107,16 +107,16 @@ namespace WelmeRel.SmsProxyRemotable
         /// Does nothing except log when the relay is already running, so the arguments are ignored
         /// in that case.
         /// </summary>
-        public void Start(string strServerAddress, int iServerPort, string strUsername, string strPassword, WelmeRel.SmsProxy.SerialConnection.SerialPortInfo portInfo, int iBaudRate, int iSerialPortReadTimeout, string strSimPinCode)
+        public void Start(string serverAddress, int serverPort, string userName, string password, WelmeRel.SmsProxy.SerialConnection.SerialPortInfo serialPortInfo, int baudrate, int serialPortReadTimeout, string simPinCode)
         {
             if (m_smsProxy.IsRunning == false)
             {
                 // The password is written to the log as "***". The SIM PIN is left out of the log.
-                m_nlog.Info("Starting SmsProxy with values " + strServerAddress + "," + iServerPort + "," + strUsername + "," + "***" + ", PortInfo(Name:" + portInfo.Name + ", Description:" + portInfo.Description + ", MaxBaudRate:" + portInfo.MaxBaudRate + "), " + iBaudRate + ", SerialPortReadTimeout:" + iSerialPortReadTimeout);
+                m_nlog.Info("Starting SmsProxy with values " + serverAddress + "," + serverPort + "," + userName + "," + "***" + ", PortInfo(Name:" + serialPortInfo.Name + ", Description:" + serialPortInfo.Description + ", MaxBaudRate:" + serialPortInfo.MaxBaudRate + "), " + baudrate + ", SerialPortReadTimeout:" + serialPortReadTimeout);
 
                 // The relay is started before the settings are saved, so values are persisted only
                 // when Start returns without throwing.
-                m_smsProxy.Start(strServerAddress, iServerPort, strUsername, strPassword, portInfo, iBaudRate, iSerialPortReadTimeout, strSimPinCode);
+                m_smsProxy.Start(serverAddress, serverPort, userName, password, serialPortInfo, baudrate, serialPortReadTimeout, simPinCode);
                 using (Privitix.Threading.TimedLock lockMe = Privitix.Threading.TimedLock.Lock(m_configurationLockObject))
                 {
                     m_smsProxy.SaveConfiguration();
