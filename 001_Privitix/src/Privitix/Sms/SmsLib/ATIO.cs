@@ -147,7 +147,7 @@ namespace Privitix.Sms.SmsLib
 
             // If the reply still contains the echoed "AT\r", echo is on, and that counts as not
             // alive even when the command succeeded.
-            if(strReply.IndexOf("AT\r") == -1)
+            if(strReply.IndexOf("AT\n") == -1)
                 return ATIO.LastError == 0;
 
             return false;	
@@ -1893,7 +1893,7 @@ namespace Privitix.Sms.SmsLib
             String strResult = GetResponse(stream);
             
             int iMemIndex = -1;
-            if(strResult.IndexOf("OK\r") >= 0)
+            if(strResult.IndexOf("OK\n") >= 0)
             {
                 //example: "\r\n+CMGS: 37\r\nOK\r\n" 
                 #region REGEX: +CMGS: 48
