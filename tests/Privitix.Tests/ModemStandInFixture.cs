@@ -11,8 +11,9 @@ namespace Privitix.Tests
 {
     /// <summary>
     /// The fixture of the "Modem" collection, whose tests share the static ATIO state and so run
-    /// one at a time. On first use it runs the modem stand-in behind a pseudo-terminal (socat) in
-    /// a temporary folder. The stand-in answers at once, so ATIO's waits are cut short here.
+    /// one at a time. On Start or Open it runs the modem stand-in behind a pseudo-terminal
+    /// (socat) in a temporary folder. The stand-in answers at once, so ATIO's waits are cut
+    /// short here.
     /// </summary>
     public class ModemStandInFixture : IDisposable
     {
@@ -27,15 +28,19 @@ namespace Privitix.Tests
             Settings.SERIAL_CLEAR_WAIT = 100;
             Settings.AT_WAIT = 20;
             Settings.AT_WAIT_CGMS = 20;
-            Settings.AT_WAIT_AFTER_RESET = 20;
             Settings.AT_WAIT_NETWORK = 20;
             Settings.AT_WAIT_SIMPIN = 20;
             Settings.AT_WAIT_CNMI = 20;
             Settings.OUTBOUND_RETRY_WAIT = 20;
         }
 
-        private void Start()
+        /// <summary>
+        /// Starts the stand-in unless it runs already; then Dir, PortName, Receive and Sent work.
+        /// </summary>
+        public void Start()
         {
+            if (m_socat != null)
+                return;
             // The test settings put libptyioctl.so, which SerialPort.Open needs on a
             // pseudo-terminal, into LD_PRELOAD; the stand-in is built beside it.
             string lib = Environment.GetEnvironmentVariable("LD_PRELOAD");
@@ -65,8 +70,7 @@ namespace Privitix.Tests
         /// </summary>
         public SerialPort Open()
         {
-            if (m_socat == null)
-                Start();
+            Start();
             return OpenPort();
         }
 
