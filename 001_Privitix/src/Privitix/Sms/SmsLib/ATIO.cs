@@ -147,7 +147,7 @@ namespace Privitix.Sms.SmsLib
 
             // If the reply still contains the echoed "AT\r", echo is on, and that counts as not
             // alive even when the command succeeded.
-            if(strReply.IndexOf("AT\n") == -1)
+            if(strReply.IndexOf("AT\r") == -1)
                 return ATIO.LastError == 0;
 
             return false;	
