@@ -1893,7 +1893,7 @@ namespace Privitix.Sms.SmsLib
             String strResult = GetResponse(stream);
             
             int iMemIndex = -1;
-            if(strResult.IndexOf("OK\r") >= 0)
+            if(strResult.IndexOf("OK\n") >= 0)
             {
                 //example: "\r\n+CMGS: 37\r\nOK\r\n" 
                 #region REGEX: +CMGS: 48
