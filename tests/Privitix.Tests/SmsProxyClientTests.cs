@@ -1,0 +1,107 @@
+using System;
+using System.Collections.Concurrent;
+using System.Threading;
+using Privitix.Nmea.Command;
+using ServerStandIn;
+using WelmeRel.Client;
+using Xunit;
+
+namespace Privitix.Tests
+{
+	[Collection("tracking server")]
+	public class SmsProxyClientTests
+	{
+		static SmsProxyClient Relay(TrackingServer server, bool keepConnected = false)
+		{
+			var client = new SmsProxyClient("127.0.0.1", server.Port, "relay", "secret", keepConnected) { CommandTimeout = StandIn.Wait };
+			client.Connect(true);
+			return client;
+		}
+
+		[Theory]
+		[InlineData(null, null)]
+		[InlineData("BUSY", "Queue full, try later")]
+		public void ExecuteCommandWaitsForTheServersAnswer(string refuseCode, string refuseText)
+		{
+			using (var server = StandIn.Start(refuseCode, refuseText))
+			{
+				var received = new BlockingCollection<ProxyMessageCmdBuilder>();
+				server.MessageReceived += received.Add;
+				var relay = Relay(server);
+				var sms = new ProxyMessageCmdBuilder("+46701234567", "Hi, there", new DateTime(2026, 12, 14, 8, 5, 9));
+
+				if (refuseCode == null)
+					relay.ExecuteCommand(sms);
+				else
+				{
+					var ex = Assert.Throws<GateCommandException>(() => relay.ExecuteCommand(sms));
+					Assert.Equal(refuseCode, ex.Code);
+					Assert.Equal(refuseText, ex.Message);
+				}
+
+				ProxyMessageCmdBuilder got;
+				Assert.True(received.TryTake(out got, StandIn.Wait));
+				Assert.Equal("+46701234567", got.ClientAddress);
+				Assert.Equal("Hi, there", got.Message);
+				Assert.Equal(new DateTime(2026, 12, 14, 8, 5, 9), got.Date);
+				relay.Disconnect();
+			}
+		}
+
+		[Theory]
+		[InlineData(false, "OK")]
+		[InlineData(true, "ERROR InvalidOperationException: modem gone")]
+		public void MessageFromServerIsRaisedAndAnswered(bool handlerThrows, string answer)
+		{
+			const string text = "Meet at 5, gate $3*\nПривет 你好";
+			using (var server = StandIn.Start())
+			{
+				var relay = Relay(server);
+				ProxyMessageCmdBuilder got = null;
+				relay.MessageFromServer += (c, msg) =>
+				{
+					got = msg;
+					if (handlerThrows)
+						throw new InvalidOperationException("modem gone");
+				};
+
+				Assert.Equal(answer, server.Send("relay", "+4670 765", text, StandIn.Wait));
+				Assert.Equal("+4670 765", got.ClientAddress);
+				Assert.Equal(text, got.Message);
+				relay.Disconnect();
+			}
+		}
+
+		[Theory]
+		[InlineData("secret", true)]
+		[InlineData("wrong", false)]
+		public void TestServerConnectionReportsWhetherLoginWorks(string password, bool expected)
+		{
+			using (var server = StandIn.Start())
+				Assert.Equal(expected, SmsProxyClient.TestServerConnection("127.0.0.1", server.Port, "relay", password));
+		}
+
+		[Fact]
+		public void ReconnectsWhenTheServerDropsTheConnection()
+		{
+			using (var server = StandIn.Start())
+			{
+				var relay = new SmsProxyClient("127.0.0.1", server.Port, "relay", "secret", true) { ReconnectInterval = 100, CommandTimeout = StandIn.Wait };
+				var connected = new Semaphore(0, 10);
+				var disconnected = new ManualResetEvent(false);
+				relay.Connected += c => connected.Release();
+				relay.Disconnected += c => disconnected.Set();
+				relay.Connect(true);
+				Assert.True(connected.WaitOne(StandIn.Wait));
+
+				server.Drop("relay");
+				Assert.True(disconnected.WaitOne(StandIn.Wait));
+				Assert.True(connected.WaitOne(StandIn.Wait));
+				Assert.True(relay.IsConnected);
+				Assert.Equal(2, server.ConnectionCount);
+				relay.ExecuteCommand(new ProxyMessageCmdBuilder("+46701234567", "after reconnect"));
+				relay.Disconnect();
+			}
+		}
+	}
+}

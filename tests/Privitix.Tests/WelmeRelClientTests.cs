@@ -1,0 +1,173 @@
+using System;
+using System.Collections.Concurrent;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Threading;
+using Privitix.Geo;
+using ServerStandIn;
+using WelmeRel.Client;
+using Xunit;
+
+namespace Privitix.Tests
+{
+	/// <summary>The tracking-server stand-in on a free port of 127.0.0.1, with two users.</summary>
+	internal static class StandIn
+	{
+		public const int Wait = 5000;
+
+		public static TrackingServer Start(string refuseCode = null, string refuseText = null)
+		{
+			var users = new Dictionary<string, string> { { "relay", "secret" }, { "walker", "pw" } };
+			var server = new TrackingServer(0, users, refuseCode, refuseText, TextWriter.Null);
+			server.Start();
+			return server;
+		}
+	}
+
+	// The connection pool is static, so the clients' tests do not run alongside each other.
+	[CollectionDefinition("tracking server")]
+	public class TrackingServerCollection { }
+
+	[Collection("tracking server")]
+	public class WelmeRelClientTests
+	{
+		static readonly DateTime At = new DateTime(2026, 12, 14, 9, 30, 15, DateTimeKind.Utc);
+
+		static TrackPoint Point(double longitude, double latitude)
+		{
+			return new TrackPoint(new Position(longitude, latitude, 0), new Velocity(0, 90), At);
+		}
+
+		static WelmeRelClient Login(TrackingServer server, string user, string password)
+		{
+			var client = new WelmeRelClient("127.0.0.1", server.Port);
+			client.Connect(user, password);
+			return client;
+		}
+
+		[Theory]
+		[InlineData(false, null)]
+		[InlineData(false, "example.org")]
+		[InlineData(true, null)]
+		[InlineData(true, "example.org")]
+		public void LogsInAndOut(bool async, string domain)
+		{
+			using (var server = StandIn.Start())
+			{
+				var client = new WelmeRelClient("127.0.0.1", server.Port);
+				var connected = new ManualResetEvent(false);
+				var disconnected = new ManualResetEvent(false);
+				client.Connected += c => connected.Set();
+				client.Disconnected += c => disconnected.Set();
+
+				if (async)
+					client.ConnectAsync(domain, "relay", "secret");
+				else
+					client.Connect(domain, "relay", "secret");
+				Assert.True(connected.WaitOne(StandIn.Wait));
+				Assert.True(client.IsConnected);
+
+				if (async)
+					client.DisconnectAsync();
+				else
+					client.Disconnect();
+				Assert.True(disconnected.WaitOne(StandIn.Wait));
+				Assert.False(client.IsConnected);
+			}
+		}
+
+		[Fact]
+		public void FailedLoginsThrow()
+		{
+			using (var server = StandIn.Start())
+			{
+				var refused = new WelmeRelClient("127.0.0.1", server.Port);
+				Assert.Throws<GateAuthenticationException>(() => refused.Connect("relay", "wrong"));
+				Assert.False(refused.IsConnected);
+			}
+
+			// a listener that takes the connection and never answers
+			var silent = new TcpListener(IPAddress.Loopback, 0);
+			silent.Start();
+			try
+			{
+				var client = new WelmeRelClient("127.0.0.1", ((IPEndPoint)silent.LocalEndpoint).Port) { ConnectTimeout = 300 };
+				Assert.Throws<GateNoResponseException>(() => client.Connect("relay", "secret"));
+				Assert.False(client.IsConnected);
+			}
+			finally
+			{
+				silent.Stop();
+			}
+		}
+
+		[Fact]
+		public void PositionsSentComeBackOnRequest()
+		{
+			using (var server = StandIn.Start())
+			{
+				// sent blocking by a logged-in user, non-blocking by another, and anonymously
+				Login(server, "walker", "pw").SendTrackPoint(Point(13.25, 52.5));
+				var relay = Login(server, "relay", "secret");
+				var sent = new ManualResetEvent(false);
+				relay.TrackPointSent += (c, tp) => sent.Set();
+				relay.SendTrackPointAsync(Point(-3.5, -20.75));
+				Assert.True(sent.WaitOne(StandIn.Wait));
+				var anonymous = new WelmeRelClient("127.0.0.1", server.Port);
+				anonymous.Connect();
+				Assert.True(anonymous.IsConnected);
+				anonymous.SendTrackPoint(Point(1, 2));
+
+				// one named user: plain RMC sentences, taken to be that user's
+				var reader = Login(server, "relay", "secret");
+				var received = new BlockingCollection<string>();
+				reader.TrackPointReceived += (c, tp, user) => received.Add(user);
+				reader.RequestTrackPoints("walker", 0.005);
+				string name;
+				Assert.True(received.TryTake(out name, StandIn.Wait));
+				Assert.Equal("walker", name);
+				TrackPoint walker = reader.GetLastTrackPoint("Walker");
+				Assert.Equal(new Position(13.25, 52.5, 0), walker.Position);
+				Assert.Equal(At, walker.UTC);
+				Assert.Equal(new[] { "walker" }, reader.ReceiveUsernameList);
+				Assert.Throws<InvalidOperationException>(() => reader.RequestTrackPoints("walker", 1));
+
+				// the buddy list: FRPOS sentences, each with its user
+				var buddies = Login(server, "walker", "pw");
+				var buddyNames = new BlockingCollection<string>();
+				buddies.TrackPointReceived += (c, tp, user) => buddyNames.Add(user);
+				buddies.RequestBuddyListTrackPoints(0.005);
+				while (buddies.ReceiveUsernameList.Length < 2 && buddyNames.TryTake(out name, StandIn.Wait)) { }
+				Assert.Equal(new[] { "anonymous", "relay" }, buddies.ReceiveUsernameList.OrderBy(n => n));
+				Assert.Equal(new Position(-3.5, -20.75, 0), buddies.GetLastTrackPoint("relay").Position);
+			}
+		}
+
+		[Fact]
+		public void PooledConnectionIsReusedBySameLogin()
+		{
+			WelmeRelClient.ConnectionPoolEnabled = true;
+			try
+			{
+				using (var server = StandIn.Start())
+				{
+					var first = Login(server, "relay", "secret");
+					first.Disconnect();
+					Assert.False(first.IsConnected);
+
+					var second = Login(server, "relay", "secret");
+					Assert.True(second.IsConnected);
+					Assert.Equal(1, server.ConnectionCount);
+					second.Disconnect();
+				}
+			}
+			finally
+			{
+				WelmeRelClient.ConnectionPoolEnabled = false;
+			}
+		}
+	}
+}
