@@ -62,11 +62,11 @@ namespace Privitix.Nmea
 		/// </summary>
 		public byte[] ToByteArray()
 		{
-			return Encoding.UTF8.GetBytes(ToString());
+			return Encoding.UTF8.GetBytes(ToString() + "\r\n");
 		}
 
 		/// <summary>
-		/// The sentence as it goes on the wire, CR LF included.
+		/// The sentence as it goes on the wire, without the closing CR LF.
 		/// </summary>
 		public override string ToString()
 		{
@@ -79,7 +79,7 @@ namespace Privitix.Nmea
 			}
 			string strBody = sb.ToString();
 			byte[] arrBody = Encoding.UTF8.GetBytes(strBody);
-			return "$" + strBody + "*" + Checksum(arrBody, 0, arrBody.Length).ToString("X2") + "\r\n";
+			return "$" + strBody + "*" + Checksum(arrBody, 0, arrBody.Length).ToString("X2");
 		}
 
 		/// <summary>
