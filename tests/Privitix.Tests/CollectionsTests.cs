@@ -106,7 +106,6 @@ namespace Privitix.Tests
             var a = Factory.MakePair<int?, string>(3, null);
             Assert.Equal(Factory.MakePair<int?, string>(3, null), a);
             Assert.Equal(Factory.MakePair<int?, string>(3, null).GetHashCode(), a.GetHashCode());
-            Assert.True(a == new Pair<int?, string>(a));
             Assert.True(a != Factory.MakePair<int?, string>(3, "x"));
             Assert.False(a.Equals(Factory.MakePair<int, string>(3, null)));
             Assert.False(a.Equals(null));

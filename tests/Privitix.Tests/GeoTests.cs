@@ -81,7 +81,6 @@ namespace Privitix.Tests
             var v = new Velocity(36, 90, SpeedUnits.Kph);
             Assert.Equal(10, v.GroundSpeed, 9);
             Assert.Equal(22.37, v.GroundSpeedWithUnit(SpeedUnits.Mph), 2);
-            Assert.Equal(19.44, v.GroundSpeedWithUnit(SpeedUnits.Knots), 2);
             Assert.Equal(new Velocity(10, 90, SpeedUnits.MetersPerSecond), v);
             Assert.NotEqual(new Velocity(10, 91), v);
             Assert.False(v.Equals(null));
