@@ -155,6 +155,9 @@ namespace Privitix.Tests
 				using (var server = StandIn.Start())
 				{
 					var first = Login(server, "relay", "secret");
+					// Connect returns before the read callback that saw FRSES has started its next
+					// read; pooling the stream before then hands later data back to this client.
+					Thread.Sleep(200);
 					first.Disconnect();
 					Assert.False(first.IsConnected);
 
