@@ -227,6 +227,8 @@ namespace ServerStandIn
 					FRRDT request = new FRRDT(sentence);
 					Print("requests positions of {0} every {1} min", request.Username, request.Interval);
 					long period = request.Interval > 0 ? (long)(request.Interval * 60000) : Timeout.Infinite;
+					if (m_timer != null)
+						m_timer.Dispose();
 					m_timer = new Timer(delegate { SendPositions(request.Username); }, null, 0, period);
 				}
 				else

@@ -43,7 +43,7 @@ namespace Privitix.Tests
 
 		static WelmeRelClient Login(TrackingServer server, string user, string password)
 		{
-			var client = new WelmeRelClient("127.0.0.1", server.Port);
+			var client = new WelmeRelClient("127.0.0.1", server.Port) { ConnectTimeout = StandIn.Wait };
 			client.Connect(user, password);
 			return client;
 		}
