@@ -43,7 +43,7 @@ namespace Privitix.Tests
 
 		static WelmeRelClient Login(TrackingServer server, string user, string password)
 		{
-			var client = new WelmeRelClient("127.0.0.1", server.Port);
+			var client = new WelmeRelClient("127.0.0.1", server.Port) { ConnectTimeout = StandIn.Wait };
 			client.Connect(user, password);
 			return client;
 		}
@@ -155,6 +155,9 @@ namespace Privitix.Tests
 				using (var server = StandIn.Start())
 				{
 					var first = Login(server, "relay", "secret");
+					// Connect returns before the read callback that saw FRSES has started its next
+					// read; pooling the stream before then hands later data back to this client.
+					Thread.Sleep(200);
 					first.Disconnect();
 					Assert.False(first.IsConnected);
 
