@@ -26,6 +26,9 @@ namespace WelmeRel.SmsProxyConfigExample
             var context = new SmsProxyRemotingConfigContext.SmsProxyRemotingConfigContext();
             context.ConfigureRemoting(args[0], false);
             context.ConnectToClientRemotable();
+            // Given the service's own configuration instead, this program hosts the relay itself.
+            if (context.SmsProxyRemotable == null)
+                context.ConnectToServiceRemotable();
             Console.WriteLine("Remotable object: " + context.RemotableObjectURL);
             SmsProxyRemotable.SmsProxyRemotable relay = context.SmsProxyRemotable;
 
