@@ -1,5 +1,3 @@
-using System.Globalization;
-
 namespace Privitix.Nmea
 {
 	/// <summary>
@@ -7,46 +5,23 @@ namespace Privitix.Nmea
 	/// followed by that many argument sentences (<see cref="FRVAL"/>, or an <see cref="FRERR"/> when
 	/// the command failed).
 	/// </summary>
-	public class FRRET : NmeaBase
+	public class FRRET : FRCMD
 	{
-		public const string NAME = "FRRET";
-
-		private string m_strCommandName = null;
-		private int m_iArgumentCount = 0;
+		public new const string NAME = "FRRET";
 
 		public FRRET(string commandName, int argumentCount)
+			: base(NAME, commandName, argumentCount)
 		{
-			m_strCommandName = commandName;
-			m_iArgumentCount = argumentCount;
 		}
 
 		public FRRET(Sentence sentence)
+			: base(sentence)
 		{
-			m_strCommandName = NullIfEmpty(sentence.GetField(0));
-			m_iArgumentCount = int.Parse(sentence.GetField(1), NumberStyles.None, CultureInfo.InvariantCulture);
-		}
-
-		public string CommandName
-		{
-			get { return m_strCommandName; }
-		}
-
-		/// <summary>
-		/// The number of argument sentences that follow.
-		/// </summary>
-		public int ArgumentCount
-		{
-			get { return m_iArgumentCount; }
 		}
 
 		public static bool IsFRRET(Sentence sentence)
 		{
 			return IsSentence(sentence, NAME);
-		}
-
-		public override Sentence ToSentence()
-		{
-			return new Sentence(NAME, m_strCommandName, m_iArgumentCount.ToString(CultureInfo.InvariantCulture));
 		}
 	}
 }
