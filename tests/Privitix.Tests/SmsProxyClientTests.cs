@@ -1,6 +1,9 @@
 using System;
 using System.Collections.Concurrent;
+using System.Net;
+using System.Net.Sockets;
 using System.Threading;
+using Privitix.Nmea;
 using Privitix.Nmea.Command;
 using ServerStandIn;
 using WelmeRel.Client;
@@ -102,6 +105,47 @@ namespace Privitix.Tests
 				relay.ExecuteCommand(new ProxyMessageCmdBuilder("+46701234567", "after reconnect"));
 				relay.Disconnect();
 			}
+		}
+
+		[Fact]
+		public void MessagesSentBackToBackAllArrive()
+		{
+			// Data that arrives while the next read is being started must not end the reading.
+			const int count = 500;
+			var listener = new TcpListener(IPAddress.Loopback, 0);
+			listener.Start();
+			new Thread(() =>
+			{
+				using (TcpClient server = listener.AcceptTcpClient())
+				{
+					NetworkStream stream = server.GetStream();
+					stream.Read(new byte[4096], 0, 4096);
+					byte[] session = new FRSES("s1").ToByteArray();
+					stream.Write(session, 0, session.Length);
+					new Thread(() => { while (stream.Read(new byte[4096], 0, 4096) > 0) { } }) { IsBackground = true }.Start();
+					var random = new Random(1);
+					for (int i = 0; i < count; i++)
+					{
+						foreach (Sentence sentence in new ProxyMessageCmdBuilder("+4670", "message " + i).ToCommand().ToSentences())
+						{
+							byte[] bytes = sentence.ToByteArray();
+							stream.Write(bytes, 0, bytes.Length);
+						}
+						Thread.SpinWait(random.Next(20000));
+					}
+					Thread.Sleep(StandIn.Wait);
+				}
+			}) { IsBackground = true }.Start();
+
+			var relay = new SmsProxyClient("127.0.0.1", ((IPEndPoint)listener.LocalEndpoint).Port, "relay", "secret", false);
+			int received = 0;
+			relay.MessageFromServer += (c, msg) => Interlocked.Increment(ref received);
+			relay.Connect(true);
+			for (int i = 0; i < 50 && received < count; i++)
+				Thread.Sleep(100);
+			Assert.Equal(count, received);
+			relay.Disconnect();
+			listener.Stop();
 		}
 	}
 }

@@ -158,8 +158,8 @@ namespace WelmeRel.Client
 			{	
 				// The read goes into an internal buffer; EndRead copies the data into the caller's
 				// buffer, which must hold at least 1024 bytes.
-				m_stream.BeginRead(m_arrReadBuffer, 0, m_arrReadBuffer.Length, new AsyncCallback(m_Read), null);
 				m_bBeginReadCalled = true;
+				m_stream.BeginRead(m_arrReadBuffer, 0, m_arrReadBuffer.Length, new AsyncCallback(m_Read), null);
 			}
 		}
 		
