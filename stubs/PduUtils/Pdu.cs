@@ -108,26 +108,17 @@ namespace org.ajwcc.pduUtils.gsm3040
         /// <summary>True for an 8-bit (data) message.</summary>
         public bool Binary { get { return DcsEncoding == PduUtils.DCS_ENCODING_8BIT; } }
 
-        private ConcatInformationElement Concat
-        {
-            get
-            {
-                foreach (InformationElement ie in informationElements)
-                    if (ie is ConcatInformationElement)
-                        return (ConcatInformationElement)ie;
-                return null;
-            }
-        }
+        private ConcatInformationElement Concat { get { return Find<ConcatInformationElement>(); } }
 
-        private PortInformationElement Ports
+        private PortInformationElement Ports { get { return Find<PortInformationElement>(); } }
+
+        /// <summary>The first information element of the given kind, or null.</summary>
+        private T Find<T>() where T : InformationElement
         {
-            get
-            {
-                foreach (InformationElement ie in informationElements)
-                    if (ie is PortInformationElement)
-                        return (PortInformationElement)ie;
-                return null;
-            }
+            foreach (InformationElement ie in informationElements)
+                if (ie is T)
+                    return (T)ie;
+            return null;
         }
 
         public bool IsConcatMessage { get { return Concat != null; } }
