@@ -46,6 +46,9 @@ namespace ServerStandIn
 		/// <summary>Number of TCP connections accepted so far.</summary>
 		public int ConnectionCount { get { return m_sessionCount; } }
 
+		/// <summary>Number of connections open now.</summary>
+		public int OpenConnectionCount { get { lock (m_sessions) return m_sessions.Count; } }
+
 		public int Port { get { return ((IPEndPoint)m_listener.LocalEndpoint).Port; } }
 
 		/// <summary>Raised with each proxy message a client sends as a command.</summary>

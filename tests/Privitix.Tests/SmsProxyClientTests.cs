@@ -1,7 +1,10 @@
 using System;
 using System.Collections.Concurrent;
+using System.IO;
+using System.Linq;
 using System.Net;
 using System.Net.Sockets;
+using System.Runtime.Serialization.Formatters.Binary;
 using System.Threading;
 using Privitix.Nmea;
 using Privitix.Nmea.Command;
@@ -14,9 +17,9 @@ namespace Privitix.Tests
 	[Collection("tracking server")]
 	public class SmsProxyClientTests
 	{
-		static SmsProxyClient Relay(TrackingServer server, bool keepConnected = false)
+		static SmsProxyClient Relay(TrackingServer server, string password = "secret")
 		{
-			var client = new SmsProxyClient("127.0.0.1", server.Port, "relay", "secret", keepConnected) { CommandTimeout = StandIn.Wait };
+			var client = new SmsProxyClient("127.0.0.1", server.Port, "relay", password, false) { CommandTimeout = StandIn.Wait };
 			client.Connect(true);
 			return client;
 		}
@@ -81,7 +84,30 @@ namespace Privitix.Tests
 		public void TestServerConnectionReportsWhetherLoginWorks(string password, bool expected)
 		{
 			using (var server = StandIn.Start())
+			{
 				Assert.Equal(expected, SmsProxyClient.TestServerConnection("127.0.0.1", server.Port, "relay", password));
+				// a refused login leaves no connection open either
+				Assert.True(SpinWait.SpinUntil(() => server.OpenConnectionCount == 0, StandIn.Wait));
+			}
+		}
+
+		[Fact]
+		public void GateExceptionsCrossRemoting()
+		{
+			// What SmsProxy.Start throws reaches a remote caller as the same exception.
+			using (var server = StandIn.Start())
+			{
+				var refused = Assert.Throws<GateAuthenticationException>(() => Relay(server, "wrong"));
+				foreach (GateException ex in new GateException[] { refused, new GateNoResponseException("No answer"), new GateDisconnectedException("Server disconnected") })
+				{
+					var stream = new MemoryStream();
+					new BinaryFormatter().Serialize(stream, ex);
+					stream.Position = 0;
+					object copy = new BinaryFormatter().Deserialize(stream);
+					Assert.IsType(ex.GetType(), copy);
+					Assert.Equal(ex.Message, ((Exception)copy).Message);
+				}
+			}
 		}
 
 		[Fact]
@@ -103,8 +129,47 @@ namespace Privitix.Tests
 				Assert.True(relay.IsConnected);
 				Assert.Equal(2, server.ConnectionCount);
 				relay.ExecuteCommand(new ProxyMessageCmdBuilder("+46701234567", "after reconnect"));
-				relay.Disconnect();
+
+				// after a disconnect of its own, asynchronous too, it stays disconnected
+				disconnected.Reset();
+				relay.DisconnectAsync();
+				Assert.True(disconnected.WaitOne(StandIn.Wait));
+				Assert.False(connected.WaitOne(1000));
+				Assert.False(relay.IsConnected);
 			}
+		}
+
+		[Fact]
+		public void CommandArrivingWithTheSessionIsKept()
+		{
+			// The server's first command starts in the same read as FRSES and ends a moment later.
+			var listener = new TcpListener(IPAddress.Loopback, 0);
+			listener.Start();
+			new Thread(() =>
+			{
+				using (TcpClient server = listener.AcceptTcpClient())
+				{
+					NetworkStream stream = server.GetStream();
+					stream.Read(new byte[4096], 0, 4096);
+					Sentence[] command = new ProxyMessageCmdBuilder("+4670", "first").ToCommand().ToSentences();
+					byte[] start = new FRSES("s1").ToByteArray().Concat(command[0].ToByteArray()).ToArray();
+					stream.Write(start, 0, start.Length);
+					Thread.Sleep(500);
+					foreach (Sentence sentence in command.Skip(1))
+						stream.Write(sentence.ToByteArray(), 0, sentence.ToByteArray().Length);
+					Thread.Sleep(StandIn.Wait);
+				}
+			}) { IsBackground = true }.Start();
+
+			var relay = new SmsProxyClient("127.0.0.1", ((IPEndPoint)listener.LocalEndpoint).Port, "relay", "secret", false);
+			var received = new BlockingCollection<string>();
+			relay.MessageFromServer += (c, msg) => received.Add(msg.Message);
+			relay.Connect(true);
+			string first;
+			Assert.True(received.TryTake(out first, StandIn.Wait));
+			Assert.Equal("first", first);
+			relay.Disconnect();
+			listener.Stop();
 		}
 
 		[Fact]

@@ -50,24 +50,36 @@ namespace WelmeRel.Client
     /// <summary>
     /// Raised when the server does not accept the credentials.
     /// </summary>
+    [Serializable]
     public class GateAuthenticationException : GateException
     {
         public GateAuthenticationException(string strMessage) : base(strMessage) {}
+        // This constructor is needed for serialization.
+        public GateAuthenticationException(SerializationInfo info, StreamingContext context)
+            : base(info, context) { }
     }
     /// <summary>
     /// Raised when a connection is lost; inner exception is optional.
     /// </summary>
+    [Serializable]
     public class GateDisconnectedException : GateException
     {
         public GateDisconnectedException(string strMessage) : base(strMessage) { }
         public GateDisconnectedException(string strMessage, Exception exInner) : base(strMessage, exInner) { }
+        // This constructor is needed for serialization.
+        public GateDisconnectedException(SerializationInfo info, StreamingContext context)
+            : base(info, context) { }
     }
     /// <summary>
     /// Raised when no response arrives.
     /// </summary>
+    [Serializable]
     public class GateNoResponseException : GateException
     {
         public GateNoResponseException(string strMessage) : base(strMessage) { }
+        // This constructor is needed for serialization.
+        public GateNoResponseException(SerializationInfo info, StreamingContext context)
+            : base(info, context) { }
     }
     /// <summary>
     /// Carries a code alongside the message. Code is exactly the value given to the constructor and

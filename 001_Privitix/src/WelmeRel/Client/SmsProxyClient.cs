@@ -134,11 +134,25 @@ namespace WelmeRel.Client
 		/// </summary>
 		public override void Disconnect()
 		{
+			m_StopReconnecting();
+			base.Disconnect();
+		}
+
+		/// <summary>
+		/// Closes the connection without waiting; no reconnect follows.
+		/// </summary>
+		public override void DisconnectAsync()
+		{
+			m_StopReconnecting();
+			base.DisconnectAsync();
+		}
+
+		private void m_StopReconnecting()
+		{
 			m_bDisconnectCalled = true;
 			Timer timer = Interlocked.Exchange(ref m_timerReconnect, null);
 			if (timer != null)
 				timer.Dispose();
-			base.Disconnect();
 		}
 
 		/// <summary>
@@ -201,7 +215,6 @@ namespace WelmeRel.Client
 
 		protected override void OnConnected()
 		{
-			m_cmdParser.Reset();
 			base.OnConnected();
 			if (Connected != null)
 				Connected(this);
@@ -210,6 +223,9 @@ namespace WelmeRel.Client
 		protected override void OnDisconnected()
 		{
 			base.OnDisconnected();
+			// No read feeds the parser any more, so a command left half assembled is dropped here,
+			// before the next session's sentences arrive.
+			m_cmdParser.Reset();
 			// A command still waiting fails now instead of at its timeout.
 			m_evAnswer.Set();
 			if (Disconnected != null)

@@ -479,6 +479,15 @@ namespace WelmeRel.Client
 				
 				m_ClearSession();
 				
+				// A refused or failed login leaves no connection open.
+				lock(oLock)
+				{
+					if (m_gateStream != null)
+					{
+						m_gateStream.Close();
+					}
+				}
+				
 				// make sure everything is shutdown
 				m_evDisconnect.Set();
 				

@@ -255,11 +255,19 @@ namespace WelmeRel.SmsProxyService
         protected override void OnStop()
         {
             m_nlog.Info("SmsProxyService: Stopping service");
-            // The relay proxy is disposed, but the retry timer is not stopped here, so a pending
-            // tick can still fire after OnStop.
-            if (m_smsProxyRemotable != null)
+            // The retry timer is stopped first, and a tick in progress is waited for through the
+            // lock, so no start runs while the relay proxy is disposed.
+            if (m_tryStartSmsProxyTimer != null)
             {
-                m_smsProxyRemotable.Dispose();
+                m_tryStartSmsProxyTimer.Stop();
+            }
+            using (TimedLock.Lock(m_remotableLock))
+            {
+                if (m_smsProxyRemotable != null)
+                {
+                    m_smsProxyRemotable.Dispose();
+                    m_smsProxyRemotable = null;
+                }
             }
         }
 
