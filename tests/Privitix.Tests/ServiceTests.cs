@@ -80,8 +80,16 @@ namespace Privitix.Tests
             return value;
         }
 
-        [Fact]
-        public void ServiceRetriesUntilConfiguredThenRelaysAndStopsWithTheRelay()
+        static readonly string ExampleExe = Path.Combine(Root, "002_Privitix/example/bin/Debug/net48/SmsProxyConfigExample.exe");
+        string clientConfig;
+
+        /// <summary>The configuration program: the example, as a user runs it.</summary>
+        string Example(string arguments)
+        {
+            return Run(ExampleExe, clientConfig + " " + arguments, null);
+        }
+
+        void StartService(int retryInterval)
         {
             string bin = Path.Combine(Root, "003_WelmeRel/bin/Debug/net48");
             Directory.CreateDirectory(dir);
@@ -90,32 +98,52 @@ namespace Privitix.Tests
                     File.Copy(file, Path.Combine(dir, Path.GetFileName(file)));
             string port = FreePort().ToString();
             string serviceConfig = Path.Combine(dir, "WelmeRel.SmsProxyService.exe.config");
-            File.WriteAllText(serviceConfig, File.ReadAllText(serviceConfig).Replace("30180", port).Replace("\"10000\"", "\"1000\""));
-            string clientConfig = Path.Combine(dir, "SmsProxyClient.config");
+            File.WriteAllText(serviceConfig, File.ReadAllText(serviceConfig).Replace("30180", port).Replace("\"10000\"", "\"" + retryInterval + "\""));
+            clientConfig = Path.Combine(dir, "SmsProxyClient.config");
             File.WriteAllText(clientConfig, File.ReadAllText(Path.Combine(Root, "002_Privitix/SmsProxyClient.config")).Replace("30180", port));
 
             var start = new ProcessStartInfo("mono-service", "--no-daemon -l:" + dir + "/service.lock -d:" + dir + " WelmeRel.SmsProxyService.exe") { UseShellExecute = false };
             start.EnvironmentVariables["MONO_IOMAP"] = "all";
             service = Process.Start(start);
+            Assert.Contains("Remotable object: tcp://127.0.0.1:" + port + "/SmsProxyRemotable.rem", Eventually(() => Example("status"), output => output.Contains("running="), 30));
+        }
 
-            // the configuration program: the example, as a user runs it
-            string exampleExe = Path.Combine(Root, "002_Privitix/example/bin/Debug/net48/SmsProxyConfigExample.exe");
-            Func<string, string> example = arguments => Run(exampleExe, clientConfig + " " + arguments, null);
-            Assert.Contains("Remotable object: tcp://127.0.0.1:" + port + "/SmsProxyRemotable.rem", Eventually(() => example("status"), output => output.Contains("running="), 30));
+        void StopService()
+        {
+            Process.Start("kill", "-TERM " + service.Id).WaitForExit();
+            Assert.True(service.WaitForExit(20000));
+        }
+
+        [Fact]
+        public void ServiceRetriesUntilConfiguredThenRelaysAndStopsWithTheRelay()
+        {
+            StartService(1000);
             // no WelmeRel.SmsProxy.config yet: the service keeps retrying and the relay stays stopped
             Thread.Sleep(2500);
-            Assert.Contains("running=False", example("status"));
+            Assert.Contains("running=False", Example("status"));
 
-            example("save 127.0.0.1 " + server.Port + " relay secret " + modem.PortName + " 115200 5000 0000");
-            Assert.Contains("running=True phone=True server=True", Eventually(() => example("status"), output => output.Contains("running=True"), 60));
+            Example("save 127.0.0.1 " + server.Port + " relay secret " + modem.PortName + " 115200 5000 0000");
+            Assert.Contains("running=True phone=True server=True", Eventually(() => Example("status"), output => output.Contains("running=True"), 60));
 
-            string events = Run(exampleExe, clientConfig + " events 15",
+            string events = Run(ExampleExe, clientConfig + " events 15",
                 () => modem.Receive("service-in", "+46701234567", "Via the service, Привет"));
             Assert.Contains("SMS to server from +46701234567: Via the service, Привет", events);
 
-            Process.Start("kill", "-TERM " + service.Id).WaitForExit();
-            Assert.True(service.WaitForExit(30000));
+            StopService();
             Assert.Equal("no client logged in as relay", server.Send("relay", "+46701112233", "anyone there?", 1000));
+        }
+
+        [Fact]
+        public void ServiceEndsWhenStoppedDuringARetry()
+        {
+            StartService(10000);
+            Assert.Contains("usage:", Example("save 127.0.0.1 not-a-port"));
+            Example("save 127.0.0.1 " + server.Port + " relay wrong " + modem.PortName + " 115200 5000 0000");
+            // each retry connects the modem (some seconds), then fails at the login: stop the second meanwhile
+            string log = Path.Combine(dir, "logs/WelmeRel.SmsProxyService.log");
+            Assert.True(SpinWait.SpinUntil(() => File.Exists(log) && File.ReadAllText(log).Split(new[] { "Trying to start SmsProxy" }, StringSplitOptions.None).Length > 2, 40000));
+            Thread.Sleep(1000);
+            StopService();
         }
 
         [Fact]

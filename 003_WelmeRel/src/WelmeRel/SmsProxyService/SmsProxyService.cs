@@ -255,19 +255,14 @@ namespace WelmeRel.SmsProxyService
         protected override void OnStop()
         {
             m_nlog.Info("SmsProxyService: Stopping service");
-            // The retry timer is stopped first, and a tick in progress is waited for through the
-            // lock, so no start runs while the relay proxy is disposed.
+            // The retry timer is stopped first, so no tick fires after OnStop.
             if (m_tryStartSmsProxyTimer != null)
             {
                 m_tryStartSmsProxyTimer.Stop();
             }
-            using (TimedLock.Lock(m_remotableLock))
+            if (m_smsProxyRemotable != null)
             {
-                if (m_smsProxyRemotable != null)
-                {
-                    m_smsProxyRemotable.Dispose();
-                    m_smsProxyRemotable = null;
-                }
+                m_smsProxyRemotable.Dispose();
             }
         }
 
