@@ -20,6 +20,8 @@ namespace Privitix.Tests
         public string Dir { get; private set; }
         public string PortName { get { return Path.Combine(Dir, "modem"); } }
         public string SentFile { get { return Path.Combine(Dir, "sent.txt"); } }
+        /// <summary>Options for the stand-in, such as "--pin 2468"; set before Start.</summary>
+        public string Options { get; set; }
 
         private Process m_socat;
 
@@ -51,7 +53,7 @@ namespace Privitix.Tests
             Dir = Path.Combine(Path.GetTempPath(), "modem-standin-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(Path.Combine(Dir, "inbox"));
             m_socat = Process.Start(new ProcessStartInfo("socat",
-                "PTY,link=" + PortName + ",raw,echo=0 \"EXEC:mono " + exe + " " + Dir + "\"") { UseShellExecute = false });
+                "PTY,link=" + PortName + ",raw,echo=0 \"EXEC:mono " + exe + " " + Dir + " " + Options + "\"") { UseShellExecute = false });
 
             // Wait for the link, then for the stand-in to answer (mono takes a moment to start).
             for (int i = 0; i < 100 && !File.Exists(PortName); i++)

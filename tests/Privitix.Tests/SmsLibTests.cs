@@ -7,6 +7,7 @@ using System.Runtime.Serialization.Formatters.Binary;
 using System.Text;
 using System.Text.RegularExpressions;
 using Privitix.Sms.SmsLib;
+using WelmeRel.SmsProxy;
 using Xunit;
 
 namespace Privitix.Tests
@@ -133,6 +134,19 @@ namespace Privitix.Tests
                 Assert.NotEqual("N/A", info.Manufacturer);
                 Assert.NotEqual("N/A", info.Model);
                 Assert.InRange(info.SignalLevel, 0, 100);
+            }
+        }
+
+        [Fact]
+        public void WrongSimPinFailsThePhoneTest()
+        {
+            using (var locked = new ModemStandInFixture { Options = "--pin 2468" })
+            {
+                locked.Start();
+                // the library's SIM PIN is the default 0000
+                var port = new SerialConnection.SerialPortInfo { Name = locked.PortName, MaxBaudRate = 115200 };
+
+                Assert.False(Phone.TestPhoneConnection(port, 115200, 5000));
             }
         }
 

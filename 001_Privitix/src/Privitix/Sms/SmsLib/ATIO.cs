@@ -655,13 +655,14 @@ namespace Privitix.Sms.SmsLib
 
             try
             {
-                // SIM and network failures are logged but not rethrown, so Connect goes on, and
-                // only an unsupported message protocol aborts it.
+                // A SIM that stays locked aborts Connect; network failures are logged but not
+                // rethrown, so Connect goes on.
                 success = WaitForSimStatus(stream);
             }
             catch(Exception ex)
             {
                 m_nlog.ErrorException("WaitForSimStatus failed", ex);
+                throw;
             }
 
             EchoOff(stream);
