@@ -150,6 +150,14 @@ namespace Privitix.Tests
             }
         }
 
+        [Fact]
+        public void UnknownSignalIsMinusOne()
+        {
+            using (var locked = new ModemStandInFixture { Options = "--pin 2468" })
+            using (SerialPort port = locked.Open())
+                Assert.Equal(-1, ModemInfo.GetModemInfo(port.BaseStream).SignalLevel);
+        }
+
         // ---- rules, with replies as input data ----
 
         [Theory]

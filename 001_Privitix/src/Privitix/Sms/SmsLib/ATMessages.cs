@@ -183,8 +183,9 @@ namespace Privitix.Sms.SmsLib {
 				if (m.Success) {
 					// The first CSQ number runs 0..31 and is scaled to percent with integer
 					// division, e.g. 15 gives 1500/31 = 48 and 31 gives 100. The CSQ value 99
-					// would give 319, since it is not range-checked.
-					signalPercent = (int.Parse(m.Groups[1].Value) * 100) / 31;
+					// (not known) leaves -1.
+					if (m.Groups[1].Value != "99")
+						signalPercent = (int.Parse(m.Groups[1].Value) * 100) / 31;
 				}
 			}
 			
