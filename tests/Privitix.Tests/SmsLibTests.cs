@@ -134,6 +134,7 @@ namespace Privitix.Tests
                 Assert.NotEqual("N/A", info.Manufacturer);
                 Assert.NotEqual("N/A", info.Model);
                 Assert.InRange(info.SignalLevel, 0, 100);
+                Assert.Equal("490154203237518", info.SerialNumber);
             }
         }
 

@@ -147,7 +147,8 @@ namespace Privitix.Sms.SmsLib {
 				sn = "N/A";
 			} else {
 				// The serial is reduced to the digits after "IMEI" when that prefix appears;
-				// otherwise the raw response is kept, OK and all.
+				// otherwise the response is kept without its OK.
+				sn = rxOK.Replace(sn, "");
 				Regex rxSn = new Regex("IMEI([0-9]+)");
 				Match mSn = rxSn.Match(sn);
 				if (mSn.Success)
