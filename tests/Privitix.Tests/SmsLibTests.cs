@@ -159,6 +159,25 @@ namespace Privitix.Tests
                 Assert.Equal(-1, ModemInfo.GetModemInfo(port.BaseStream).SignalLevel);
         }
 
+        [Fact]
+        public void LongMessagesFromTwoPhonesWithOneReferenceAreBothRead()
+        {
+            using (SerialPort port = Connected())
+            {
+                foreach (string part in new[] { "1", "2" })
+                {
+                    string pdu = Deliver("00", "0500037A020" + part, "part" + part);
+                    m_modem.Receive("a" + part, null, pdu);
+                    m_modem.Receive("b" + part, null, pdu.Replace("0B911316325476F8", "0B911316325476F9"));
+                }
+
+                List<InboundMessage> read = ATIO.ReadMessages(port.BaseStream, InboundMessage.MessageClasses.ALL);
+                read.ForEach(m => ATIO.DeleteMessage(port.BaseStream, m));
+
+                Assert.Equal(new[] { "+31612345678 part1part2", "+31612345679 part1part2" }, read.Select(m => m.Originator + " " + m.Text).OrderBy(t => t));
+            }
+        }
+
         // ---- rules, with replies as input data ----
 
         [Theory]

@@ -1417,9 +1417,9 @@ namespace Privitix.Sms.SmsLib
                 var array = ms_arrMultiPartMessageList[i];
 
                 InboundMessage innerMsg = array[0];
-                // Fragments are grouped by reference number alone. A part whose sequence number is
-                // already in the group is dropped as a duplicate.
-                if(innerMsg.MpRefNo == message.MpRefNo)
+                // Fragments are grouped by reference number and sender. A part whose sequence
+                // number is already in the group is dropped as a duplicate.
+                if(innerMsg.MpRefNo == message.MpRefNo && innerMsg.Originator == message.Originator)
                 {
                     bool bAlreadyAdded = false;
                     for(int j=0; j<array.Count; j++)
