@@ -178,6 +178,25 @@ namespace Privitix.Tests
             }
         }
 
+        [Fact]
+        public void MessageReadByIndexCarriesThatIndex()
+        {
+            using (SerialPort port = Connected())
+            {
+                Stream s = port.BaseStream;
+                m_modem.Receive("a", "+31611111111", "first");
+                m_modem.Receive("b", "+31622222222", "second");
+
+                InboundMessage second = ATIO.GetMessageByIndex(s, "SM", 2);
+                Assert.True(ATIO.DeleteMessage(s, second));
+                InboundMessage first = ATIO.ReadMessages(s, InboundMessage.MessageClasses.ALL).Single();
+                ATIO.DeleteMessage(s, first);
+
+                Assert.Equal(2, second.MemIndex);
+                Assert.Equal("first", first.Text);
+            }
+        }
+
         // ---- rules, with replies as input data ----
 
         [Theory]

@@ -1708,11 +1708,10 @@ namespace Privitix.Sms.SmsLib
 
             if (Settings.PROTOCOL_MODE == Settings.Protocols.PDU)
             {
-                // This parses with the PDU list parser even though the reply is a +CMGR line, so
-                // it reuses the same index regex.
-                List<InboundMessage> messages = ms_ParsePDUResponse(strMsg, strStorageLocation, -1);
-                if (messages.Count > 0)
-                    return messages[0];
+                // The PDU is the line after the +CMGR header, whose first field is the status,
+                // not the index.
+                if (LastError == 0)
+                    return ms_ParsePDUString(strMsg.Split('\n')[1], strStorageLocation, iMsgIndex);
             }
             return null;
         }
