@@ -197,6 +197,20 @@ namespace Privitix.Tests
             }
         }
 
+        [Fact]
+        public void MessageReadAsPduIsTheStoredMessage()
+        {
+            using (SerialPort port = Connected())
+            {
+                m_modem.Receive("a", "+31611111111", "stored");
+
+                InboundMessage read = ATIO.ReadMessagePDU(port.BaseStream, "SM", 1, true);
+                ATIO.DeleteMessage(port.BaseStream, read);
+
+                Assert.Equal("+31611111111 stored", read.Originator + " " + read.Text);
+            }
+        }
+
         // ---- rules, with replies as input data ----
 
         [Theory]

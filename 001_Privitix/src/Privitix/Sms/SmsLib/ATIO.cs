@@ -1160,7 +1160,8 @@ namespace Privitix.Sms.SmsLib
             {
                 string response = SendATCommand(stream, string.Format("AT+CMGR={0}", iMemIndex));
 
-                msg = ms_ParsePDUString(response, strStorageLocation, iMemIndex, bLogError);
+                // The PDU is the line after the +CMGR header.
+                msg = ms_ParsePDUString(response.Split('\n')[1], strStorageLocation, iMemIndex, bLogError);
             }
             else
                 m_nlog.Warn("Failed to select storage location: "+strStorageLocation+" (note: this is not necessarily an error, " +
