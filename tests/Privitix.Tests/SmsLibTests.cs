@@ -211,6 +211,25 @@ namespace Privitix.Tests
             }
         }
 
+        [Fact]
+        public void MessageIndicesAreOfAllMessagesAndKeepTheProtocolMode()
+        {
+            using (SerialPort port = Connected())
+            {
+                Stream s = port.BaseStream;
+                m_modem.Receive("a", "+31611111111", "read before");
+                ATIO.ReadMessages(s, InboundMessage.MessageClasses.ALL);
+                m_modem.Receive("b", "+31622222222", "unread");
+
+                int[] indices = ATIO.GetMessageIndices(s);
+                List<InboundMessage> read = ATIO.ReadMessages(s, InboundMessage.MessageClasses.ALL);
+                read.ForEach(m => ATIO.DeleteMessage(s, m));
+
+                Assert.Equal(new[] { 1, 2 }, indices);
+                Assert.Equal(2, read.Count);
+            }
+        }
+
         // ---- rules, with replies as input data ----
 
         [Theory]

@@ -1672,10 +1672,7 @@ namespace Privitix.Sms.SmsLib
         public static int[] GetMessageIndices(Stream stream)
         {
         
-            // The switch to text mode is not undone here, so later reads in PDU mode need the
-            // format set again.
-            SetTextProtocol(stream);
-            var response = SendATCommand(stream, "AT+CMGL");
+            var response = ListMessages(stream);
             if( LastError != 0 )
                 return null;
             
