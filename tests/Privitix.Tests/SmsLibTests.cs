@@ -230,6 +230,18 @@ namespace Privitix.Tests
             }
         }
 
+        [Fact]
+        public void SwitchToCmdModeWaitsTheConfiguredMilliseconds()
+        {
+            using (SerialPort port = Connected())
+            {
+                var watch = System.Diagnostics.Stopwatch.StartNew();
+                ATIO.SwitchToCmdMode(port.BaseStream);
+
+                Assert.InRange(watch.ElapsedMilliseconds, Settings.AT_WAIT_CMD, Settings.AT_WAIT_CMD + 1000);
+            }
+        }
+
         // ---- rules, with replies as input data ----
 
         [Theory]

@@ -903,9 +903,7 @@ namespace Privitix.Sms.SmsLib
             SerialIO.Write(stream, "+++");
 
             var start = DateTime.Now;
-            // The difference is measured in ticks (100 ns each), so AT_WAIT_CMD is taken in ticks,
-            // not milliseconds.
-            while(!(DateTime.Now.Ticks - start.Ticks > Settings.AT_WAIT_CMD))
+            while(!((DateTime.Now - start).TotalMilliseconds > Settings.AT_WAIT_CMD))
             {
                 try
                 {
