@@ -7,6 +7,7 @@ using System.Runtime.Serialization.Formatters.Binary;
 using System.Text;
 using System.Text.RegularExpressions;
 using Privitix.Sms.SmsLib;
+using WelmeRel.SmsProxy;
 using Xunit;
 
 namespace Privitix.Tests
@@ -133,6 +134,111 @@ namespace Privitix.Tests
                 Assert.NotEqual("N/A", info.Manufacturer);
                 Assert.NotEqual("N/A", info.Model);
                 Assert.InRange(info.SignalLevel, 0, 100);
+                Assert.Equal("490154203237518", info.SerialNumber);
+            }
+        }
+
+        [Fact]
+        public void WrongSimPinFailsThePhoneTest()
+        {
+            using (var locked = new ModemStandInFixture { Options = "--pin 2468" })
+            {
+                locked.Start();
+                // the library's SIM PIN is the default 0000
+                var port = new SerialConnection.SerialPortInfo { Name = locked.PortName, MaxBaudRate = 115200 };
+
+                Assert.False(Phone.TestPhoneConnection(port, 115200, 5000));
+            }
+        }
+
+        [Fact]
+        public void UnknownSignalIsMinusOne()
+        {
+            using (var locked = new ModemStandInFixture { Options = "--pin 2468" })
+            using (SerialPort port = locked.Open())
+                Assert.Equal(-1, ModemInfo.GetModemInfo(port.BaseStream).SignalLevel);
+        }
+
+        [Fact]
+        public void LongMessagesFromTwoPhonesWithOneReferenceAreBothRead()
+        {
+            using (SerialPort port = Connected())
+            {
+                foreach (string part in new[] { "1", "2" })
+                {
+                    string pdu = Deliver("00", "0500037A020" + part, "part" + part);
+                    m_modem.Receive("a" + part, null, pdu);
+                    m_modem.Receive("b" + part, null, pdu.Replace("0B911316325476F8", "0B911316325476F9"));
+                }
+
+                List<InboundMessage> read = ATIO.ReadMessages(port.BaseStream, InboundMessage.MessageClasses.ALL);
+                read.ForEach(m => ATIO.DeleteMessage(port.BaseStream, m));
+
+                Assert.Equal(new[] { "+31612345678 part1part2", "+31612345679 part1part2" }, read.Select(m => m.Originator + " " + m.Text).OrderBy(t => t));
+            }
+        }
+
+        [Fact]
+        public void MessageReadByIndexCarriesThatIndex()
+        {
+            using (SerialPort port = Connected())
+            {
+                Stream s = port.BaseStream;
+                m_modem.Receive("a", "+31611111111", "first");
+                m_modem.Receive("b", "+31622222222", "second");
+
+                InboundMessage second = ATIO.GetMessageByIndex(s, "SM", 2);
+                Assert.True(ATIO.DeleteMessage(s, second));
+                InboundMessage first = ATIO.ReadMessages(s, InboundMessage.MessageClasses.ALL).Single();
+                ATIO.DeleteMessage(s, first);
+
+                Assert.Equal(2, second.MemIndex);
+                Assert.Equal("first", first.Text);
+            }
+        }
+
+        [Fact]
+        public void MessageReadAsPduIsTheStoredMessage()
+        {
+            using (SerialPort port = Connected())
+            {
+                m_modem.Receive("a", "+31611111111", "stored");
+
+                InboundMessage read = ATIO.ReadMessagePDU(port.BaseStream, "SM", 1, true);
+                ATIO.DeleteMessage(port.BaseStream, read);
+
+                Assert.Equal("+31611111111 stored", read.Originator + " " + read.Text);
+            }
+        }
+
+        [Fact]
+        public void MessageIndicesAreOfAllMessagesAndKeepTheProtocolMode()
+        {
+            using (SerialPort port = Connected())
+            {
+                Stream s = port.BaseStream;
+                m_modem.Receive("a", "+31611111111", "read before");
+                ATIO.ReadMessages(s, InboundMessage.MessageClasses.ALL);
+                m_modem.Receive("b", "+31622222222", "unread");
+
+                int[] indices = ATIO.GetMessageIndices(s);
+                List<InboundMessage> read = ATIO.ReadMessages(s, InboundMessage.MessageClasses.ALL);
+                read.ForEach(m => ATIO.DeleteMessage(s, m));
+
+                Assert.Equal(new[] { 1, 2 }, indices);
+                Assert.Equal(2, read.Count);
+            }
+        }
+
+        [Fact]
+        public void SwitchToCmdModeWaitsTheConfiguredMilliseconds()
+        {
+            using (SerialPort port = Connected())
+            {
+                var watch = System.Diagnostics.Stopwatch.StartNew();
+                ATIO.SwitchToCmdMode(port.BaseStream);
+
+                Assert.InRange(watch.ElapsedMilliseconds, Settings.AT_WAIT_CMD, Settings.AT_WAIT_CMD + 1000);
             }
         }
 

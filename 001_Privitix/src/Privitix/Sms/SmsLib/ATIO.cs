@@ -655,13 +655,14 @@ namespace Privitix.Sms.SmsLib
 
             try
             {
-                // SIM and network failures are logged but not rethrown, so Connect goes on, and
-                // only an unsupported message protocol aborts it.
+                // A SIM that stays locked aborts Connect; network failures are logged but not
+                // rethrown, so Connect goes on.
                 success = WaitForSimStatus(stream);
             }
             catch(Exception ex)
             {
                 m_nlog.ErrorException("WaitForSimStatus failed", ex);
+                throw;
             }
 
             EchoOff(stream);
@@ -902,9 +903,7 @@ namespace Privitix.Sms.SmsLib
             SerialIO.Write(stream, "+++");
 
             var start = DateTime.Now;
-            // The difference is measured in ticks (100 ns each), so AT_WAIT_CMD is taken in ticks,
-            // not milliseconds.
-            while(!(DateTime.Now.Ticks - start.Ticks > Settings.AT_WAIT_CMD))
+            while(!((DateTime.Now - start).TotalMilliseconds > Settings.AT_WAIT_CMD))
             {
                 try
                 {
@@ -1159,7 +1158,8 @@ namespace Privitix.Sms.SmsLib
             {
                 string response = SendATCommand(stream, string.Format("AT+CMGR={0}", iMemIndex));
 
-                msg = ms_ParsePDUString(response, strStorageLocation, iMemIndex, bLogError);
+                // The PDU is the line after the +CMGR header.
+                msg = ms_ParsePDUString(response.Split('\n')[1], strStorageLocation, iMemIndex, bLogError);
             }
             else
                 m_nlog.Warn("Failed to select storage location: "+strStorageLocation+" (note: this is not necessarily an error, " +
@@ -1416,9 +1416,9 @@ namespace Privitix.Sms.SmsLib
                 var array = ms_arrMultiPartMessageList[i];
 
                 InboundMessage innerMsg = array[0];
-                // Fragments are grouped by reference number alone. A part whose sequence number is
-                // already in the group is dropped as a duplicate.
-                if(innerMsg.MpRefNo == message.MpRefNo)
+                // Fragments are grouped by reference number and sender. A part whose sequence
+                // number is already in the group is dropped as a duplicate.
+                if(innerMsg.MpRefNo == message.MpRefNo && innerMsg.Originator == message.Originator)
                 {
                     bool bAlreadyAdded = false;
                     for(int j=0; j<array.Count; j++)
@@ -1670,10 +1670,7 @@ namespace Privitix.Sms.SmsLib
         public static int[] GetMessageIndices(Stream stream)
         {
         
-            // The switch to text mode is not undone here, so later reads in PDU mode need the
-            // format set again.
-            SetTextProtocol(stream);
-            var response = SendATCommand(stream, "AT+CMGL");
+            var response = ListMessages(stream);
             if( LastError != 0 )
                 return null;
             
@@ -1707,11 +1704,10 @@ namespace Privitix.Sms.SmsLib
 
             if (Settings.PROTOCOL_MODE == Settings.Protocols.PDU)
             {
-                // This parses with the PDU list parser even though the reply is a +CMGR line, so
-                // it reuses the same index regex.
-                List<InboundMessage> messages = ms_ParsePDUResponse(strMsg, strStorageLocation, -1);
-                if (messages.Count > 0)
-                    return messages[0];
+                // The PDU is the line after the +CMGR header, whose first field is the status,
+                // not the index.
+                if (LastError == 0)
+                    return ms_ParsePDUString(strMsg.Split('\n')[1], strStorageLocation, iMsgIndex);
             }
             return null;
         }
