@@ -139,37 +139,51 @@ namespace Privitix.Tests
 			}
 		}
 
-		[Fact]
-		public void CommandArrivingWithTheSessionIsKept()
+		/// <summary>
+		/// A client of a server that takes the login and then runs the script on the connection.
+		/// </summary>
+		static SmsProxyClient ScriptedServer(Action<NetworkStream> script)
 		{
-			// The server's first command starts in the same read as FRSES and ends a moment later.
 			var listener = new TcpListener(IPAddress.Loopback, 0);
 			listener.Start();
 			new Thread(() =>
 			{
 				using (TcpClient server = listener.AcceptTcpClient())
 				{
+					listener.Stop();
 					NetworkStream stream = server.GetStream();
 					stream.Read(new byte[4096], 0, 4096);
-					Sentence[] command = new ProxyMessageCmdBuilder("+4670", "first").ToCommand().ToSentences();
-					byte[] start = new FRSES("s1").ToByteArray().Concat(command[0].ToByteArray()).ToArray();
-					stream.Write(start, 0, start.Length);
-					Thread.Sleep(500);
-					foreach (Sentence sentence in command.Skip(1))
-						stream.Write(sentence.ToByteArray(), 0, sentence.ToByteArray().Length);
+					script(stream);
 					Thread.Sleep(StandIn.Wait);
 				}
 			}) { IsBackground = true }.Start();
+			return new SmsProxyClient("127.0.0.1", ((IPEndPoint)listener.LocalEndpoint).Port, "relay", "secret", false);
+		}
 
-			var relay = new SmsProxyClient("127.0.0.1", ((IPEndPoint)listener.LocalEndpoint).Port, "relay", "secret", false);
-			var received = new BlockingCollection<string>();
-			relay.MessageFromServer += (c, msg) => received.Add(msg.Message);
-			relay.Connect(true);
-			string first;
-			Assert.True(received.TryTake(out first, StandIn.Wait));
-			Assert.Equal("first", first);
-			relay.Disconnect();
-			listener.Stop();
+		[Fact]
+		public void CommandArrivingWithTheSessionIsKept()
+		{
+			// The server's first command starts in the same read as FRSES and ends a moment later
+			// (a race with the login's end, so tried several times).
+			for (int i = 0; i < 10; i++)
+			{
+				var relay = ScriptedServer(stream =>
+				{
+					Sentence[] command = new ProxyMessageCmdBuilder("+4670", "first").ToCommand().ToSentences();
+					byte[] start = new FRSES("s1").ToByteArray().Concat(command[0].ToByteArray()).ToArray();
+					stream.Write(start, 0, start.Length);
+					Thread.Sleep(100);
+					foreach (Sentence sentence in command.Skip(1))
+						stream.Write(sentence.ToByteArray(), 0, sentence.ToByteArray().Length);
+				});
+				var received = new BlockingCollection<string>();
+				relay.MessageFromServer += (c, msg) => received.Add(msg.Message);
+				relay.Connect(true);
+				string first;
+				Assert.True(received.TryTake(out first, StandIn.Wait));
+				Assert.Equal("first", first);
+				relay.Disconnect();
+			}
 		}
 
 		[Fact]
@@ -177,32 +191,22 @@ namespace Privitix.Tests
 		{
 			// Data that arrives while the next read is being started must not end the reading.
 			const int count = 500;
-			var listener = new TcpListener(IPAddress.Loopback, 0);
-			listener.Start();
-			new Thread(() =>
+			var relay = ScriptedServer(stream =>
 			{
-				using (TcpClient server = listener.AcceptTcpClient())
+				byte[] session = new FRSES("s1").ToByteArray();
+				stream.Write(session, 0, session.Length);
+				new Thread(() => { while (stream.Read(new byte[4096], 0, 4096) > 0) { } }) { IsBackground = true }.Start();
+				var random = new Random(1);
+				for (int i = 0; i < count; i++)
 				{
-					NetworkStream stream = server.GetStream();
-					stream.Read(new byte[4096], 0, 4096);
-					byte[] session = new FRSES("s1").ToByteArray();
-					stream.Write(session, 0, session.Length);
-					new Thread(() => { while (stream.Read(new byte[4096], 0, 4096) > 0) { } }) { IsBackground = true }.Start();
-					var random = new Random(1);
-					for (int i = 0; i < count; i++)
+					foreach (Sentence sentence in new ProxyMessageCmdBuilder("+4670", "message " + i).ToCommand().ToSentences())
 					{
-						foreach (Sentence sentence in new ProxyMessageCmdBuilder("+4670", "message " + i).ToCommand().ToSentences())
-						{
-							byte[] bytes = sentence.ToByteArray();
-							stream.Write(bytes, 0, bytes.Length);
-						}
-						Thread.SpinWait(random.Next(20000));
+						byte[] bytes = sentence.ToByteArray();
+						stream.Write(bytes, 0, bytes.Length);
 					}
-					Thread.Sleep(StandIn.Wait);
+					Thread.SpinWait(random.Next(20000));
 				}
-			}) { IsBackground = true }.Start();
-
-			var relay = new SmsProxyClient("127.0.0.1", ((IPEndPoint)listener.LocalEndpoint).Port, "relay", "secret", false);
+			});
 			int received = 0;
 			relay.MessageFromServer += (c, msg) => Interlocked.Increment(ref received);
 			relay.Connect(true);
@@ -210,7 +214,6 @@ namespace Privitix.Tests
 				Thread.Sleep(100);
 			Assert.Equal(count, received);
 			relay.Disconnect();
-			listener.Stop();
 		}
 	}
 }
