@@ -86,6 +86,14 @@ namespace Privitix.Tests
             Assert.False(v.Equals(null));
         }
 
+        [Fact]
+        public void TrackPointWithDefaultVelocityHasSpeedZero()
+        {
+            var tp = new TrackPoint(new Position(5, 52, 0), new Velocity(), T0);
+            Assert.Equal(0.0, (double)XElement.Parse(Xml(tp.WriteXml)).Element("Velocity").Element("GroundSpeed"));
+            Assert.Equal(new TrackPoint(new Position(5, 52, 0), new Velocity(), T0), tp);
+        }
+
         [Theory]
         [InlineData(350, 10, 20)]
         [InlineData(10, 350, 20)]
@@ -134,6 +142,13 @@ namespace Privitix.Tests
         }
 
         [Fact]
+        public void BoundingBoxExpandedInXYKeepsZMAndTime()
+        {
+            var box = new BoundingBox(4, 6, 50, 52, 13, 35, 1, 2, T0, T0.AddHours(4));
+            Assert.Equal(new BoundingBox(4, 7, 50, 52, 13, 35, 1, 2, T0, T0.AddHours(4)), box.Expand(7, 51));
+        }
+
+        [Fact]
         public void InvalidBoxJudgesByTimeOnly()
         {
             var origin = new BoundingBox(0, 0, 0, 0);
@@ -177,11 +192,18 @@ namespace Privitix.Tests
             Assert.Throws<ArgumentException>(() => Utrecht().ToFormattedResultLocation(null));
         }
 
+        [Theory]
+        [InlineData("Near [Point_Of_Interest] in [City_Name]", "Near Dom in Utrecht")]
+        [InlineData("[$printf(\"%d %s %i %u %o\", [CategoryID], [city_name], [CategoryID], [CategoryID], [CategoryID])]", "7 Utrecht 7 7 7")]
+        public void LocationFormatKeepsTextAsWritten(string template, string expected)
+        {
+            Assert.Equal(expected, Utrecht().FormatResult(template, null));
+        }
+
         [Fact]
         public void LocationBuilderReadsLocationXml()
         {
             string xml = Xml(Utrecht().WriteXml);
-            Assert.DoesNotContain("StreetNumber", xml);
 
             var read = new LocationBuilder();
             using (var reader = XmlReader.Create(new StringReader(xml)))
@@ -193,7 +215,8 @@ namespace Privitix.Tests
             Assert.Equal("Utrecht", location.CityName);
             Assert.Equal("Utrecht", location.AdministrativeAreaName);
             Assert.Equal("", location.StreetBox);
-            Assert.Null(location.StreetNumber);
+            Assert.Equal("29", location.StreetNumber);
+            Assert.Equal("29", new LocationBuilder(location).ToLocation().StreetNumber);
         }
 
         [Fact]

@@ -284,15 +284,15 @@ namespace Privitix.Geo
         public BoundingBox Expand(double dblX, double dblY)
         {
             BoundingBox bbNew = null;
-            // Only X and Y are tested and widened. The new box has Z, M and time all reset to zero
-            // or default.
+            // Only X and Y are tested and widened. The new box keeps the Z, M and time ranges.
             if (!this.IsInside(dblX, dblY))
             {
                 bbNew = new BoundingBox(
                     (dblX < this.m_dblMinX) ? dblX : this.m_dblMinX,
                     (dblX > this.m_dblMaxX) ? dblX : this.m_dblMaxX,
                     (dblY < this.m_dblMinY) ? dblY : this.m_dblMinY,
-                    (dblY > this.m_dblMaxY) ? dblY : this.m_dblMaxY);
+                    (dblY > this.m_dblMaxY) ? dblY : this.m_dblMaxY,
+                    this.m_dblMinZ, this.m_dblMaxZ, this.m_dblMinM, this.m_dblMaxM, this.m_dtMin, this.m_dtMax);
                     // Forced to true so that expanding around 0,0 still yields a usable box.
                     bbNew.m_bValidBox = true;
             }

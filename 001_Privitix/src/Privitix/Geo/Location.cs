@@ -309,8 +309,8 @@ namespace Privitix.Geo
         /// <param name="writer"></param>
         public void WriteXml(global::System.Xml.XmlWriter writer)
         {
-            // The element names are written in a fixed order. StreetNumber, point of interest,
-            // description, ID and category are not written.
+            // The element names are written in a fixed order. Point of interest, description, ID
+            // and category are not written.
             writer.WriteStartElement(typeof(Location).Name);
             this.m_Position.WriteXml(writer);
             writer.WriteStartElement("CountryName");
@@ -337,6 +337,10 @@ namespace Privitix.Geo
             writer.WriteString(this.m_strStreetName);
             writer.WriteEndElement();
 
+            writer.WriteStartElement("StreetNumber");
+            writer.WriteString(this.m_strStreetNumber);
+            writer.WriteEndElement();
+
             writer.WriteStartElement("StreetBox");
             writer.WriteString(this.m_strStreetBox);
             writer.WriteEndElement();
@@ -359,8 +363,8 @@ namespace Privitix.Geo
             // A null or empty template yields an empty string, not null.
             if (!String.IsNullOrEmpty(strResultFormatTemplate))
             {
-                // The whole template, literal text included, is upper-cased by this step.
-                // Placeholder names and any fixed wording therefore come out in capitals.
+                // Only the placeholder names are upper-cased by this step, so they match without
+                // regard to case; the text around them and printf formats stay as written.
                 string strFormatTemplate = this.m_ReplaceTemplateVariableNamesWithPropertyNames(strResultFormatTemplate);
                 ScriptParser scriptParser = new ScriptParser(new ObjectPropertyResolver(this));
                 strFormatedResult = scriptParser.ParseExpression(strFormatTemplate);
@@ -524,7 +528,7 @@ namespace Privitix.Geo
         /// <returns></returns>
         private string m_ReplaceTemplateVariableNamesWithPropertyNames(string strFormatTemplate)
         {
-            string strReplacedTemplate = strFormatTemplate.ToUpperInvariant();
+            string strReplacedTemplate = System.Text.RegularExpressions.Regex.Replace(strFormatTemplate, @"\[\s*[A-Za-z_]\w*", m => m.Value.ToUpperInvariant());
             strReplacedTemplate = strReplacedTemplate.Replace("COUNTRY_NAME", "COUNTRYNAME");
             // This must run before the ADMINISTRATIVE_AREA_NAME replacement, because that name is
             // contained in this one. In the other order "SUB_" would be left in front of an

@@ -36,6 +36,7 @@ namespace Privitix.Geo
             CityName = location.CityName;
             PostalCodeNumber = location.PostalCodeNumber;
             StreetName = location.StreetName;
+            StreetNumber = location.StreetNumber;
             StreetBox = location.StreetBox;
             Address = location.Address;
             AdministrativeAreaName = location.AdministrativeAreaName;

@@ -10,7 +10,7 @@ namespace Privitix.Geo
     public class Velocity: IXmlSerializable
     {
         double m_dblGroundSpeed = 0;
-        double m_dblUint = 0;
+        double m_dblUint = 1;
 
         double m_dblHeading = 0;
 
