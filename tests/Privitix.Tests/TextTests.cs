@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
+using System.Reflection;
 using System.Threading;
 using Privitix.Geo;
 using Privitix.Text;
@@ -19,6 +20,7 @@ namespace Privitix.Tests
             { "Code", new TemplateVariable("Code", 255) },
             { "Neg", new TemplateVariable("Neg", -5) },
             { "Rate", new TemplateVariable("Rate", 2.5) },
+            { "Lon", new TemplateVariable("Lon", -3.7) },
         };
 
         static string Script(string template)
@@ -82,11 +84,23 @@ namespace Privitix.Tests
             int[] n = f.Take(8).Select(int.Parse).ToArray();
 
             Assert.Equal(n[0] % 100, n[1]);
-            Assert.Equal(n[4] % 12, n[5]);
+            Assert.Equal((n[4] + 11) % 12 + 1, n[5]);
             Assert.Equal(n[4] < 12 ? "AM" : "PM", f[8]);
             Assert.InRange((now - new DateTime(n[0], n[2], n[3], n[4], n[6], n[7])).TotalSeconds, 0, 5);
             Assert.Equal("X", f[9]);
             Assert.Equal(new[] { "D" }, asked);
+        }
+
+        [Theory]
+        [InlineData(12, "12")]
+        [InlineData(0, "12")]
+        [InlineData(15, "3")]
+        public void TemplateParserHourIsOnATwelveHourClock(int hour, string expected)
+        {
+            var parser = new TemplateParser();
+            // The parse's moment is private; it is set once the parser has taken it.
+            parser.BeginParse += (s, e) => typeof(TemplateParser).GetField("m_currentTime", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(parser, new DateTime(2026, 12, 14, hour, 5, 0));
+            Assert.Equal(expected, parser.Parse("[h]"));
         }
 
         [Fact]
@@ -134,21 +148,45 @@ namespace Privitix.Tests
         [Theory]
         [InlineData("[Speed]/[ Speed / 2 ]", "7/3")]
         [InlineData("[Rate]/[Rate / 2]", "2.500000/1.250000")]
-        [InlineData("[Name * 2]/[Neg * 2]", "Bob/-5")]
+        [InlineData("[Name * 2]", "Bob")]
         [InlineData("[Speed / 0]", "[Speed / 0]")]
-        [InlineData("[Missing][][0x4a]", "")]
-        [InlineData("[0x41][0x0A]", "A\n")]
+        [InlineData("[Missing][]", "")]
         public void ScriptParserVariablesAndBytes(string template, string expected)
         {
             Assert.Equal(expected, Script(template));
         }
 
         [Fact]
-        public void ScriptParserFunctionsFollowTheFirstCall()
+        public void ScriptParserReadsHexBytesInEitherCase()
+        {
+            Assert.Equal("A\nB\nJ", Script("A[0x0a]B[0x0A][0x4a]"));
+        }
+
+        [Fact]
+        public void ScriptParserTakesDecimalLiterals()
+        {
+            Assert.Equal("3/1.250000/5.000", Script("[Speed * 0.5]/[Rate * 0.5]/[$printf(\"%.3f\", [Rate / 0.5])]"));
+            Assert.Equal("slow/fast", Script("[$if([Rate] > 5.5)]fast[$else]slow[$end]/[$if([Rate] > 2.25)]fast[$else]slow[$end]"));
+        }
+
+        [Fact]
+        public void ScriptParserAppliesTheOperationToNegativeValues()
+        {
+            Assert.Equal("-10/-2/-7.400000", Script("[Neg * 2]/[Neg / 2]/[Lon * 2]"));
+        }
+
+        [Fact]
+        public void ScriptParserReadsTheLiteralUnderAnyCulture()
+        {
+            WithCulture(new CultureInfo("de-DE"), () => Assert.Equal("10/3.750000", Script("[Speed * 1.5]/[Rate * 1.5]")));
+        }
+
+        [Fact]
+        public void ScriptParserJudgesEachFunctionOnItsOwn()
         {
             var script = new ScriptParser(new FunctionResolver());
-            Assert.Equal("up:Bob foo:Bob", script.ParseExpression("$up([Name]) $foo([Name])"));
-            Assert.Equal("$foo(Bob) $up(Bob)", script.ParseExpression("$foo([Name]) $up([Name])"));
+            Assert.Equal("up:Bob $foo(Bob)", script.ParseExpression("$up([Name]) $foo([Name])"));
+            Assert.Equal("$foo(Bob) up:Bob", script.ParseExpression("$foo([Name]) $up([Name])"));
             Assert.Equal("", new ExpressionParser(new DictionaryResolver(Vars)).ParseFunction("Name", "up"));
             Assert.Equal(" y", new ScriptParser().ParseExpression("[x] y"));
             Assert.Throws<ArgumentNullException>(() => new ScriptParser().ParseExpression(null));
@@ -161,7 +199,6 @@ namespace Privitix.Tests
             var parser = new ExpressionParser(new DictionaryResolver(Vars));
             Assert.Equal(7, parser.ParseVariable("x [Speed] [Name]"));
             Assert.Equal(5.0, parser.ParseVariable("[Rate * 2]"));
-            Assert.Equal("", parser.ParseVariable("[Speed * 0.5]"));
             Assert.Equal("", parser.ParseVariable("[Missing]"));
             Assert.Equal("", new ExpressionParser().ParseVariable("[Speed]"));
             Assert.Throws<ArgumentNullException>(() => parser.ParseVariable(null));
@@ -173,7 +210,6 @@ namespace Privitix.Tests
         [InlineData("Speed", "=", "7", "1")]
         [InlineData("Speed", "<", "7", "")]
         [InlineData("Rate", ">", "2", "1")]
-        [InlineData("Speed", ">", "5.5", "")]
         [InlineData("Speed", "=", "'7'", "")]
         [InlineData("Name", "=", "'bob'", "1")]
         [InlineData("Name", "<", "'BOC'", "1")]

@@ -80,11 +80,10 @@ namespace Privitix.Text {
         /// </summary>
         /// <param name="strInput">A variable directive containing the name of the variable to resolve.</param>
         /// <returns>The resolved value of the variable.</returns>
-        static readonly string variableExpr = @"\[\s*(?'variable'\w*)(?:\s*(?'operation'\*|/)\s*(?'literal'[1-9]+[0-9]*(?:\.[0-9]*)?)\s*)?\]";
+        static readonly string variableExpr = @"\[\s*(?'variable'\w*)(?:\s*(?'operation'\*|/)\s*(?'literal'[1-9]+[0-9]*(?:\.[0-9]*)?|0\.[0-9]+)\s*)?\]";
         /// <summary>
-        /// Matches "[name]", "[name * n]" or "[name / n]". The literal must start with a digit 1-9,
-        /// so "[Speed / 0]" and "[Speed * 0.5]" do not match at all and ParseVariable returns an
-        /// empty string.
+        /// Matches "[name]", "[name * n]" or "[name / n]". A literal below 1 is written as "0.5",
+        /// so "[Speed / 0]" does not match at all and ParseVariable returns an empty string.
         /// </summary>
         static readonly Regex variableRegex = new Regex(variableExpr);
 
@@ -143,16 +142,15 @@ namespace Privitix.Text {
                     // Make sure values is valid before trying to do match operations. 
                     double value;
 
-                    // The operation is applied only if the value parses with AllowDecimalPoint
-                    // alone, which rejects a sign and an exponent. A value like "-5" therefore
-                    // comes back unchanged, ignoring "* n".
+                    // The operation is applied only if the value parses as a number, sign and
+                    // exponent included, so "-5" with "* 2" gives -10.
                     if ((templateVariable.ValueType == typeof(int) || templateVariable.ValueType == typeof(double)) &&
-                        double.TryParse(templateVariable.Value, NumberStyles.AllowDecimalPoint, CultureInfo.InvariantCulture, out value)) {
+                        double.TryParse(templateVariable.Value, NumberStyles.Float, CultureInfo.InvariantCulture, out value)) {
                         //Optional variable oerations. 
                         if (m.Groups["operation"].Success) {
                             string literal = m.Groups["literal"].ToString();
                             double secondaryValue;
-                            if (!double.TryParse(literal, out secondaryValue)) {
+                            if (!double.TryParse(literal, NumberStyles.Float, CultureInfo.InvariantCulture, out secondaryValue)) {
                                 throw new Exception(string.Format("{0} is not a valid literal", literal));
                             }
 
@@ -225,10 +223,9 @@ namespace Privitix.Text {
                 // numeric comparison
                 else
                 {
-                    int iTest;
-                    // Only integer literals are compared; "5.5" fails here and yields an empty
-                    // string. The variable itself is parsed as a double, so 5.5 > 5 is true.
-                    if (Int32.TryParse(literal, out iTest))
+                    double iTest;
+                    // The literal and the variable are both parsed as doubles, so 7 > 5.5 is true.
+                    if (Double.TryParse(literal, NumberStyles.Float, NumberFormatInfo.InvariantInfo, out iTest))
                     {
                         TemplateVariable tempVariable = resolver[strVariable];
                         if (tempVariable.ValueType == typeof(int) || tempVariable.ValueType == typeof(double))

@@ -19,16 +19,16 @@ namespace Privitix.Text
         /// <summary>
         /// These const patterns repeat the ones compiled below.
         /// </summary>
-        private const string fncExpr = @"\$(?'func'\w+)\(\[\s*(?'variable'\w*)\s*(?:(?'operation'\*|/)\s*(?'literal'[1-9]+[0-9]*(?:\.[0-9]*)?))?\s*\]\)";
+        private const string fncExpr = @"\$(?'func'\w+)\(\[\s*(?'variable'\w*)\s*(?:(?'operation'\*|/)\s*(?'literal'[1-9]+[0-9]*(?:\.[0-9]*)?|0\.[0-9]+))?\s*\]\)";
         private const string ifExpr = @"\[\$if\((?'condition'.*?)\)\](?'value'.*?)(?:\[\$else\](?'elsevalue'.*?))?\[\$end\]";
-        private const string predicateExpr = @"\[\$if\(\s*\[(?'variable'\w+)\]\s*(?'predicate'[<>=])\s*(?'literal'[0-9]+|\'\w+\')\s*\)\]";
-        private const string printfExpr = @"\[\$printf\(\s*""(?'format'.*?)""(?:\s*,\s*(?'parameter'\[\w*(?:\s*(?:\*|/)\s*[1-9]+[0-9]*(?:\.[0-9]*)?)?\]))*\)\s*\]";
-        private const string varExpr = @"\[\s*(?'variable'\w*)\s*(?:(?'operation'\*|/)\s*(?'literal'[1-9]+[0-9]*(?:\.[0-9]*)?))?\s*\]";
-        private static readonly Regex fncRegex = new Regex(@"\$(?'func'\w+)\(\[\s*(?'variable'\w*)\s*(?:(?'operation'\*|/)\s*(?'literal'[1-9]+[0-9]*(?:\.[0-9]*)?))?\s*\]\)", RegexOptions.IgnoreCase);
+        private const string predicateExpr = @"\[\$if\(\s*\[(?'variable'\w+)\]\s*(?'predicate'[<>=])\s*(?'literal'[0-9]+(?:\.[0-9]+)?|\'\w+\')\s*\)\]";
+        private const string printfExpr = @"\[\$printf\(\s*""(?'format'.*?)""(?:\s*,\s*(?'parameter'\[\w*(?:\s*(?:\*|/)\s*(?:[1-9]+[0-9]*(?:\.[0-9]*)?|0\.[0-9]+))?\]))*\)\s*\]";
+        private const string varExpr = @"\[\s*(?'variable'\w*)\s*(?:(?'operation'\*|/)\s*(?'literal'[1-9]+[0-9]*(?:\.[0-9]*)?|0\.[0-9]+))?\s*\]";
+        private static readonly Regex fncRegex = new Regex(@"\$(?'func'\w+)\(\[\s*(?'variable'\w*)\s*(?:(?'operation'\*|/)\s*(?'literal'[1-9]+[0-9]*(?:\.[0-9]*)?|0\.[0-9]+))?\s*\]\)", RegexOptions.IgnoreCase);
         private static readonly Regex ifRegex = new Regex(@"\[\$if\((?'condition'.*?)\)\](?'value'.*?)(?:\[\$else\](?'elsevalue'.*?))?\[\$end\]", RegexOptions.IgnoreCase);
-        private static readonly Regex predicateRegex = new Regex(@"\[\$if\(\s*\[(?'variable'\w+)\]\s*(?'predicate'[<>=])\s*(?'literal'[0-9]+|\'\w+\')\s*\)\]", RegexOptions.IgnoreCase);
-        private static readonly Regex printfRegex = new Regex(@"\[\$printf\(\s*""(?'format'.*?)""(?:\s*,\s*(?'parameter'\[\w*(?:\s*(?:\*|/)\s*[1-9]+[0-9]*(?:\.[0-9]*)?)?\]))*\)\s*\]", RegexOptions.IgnoreCase);
-        private static readonly Regex varRegex = new Regex(@"\[\s*(?'variable'\w*)\s*(?:(?'operation'\*|/)\s*(?'literal'[1-9]+[0-9]*(?:\.[0-9]*)?))?\s*\]");
+        private static readonly Regex predicateRegex = new Regex(@"\[\$if\(\s*\[(?'variable'\w+)\]\s*(?'predicate'[<>=])\s*(?'literal'[0-9]+(?:\.[0-9]+)?|\'\w+\')\s*\)\]", RegexOptions.IgnoreCase);
+        private static readonly Regex printfRegex = new Regex(@"\[\$printf\(\s*""(?'format'.*?)""(?:\s*,\s*(?'parameter'\[\w*(?:\s*(?:\*|/)\s*(?:[1-9]+[0-9]*(?:\.[0-9]*)?|0\.[0-9]+))?\]))*\)\s*\]", RegexOptions.IgnoreCase);
+        private static readonly Regex varRegex = new Regex(@"\[\s*(?'variable'\w*)\s*(?:(?'operation'\*|/)\s*(?'literal'[1-9]+[0-9]*(?:\.[0-9]*)?|0\.[0-9]+))?\s*\]");
 
         public ScriptParser() : this(new NullResolver())
         {
@@ -47,17 +47,16 @@ namespace Privitix.Text
         private string m_buildTemplate(string strTemplate)
         {
             Match match = fncRegex.Match(strTemplate);
-            // Only the first function call is checked for support; if it is supported, every call
-            // in the template is replaced, including unsupported ones.
+            // Each function call is judged on its own: a supported one is replaced, an unsupported
+            // one stays as written.
             if (match.Success && (match.Groups["func"] != null))
             {
-                string str = match.Groups["func"].ToString().ToLowerInvariant();
-                if (this.expressionParser.SupportFunction(str))
+                if (this.expressionParser.SupportCustomFunction)
                 {
                     strTemplate = fncRegex.Replace(strTemplate, new MatchEvaluator(delegate (Match m) {
                         string variable = m.Groups["variable"].ToString();
                         string func = m.Groups["func"].ToString();
-                        return this.expressionParser.ParseFunction(variable, func);
+                        return this.expressionParser.SupportFunction(func.ToLowerInvariant()) ? this.expressionParser.ParseFunction(variable, func) : m.Value;
                     }));
                 }
             }
@@ -100,9 +99,9 @@ namespace Privitix.Text
                 object[] args = this.resolveParameters(m);
                 return Tools.sprintf(CultureInfo.InvariantCulture.NumberFormat, m.Groups["format"].Value, args);
             }));
-            // "[0x41]" becomes the single character with that code. The pattern has no IgnoreCase,
-            // so only uppercase hex digits after a lowercase "0x" match.
-            strTemplate = Regex.Replace(strTemplate, @"\[(?'byte'0x[0-9A-F]{2})\]", m => new string((char) ((byte) int.Parse(m.Groups["byte"].ToString().Substring(2), NumberStyles.HexNumber)), 1));
+            // "[0x41]" becomes the single character with that code. The hex digits after the
+            // lowercase "0x" match in either case.
+            strTemplate = Regex.Replace(strTemplate, @"\[(?'byte'0x[0-9A-Fa-f]{2})\]", m => new string((char) ((byte) int.Parse(m.Groups["byte"].ToString().Substring(2), NumberStyles.HexNumber)), 1));
             // Runs last, so any bracket pair left over, including "[]", goes to the expression
             // parser.
             strTemplate = varRegex.Replace(strTemplate, new MatchEvaluator(this.m_extractVariable));

@@ -83,8 +83,8 @@ namespace Privitix.Text
 					tResult=new TemplateVariable(strName,(m_currentTime.Year).ToString(),typeof(int));
 					break;
 				case "h":
-					// Hour 15 gives 3; hour 12 gives 0. No value here is zero-padded.
-					tResult=new TemplateVariable(strName,(m_currentTime.Hour%12).ToString(),typeof(int));
+					// Hour 15 gives 3; hours 12 and 0 give 12. No value here is zero-padded.
+					tResult=new TemplateVariable(strName,((m_currentTime.Hour+11)%12+1).ToString(),typeof(int));
 					break;
 				case "H":
 					tResult=new TemplateVariable(strName,(m_currentTime.Hour).ToString(),typeof(int));
