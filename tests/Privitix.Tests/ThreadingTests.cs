@@ -177,13 +177,28 @@ namespace Privitix.Tests
 
             queue.EnqueueWork(new Work("1", log, () => gate.Wait(1000)));
             Assert.True(begun.Wait(1000));
-            Thread.Sleep(20);   // lets the first dispatcher finish before more work comes
             queue.EnqueueWork(new Work("2", log, () => { throw new InvalidOperationException(); }));
             queue.EnqueueWork(new Work("3", log));
             gate.Set();
 
             Assert.True(done.Wait(2000));
             Assert.Equal(new[] { "begin 1", "run 1", "end 1", "begin 2", "run 2", "fail 2", "end 2", "begin 3", "run 3", "end 3" }, log);
+        }
+
+        [Fact]
+        public void WorkQueueRunsAWorkEnqueuedAsThePreviousEnds()
+        {
+            var queue = new WorkQueue();
+            var ended = new AutoResetEvent(false);
+            var log = new List<string>();
+            queue.EndExecute += (s, w) => ended.Set();
+            // Each work races the dispatcher that ran the one before out of its loop; without the
+            // fix one was stranded within a hundred works.
+            for (int i = 0; i < 5000; i++)
+            {
+                queue.EnqueueWork(new Work(i.ToString(), log));
+                Assert.True(ended.WaitOne(1000), "work " + i + " never ran");
+            }
         }
     }
 }

@@ -129,7 +129,11 @@ namespace Privitix
             {
                 lock (sync)
                 {
-                    m_bWorking = false;
+                    // Checked again under sync: a work enqueued after the loop saw an empty queue
+                    // found m_bWorking still set and started no dispatcher, so start one for it.
+                    m_bWorking = m_WorkQueue.Count > 0;
+                    if (m_bWorking)
+                        new AsyncMethodInvoker(m_ProcessWorks).BeginInvoke(null, null, null);
                     m_nlog.Debug("All work done. Wait for more.");
                 }
             }
