@@ -255,7 +255,7 @@ namespace WelmeRel.SmsProxyService
         protected override void OnStop()
         {
             m_nlog.Info("SmsProxyService: Stopping service");
-            // The retry timer is stopped first, so no tick fires after OnStop.
+            // The retry timer is stopped first, so no new tick starts after OnStop.
             if (m_tryStartSmsProxyTimer != null)
             {
                 m_tryStartSmsProxyTimer.Stop();
