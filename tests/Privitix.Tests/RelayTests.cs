@@ -126,6 +126,9 @@ namespace Privitix.Tests
                 Assert.False(remotable.IsRunning || remotable.IsPhoneConnected || remotable.IsServerConnected);
                 Assert.Contains("stopped", seen.ToArray());
             }
+            // disposing one object leaves the next one in the process working
+            using (var next = new SmsProxyRemotable())
+                Assert.False(next.IsRunning);
         }
 
         [Fact]

@@ -33,7 +33,7 @@ namespace WelmeRel.SmsProxyRemotable
         public event SmsProxy.Phone.DeleteSMSErrorHandle OnPhoneDeleteSMSError = delegate(SmsProxy.Phone a, Privitix.Sms.SmsLib.InboundMessage b) { };
         public event SmsProxy.Phone.SendSMSTimeOutHandle OnPhoneSendSMSTimeOutError = delegate(SmsProxy.Phone a, Privitix.Sms.SmsLib.OutboundMessage b) { };
 
-        static NLog.Logger m_nlog = NLog.LogManager.GetCurrentClassLogger();
+        NLog.Logger m_nlog = NLog.LogManager.GetCurrentClassLogger();
 
         private bool bIsDisposed = false;
 
@@ -281,7 +281,7 @@ namespace WelmeRel.SmsProxyRemotable
             if (m_smsProxy.IsRunning)
             {
                 m_nlog.Info("TestPhoneConnection: Stopping SmsProxy..");
-                m_smsProxy.Stop();
+                Stop();
             }
             if (strSimPinCode != null && strSimPinCode.Length > 0)
             {
@@ -299,7 +299,7 @@ namespace WelmeRel.SmsProxyRemotable
             if (m_smsProxy.IsRunning)
             {
                 m_nlog.Info("TestServerConnection: Stopping SmsProxy..");
-                m_smsProxy.Stop();
+                Stop();
             }
             return WelmeRel.Client.SmsProxyClient.TestServerConnection(strServerAddress, iServerPort, strUserName, strPassword);
         }
