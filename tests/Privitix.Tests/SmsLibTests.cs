@@ -362,6 +362,14 @@ namespace Privitix.Tests
             Assert.Equal(new[] { "AT+CMGS=\"+31612345678\"", "Hi there" }, modem.Commands);
         }
 
+        [Fact]
+        public void SimLockedWithPukIsNotReady()
+        {
+            var modem = new ScriptedModem(cmd => "+CPIN: SIM PUK\r\n\r\nOK");
+
+            Assert.Throws<Exception>(() => ATIO.WaitForSimStatus(modem));
+        }
+
         // ---- PDUs ----
 
         // SMS-STATUS-REPORT: reference 42 to +31612345678, delivered.

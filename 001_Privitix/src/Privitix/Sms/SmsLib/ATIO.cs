@@ -569,7 +569,7 @@ namespace Privitix.Sms.SmsLib
                     success = true; break;
                 }
 
-                else if( status.IndexOf("OK") >= 0 )
+                else if( status.IndexOf("OK") >= 0 && status.IndexOf("SIM PUK") < 0 )
                 {
                     success = true; break;
                 }
