@@ -370,6 +370,20 @@ namespace Privitix.Tests
             Assert.Throws<Exception>(() => ATIO.WaitForSimStatus(modem));
         }
 
+        [Fact]
+        public void MultiPartMessageWithALostPartFails()
+        {
+            // The stand-in's port is only SerialIO's port here; the replies are scripted: every
+            // try of the first part fails, a later part would be sent.
+            int pdus = 0;
+            var modem = new ScriptedModem(cmd => cmd.StartsWith("AT") ? "> " : ++pdus <= Settings.OUTBOUND_RETRIES ? "+CMS ERROR: 500" : "+CMGS: 5\r\n\r\nOK");
+            var message = new OutboundMessage("+31612345678", new string('x', 200));
+
+            using (m_modem.Open())
+                Assert.False(ATIO.SendMessagePDU(modem, message));
+            Assert.Equal(OutboundMessage.MessageStatuses.FAILED, message.MessageStatus);
+        }
+
         // ---- PDUs ----
 
         // SMS-STATUS-REPORT: reference 42 to +31612345678, delivered.

@@ -1850,9 +1850,10 @@ namespace Privitix.Sms.SmsLib
                     }
                 }                
                 
-                // Only the status of the last part decides the result, because earlier parts
-                // overwrite it.
+                // A lost part fails the whole message, and the parts after it are not sent.
                 bSent = ms_SetMessageStatus(message, iMemIndex);
+                if(!bSent)
+                    break;
             }
 
             if(arrPdus.Count > 1)
