@@ -384,6 +384,14 @@ namespace Privitix.Tests
             Assert.Equal(OutboundMessage.MessageStatuses.FAILED, message.MessageStatus);
         }
 
+        [Fact]
+        public void TextModeListingKeepsTheMessageAtIndexZero()
+        {
+            string listing = "+CMGL: 0,\"REC READ\",\"+31612345678\",,\"12/01/13,12:34:56+04\"\nAt zero\nOK\n";
+
+            Assert.Equal("0 At zero", ATIO.ms_ParseTEXTResponse(listing, "SM", 0).Select(m => m.MemIndex + " " + m.Text).Single());
+        }
+
         // ---- PDUs ----
 
         // SMS-STATUS-REPORT: reference 42 to +31612345678, delivered.

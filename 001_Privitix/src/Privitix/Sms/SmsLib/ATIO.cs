@@ -1510,9 +1510,7 @@ namespace Privitix.Sms.SmsLib
                     // Get the memory index from the line
                     var memIndex = ms_ParseMemIndex(strLine);
 
-                    // This uses "> 0" where the PDU path uses "!= -1", so a text-mode message at
-                    // index 0 is skipped.
-                    if(memIndex > 0)
+                    if(memIndex != -1)
                     {
                         var message = ms_ParseTEXTString(sr, strLine);
                         if(message != null)
