@@ -145,9 +145,9 @@ namespace Privitix.Sms.SmsLib
         {
             string strReply = SendATCommand(stream, "AT");
 
-            // If the reply still contains the echoed "AT\r", echo is on, and that counts as not
-            // alive even when the command succeeded.
-            if(strReply.IndexOf("AT\r") == -1)
+            // If the reply still contains the echoed "AT" line (GetResponse ends each line with
+            // '\n'), echo is on, and that counts as not alive even when the command succeeded.
+            if(strReply.IndexOf("AT\n") == -1)
                 return ATIO.LastError == 0;
 
             return false;	
@@ -214,9 +214,7 @@ namespace Privitix.Sms.SmsLib
         public static int ms_ParseNetworkRegistrationCode(string strResponse)
         {
             
-            // This uses "> 0" rather than ">= 0", so an ERROR at the very start of the response is
-            // not caught here and goes on to the split below.
-            if( strResponse.IndexOf("ERROR") > 0 )
+            if( strResponse.IndexOf("ERROR") >= 0 )
                 return -2;
             
             // remove " OK "  and "+CREG:" and replace with empty string
