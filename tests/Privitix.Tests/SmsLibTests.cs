@@ -362,6 +362,36 @@ namespace Privitix.Tests
             Assert.Equal(new[] { "AT+CMGS=\"+31612345678\"", "Hi there" }, modem.Commands);
         }
 
+        [Fact]
+        public void SimLockedWithPukIsNotReady()
+        {
+            var modem = new ScriptedModem(cmd => "+CPIN: SIM PUK\r\n\r\nOK");
+
+            Assert.Throws<Exception>(() => ATIO.WaitForSimStatus(modem));
+        }
+
+        [Fact]
+        public void MultiPartMessageWithALostPartFails()
+        {
+            // The stand-in's port is only SerialIO's port here; the replies are scripted: every
+            // try of the first part fails, a later part would be sent.
+            int pdus = 0;
+            var modem = new ScriptedModem(cmd => cmd.StartsWith("AT") ? "> " : ++pdus <= Settings.OUTBOUND_RETRIES ? "+CMS ERROR: 500" : "+CMGS: 5\r\n\r\nOK");
+            var message = new OutboundMessage("+31612345678", new string('x', 200));
+
+            using (m_modem.Open())
+                Assert.False(ATIO.SendMessagePDU(modem, message));
+            Assert.Equal(OutboundMessage.MessageStatuses.FAILED, message.MessageStatus);
+        }
+
+        [Fact]
+        public void TextModeListingKeepsTheMessageAtIndexZero()
+        {
+            string listing = "+CMGL: 0,\"REC READ\",\"+31612345678\",,\"12/01/13,12:34:56+04\"\nAt zero\nOK\n";
+
+            Assert.Equal("0 At zero", ATIO.ms_ParseTEXTResponse(listing, "SM", 0).Select(m => m.MemIndex + " " + m.Text).Single());
+        }
+
         // ---- PDUs ----
 
         // SMS-STATUS-REPORT: reference 42 to +31612345678, delivered.

@@ -145,9 +145,9 @@ namespace Privitix.Sms.SmsLib
         {
             string strReply = SendATCommand(stream, "AT");
 
-            // If the reply still contains the echoed "AT\r", echo is on, and that counts as not
-            // alive even when the command succeeded.
-            if(strReply.IndexOf("AT\r") == -1)
+            // If the reply still contains the echoed "AT" line (GetResponse ends each line with
+            // '\n'), echo is on, and that counts as not alive even when the command succeeded.
+            if(strReply.IndexOf("AT\n") == -1)
                 return ATIO.LastError == 0;
 
             return false;	
@@ -214,9 +214,7 @@ namespace Privitix.Sms.SmsLib
         public static int ms_ParseNetworkRegistrationCode(string strResponse)
         {
             
-            // This uses "> 0" rather than ">= 0", so an ERROR at the very start of the response is
-            // not caught here and goes on to the split below.
-            if( strResponse.IndexOf("ERROR") > 0 )
+            if( strResponse.IndexOf("ERROR") >= 0 )
                 return -2;
             
             // remove " OK "  and "+CREG:" and replace with empty string
@@ -569,7 +567,7 @@ namespace Privitix.Sms.SmsLib
                     success = true; break;
                 }
 
-                else if( status.IndexOf("OK") >= 0 )
+                else if( status.IndexOf("OK") >= 0 && status.IndexOf("SIM PUK") < 0 )
                 {
                     success = true; break;
                 }
@@ -1510,9 +1508,7 @@ namespace Privitix.Sms.SmsLib
                     // Get the memory index from the line
                     var memIndex = ms_ParseMemIndex(strLine);
 
-                    // This uses "> 0" where the PDU path uses "!= -1", so a text-mode message at
-                    // index 0 is skipped.
-                    if(memIndex > 0)
+                    if(memIndex != -1)
                     {
                         var message = ms_ParseTEXTString(sr, strLine);
                         if(message != null)
@@ -1850,9 +1846,10 @@ namespace Privitix.Sms.SmsLib
                     }
                 }                
                 
-                // Only the status of the last part decides the result, because earlier parts
-                // overwrite it.
+                // A lost part fails the whole message, and the parts after it are not sent.
                 bSent = ms_SetMessageStatus(message, iMemIndex);
+                if(!bSent)
+                    break;
             }
 
             if(arrPdus.Count > 1)
