@@ -1846,10 +1846,10 @@ namespace Privitix.Sms.SmsLib
                     }
                 }                
                 
-                // A lost part fails the whole message, and the parts after it are not sent.
-                bSent = ms_SetMessageStatus(message, iMemIndex);
-                if(!bSent)
-                    break;
+                // A lost part fails the whole message: the parts after it are still sent, but they
+                // no longer change the result.
+                if(bSent || strPdu == arrPdus[0])
+                    bSent = ms_SetMessageStatus(message, iMemIndex);
             }
 
             if(arrPdus.Count > 1)
