@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
 using System.Threading;
@@ -167,6 +168,22 @@ namespace Privitix.Tests
             box = box.Expand(new TrackPoint(new Position(5, 52, 3), new Velocity(), T0.AddMinutes(3)));
             Assert.True(box.ValidBox);
             Assert.Equal(new BoundingBox(5, 5, 52, 52, 3, 3, 0, 0, T0, T0.AddMinutes(3)), box);
+
+            // X and Y alone start the range at the point too, not at the placeholder origin.
+            box = new BoundingBox(new TrackPoint(null, null, T0)).Expand(5, 52);
+            Assert.True(box.ValidBox);
+            Assert.Equal(new BoundingBox(5, 5, 52, 52, 0, 0, 0, 0, T0, T0), box);
+        }
+
+        [Fact]
+        public void EqualGeoValuesAreFoundInAHashSet()
+        {
+            Assert.Contains(new Velocity(36, 90, SpeedUnits.Kph), new HashSet<Velocity> { new Velocity(10, 90) });
+            Assert.Contains(new TrackPoint(new Position(5, 52, 1), new Velocity(10, 90), T0, true, 2),
+                new HashSet<TrackPoint> { new TrackPoint(new Position(5, 52, 1), new Velocity(10, 90), T0, true, 1) });
+            Assert.Contains(Utrecht("Oudegracht"), new HashSet<Location> { Utrecht() });
+            Assert.Contains(new BoundingBox(6, 4, 52, 50, 35, 13, 2, 1, T0.AddHours(4), T0),
+                new HashSet<BoundingBox> { new BoundingBox(4, 6, 50, 52, 13, 35, 1, 2, T0, T0.AddHours(4)) });
         }
 
         [Fact]

@@ -284,14 +284,15 @@ namespace Privitix.Geo
         public BoundingBox Expand(double dblX, double dblY)
         {
             BoundingBox bbNew = null;
-            // Only X and Y are tested and widened. The new box keeps the Z, M and time ranges.
+            // Only X and Y are tested and widened. The new box keeps the Z, M and time ranges. A box
+            // without spatial extent starts its X and Y ranges at the point, as the other Expand does.
             if (!this.IsInside(dblX, dblY))
             {
                 bbNew = new BoundingBox(
-                    (dblX < this.m_dblMinX) ? dblX : this.m_dblMinX,
-                    (dblX > this.m_dblMaxX) ? dblX : this.m_dblMaxX,
-                    (dblY < this.m_dblMinY) ? dblY : this.m_dblMinY,
-                    (dblY > this.m_dblMaxY) ? dblY : this.m_dblMaxY,
+                    (dblX < this.m_dblMinX || !m_bValidBox) ? dblX : this.m_dblMinX,
+                    (dblX > this.m_dblMaxX || !m_bValidBox) ? dblX : this.m_dblMaxX,
+                    (dblY < this.m_dblMinY || !m_bValidBox) ? dblY : this.m_dblMinY,
+                    (dblY > this.m_dblMaxY || !m_bValidBox) ? dblY : this.m_dblMaxY,
                     this.m_dblMinZ, this.m_dblMaxZ, this.m_dblMinM, this.m_dblMaxM, this.m_dtMin, this.m_dtMax);
                     // Forced to true so that expanding around 0,0 still yields a usable box.
                     bbNew.m_bValidBox = true;
@@ -365,10 +366,10 @@ namespace Privitix.Geo
         /// <returns>If equal return true</returns>
         public override bool Equals(object obj)
         {
-            BoundingBox bb = (BoundingBox)obj;
+            BoundingBox bb = obj as BoundingBox;
             // Every bound and both times must match exactly. The validity flag takes no part in
             // the comparison.
-            return ((bb.MinX == this.MinX) && (bb.MaxX == this.MaxX) && (bb.MinY == this.MinY) && (bb.MaxY == this.MaxY) && (bb.MinZ == this.MinZ) && (bb.MaxZ == this.MaxZ) && (bb.MinM == this.MinM) && (bb.MaxM == this.MaxM) && (bb.MinTime == this.MinTime) && (bb.MaxTime == this.MaxTime));
+            return bb != null && ((bb.MinX == this.MinX) && (bb.MaxX == this.MaxX) && (bb.MinY == this.MinY) && (bb.MaxY == this.MaxY) && (bb.MinZ == this.MinZ) && (bb.MaxZ == this.MaxZ) && (bb.MinM == this.MinM) && (bb.MaxM == this.MaxM) && (bb.MinTime == this.MinTime) && (bb.MaxTime == this.MaxTime));
         }
 
         /// <summary>
@@ -377,7 +378,10 @@ namespace Privitix.Geo
         /// <returns>The generated hash code</returns>
         public override int GetHashCode()
         {
-            return base.GetHashCode();
+            // The same fields as Equals. The minimums are weighted so that a box of one point,
+            // with each minimum equal to its maximum, does not hash to zero.
+            return (MinX.GetHashCode() ^ MinY.GetHashCode() ^ MinZ.GetHashCode() ^ MinM.GetHashCode() ^ MinTime.GetHashCode()) * 31 +
+                (MaxX.GetHashCode() ^ MaxY.GetHashCode() ^ MaxZ.GetHashCode() ^ MaxM.GetHashCode() ^ MaxTime.GetHashCode());
         }
 
 

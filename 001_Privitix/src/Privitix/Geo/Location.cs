@@ -267,7 +267,7 @@ namespace Privitix.Geo
 
         public override int GetHashCode()
         {
-            return base.GetHashCode();
+            return (this.Position != null) ? this.Position.GetHashCode() : 0;
         }
 
         /// <summary>

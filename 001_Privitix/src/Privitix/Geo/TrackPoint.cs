@@ -118,7 +118,7 @@ namespace Privitix.Geo
         public override bool Equals(object obj)
         {
             bool bEquals = false;
-            TrackPoint OtherPoint = (TrackPoint)obj;
+            TrackPoint OtherPoint = obj as TrackPoint;
             if (OtherPoint != null)
             {
                 bEquals = (OtherPoint.Position == null && this.Position == null) ||
@@ -138,7 +138,7 @@ namespace Privitix.Geo
 
         public override int GetHashCode()
         {
-            return base.GetHashCode();
+            return (Position != null ? Position.GetHashCode() : 0) ^ (Velocity != null ? Velocity.GetHashCode() : 0) ^ UTC.GetHashCode() ^ Valid.GetHashCode();
         }
         #endregion
 

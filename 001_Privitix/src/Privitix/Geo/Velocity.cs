@@ -109,7 +109,7 @@ namespace Privitix.Geo
 
         public override int GetHashCode()
         {
-            return base.GetHashCode();
+            return Heading.GetHashCode() ^ GroundSpeed.GetHashCode();
         }
 
         public override string ToString()
