@@ -161,12 +161,12 @@ namespace Privitix.Tests
         }
 
         [Fact]
-        public void EnumerableSortsArraysInPlaceAndChecksArguments()
+        public void EnumerableSortsACopyOfAnyEnumerableAndChecksArguments()
         {
             int[] data = { 3, 1, 2 };
-            Assert.Same(data, Enumerable.Sort<int>(data, (a, b) => a.CompareTo(b)));
-            Assert.Equal(new[] { 1, 2, 3 }, data);
-            Assert.Throws<InvalidCastException>(() => Enumerable.Sort<int>(new List<int>(), (a, b) => 0));
+            Assert.Equal(new[] { 1, 2, 3 }, Enumerable.Sort<int>(data, (a, b) => a.CompareTo(b)));
+            Assert.Equal(new[] { 3, 1, 2 }, data);
+            Assert.Equal(new[] { 3, 2, 1 }, Enumerable.Sort<int>(new List<int>(data), (a, b) => b.CompareTo(a)));
             Assert.Throws<ArgumentNullException>(() => Enumerable.Sort<int>(null, (a, b) => 0));
             Assert.Throws<ArgumentNullException>(() => Enumerable.Count<int>(null, i => true));
             Assert.Throws<ArgumentNullException>(() => Enumerable.FindIf(data, null));

@@ -228,7 +228,7 @@ namespace Privitix.Collections
 			if(en == null) throw new ArgumentNullException("en", "en is null.");
 			if(comparison == null) throw new ArgumentNullException("comparison", "comparison is null.");
 
-			T[] arr = (T[])en;
+			T[] arr = en.Cast<T>().ToArray();
 			Array.Sort(arr, comparison);
 
 			return arr;
