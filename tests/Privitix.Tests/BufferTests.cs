@@ -85,6 +85,8 @@ namespace Privitix.Tests
             Assert.Equal(9, parser.BitsInBuffer);
             Assert.Equal(-1, parser.ReadIntX(10));
             Assert.Equal(9, parser.BitsInBuffer);
+            Assert.Equal(-1, parser.ReadInt32());
+            Assert.Equal(9, parser.BitsInBuffer);
 
             var empty = new BitParser(2, false, false);
             Assert.Equal(0, empty.BitsInBuffer);

@@ -105,15 +105,21 @@ namespace Privitix.Buffer
 		{
 			int iVal = 0;
 
-			int i1 = ReadInt8();
-			int i2 = ReadInt8();
-			int i3 = ReadInt8();
-			int i4 = ReadInt8();
-
-			if (m_bBigEndian)
-				iVal = ((i1 << 24) | (i2 << 16) | (i3 << 8) | i4);
+			// Fewer than 32 bits buffered return -1 without consuming anything, like ReadInt8.
+			if (BitsInBuffer < 32)
+				iVal = -1;
 			else
-				iVal = ((i1) | (i2 << 8) | (i3 << 16) | (i4 << 24));
+			{
+				int i1 = ReadInt8();
+				int i2 = ReadInt8();
+				int i3 = ReadInt8();
+				int i4 = ReadInt8();
+
+				if (m_bBigEndian)
+					iVal = ((i1 << 24) | (i2 << 16) | (i3 << 8) | i4);
+				else
+					iVal = ((i1) | (i2 << 8) | (i3 << 16) | (i4 << 24));
+			}
 
 			return iVal;
 		}
