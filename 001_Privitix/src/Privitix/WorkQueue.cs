@@ -149,9 +149,12 @@ namespace Privitix
                     if (context != null)
                     {
                         // On started
-                        if (BeginExecute != null)
+                        // Each event is read once, so a subscriber leaving on another thread
+                        // cannot make it null between the check and the call.
+                        ExecuteHandler beginExecute = BeginExecute;
+                        if (beginExecute != null)
                         {
-                            BeginExecute(this, context);
+                            beginExecute(this, context);
                         }
                         try
                         {
@@ -163,18 +166,20 @@ namespace Privitix
                             m_nlog.ErrorException(ex.GetType().ToString(), ex);
                             m_nlog.Error(ex.Message);
                             // On failure
-                            if (Failure != null)
+                            ExecuteHandler failure = Failure;
+                            if (failure != null)
                             {
-                                Failure(this, context);
+                                failure(this, context);
                             }
                         }
                         finally
                         {
                             // On complete
-                            if (EndExecute != null)
+                            ExecuteHandler endExecute = EndExecute;
+                            if (endExecute != null)
                             {
                                 // EndExecute fires after success and after failure alike.
-                                EndExecute(this, context);
+                                endExecute(this, context);
                             }
                         }
                     }//end if (context != null)
