@@ -61,10 +61,11 @@ namespace Privitix.Nmea.Command {
 				// it is added to that command as an argument.
 				if(m_cmdCurrent == null && FRERR.IsFRERR(sentence))
 				{
-					if(ErrorFoundHandler != null)
+					ErrorFoundHandle errorFound = ErrorFoundHandler;
+					if(errorFound != null)
 					{
 						FRERR frerr = new FRERR(sentence);
-						ErrorFoundHandler(this,frerr);
+						errorFound(this,frerr);
 					}
 				}
 				else if(FRCMD.IsFRCMD(sentence) || FRRET.IsFRRET(sentence))
@@ -88,8 +89,9 @@ namespace Privitix.Nmea.Command {
 		/// <param name="genCmd">The command parsed.</param>
 		protected virtual void OnGenericCmdFound(GenericCmd genCmd)
 		{
-			if(GenericCmdFoundHandler != null)
-				GenericCmdFoundHandler(this,m_cmdCurrent);
+			GenericCmdFoundHandle cmdFound = GenericCmdFoundHandler;
+			if(cmdFound != null)
+				cmdFound(this,genCmd);
 		}
 
 		/// <summary>
