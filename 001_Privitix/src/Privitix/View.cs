@@ -160,7 +160,12 @@ namespace Privitix {
 
 		//!	Evaluates to <tt>true</tt> if \p range is empty (no elements).
 		public static Boolean IsEmpty(IEnumerable range)
-		{ return !range.GetEnumerator().MoveNext(); }
+		{
+		   // The enumerator is disposed, so an iterator's finally blocks run.
+		   IEnumerator e = range.GetEnumerator();
+		   try { return !e.MoveNext(); }
+		   finally { if (e is IDisposable) ((IDisposable) e).Dispose(); }
+		}
 		
 		//!	Returns the number of elements encapsulated by \p range.
 		public static Int32 NumElements (IEnumerable range) {
