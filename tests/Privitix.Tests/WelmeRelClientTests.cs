@@ -5,8 +5,11 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
+using System.Reflection;
 using System.Threading;
+using System.Threading.Tasks;
 using Privitix.Geo;
+using Privitix.Nmea;
 using ServerStandIn;
 using WelmeRel.Client;
 using Xunit;
@@ -170,6 +173,37 @@ namespace Privitix.Tests
 			finally
 			{
 				WelmeRelClient.ConnectionPoolEnabled = false;
+			}
+		}
+
+		[Fact]
+		public void GateStreamReadsIntoTheCallersBufferWithItsState()
+		{
+			var listener = new TcpListener(IPAddress.Loopback, 0);
+			listener.Start();
+			var tcpClient = new TcpClient("127.0.0.1", ((IPEndPoint)listener.LocalEndpoint).Port);
+			using (TcpClient server = listener.AcceptTcpClient())
+			{
+				listener.Stop();
+				Type type = typeof(WelmeRelClient).Assembly.GetType("WelmeRel.Client.GateStream");
+				object gate = Activator.CreateInstance(type, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic, null, new object[] { tcpClient.GetStream(), tcpClient }, null);
+				Func<bool> connected = () => (bool)type.GetProperty("Connected").GetValue(gate, null);
+				Assert.True(connected());
+
+				var buffer = new byte[16];
+				var done = new BlockingCollection<IAsyncResult>();
+				type.GetMethod("BeginRead").Invoke(gate, new object[] { buffer, 4, 8, new AsyncCallback(done.Add), "state" });
+				server.GetStream().Write(Enumerable.Range(1, 12).Select(i => (byte)i).ToArray(), 0, 12);
+				IAsyncResult result;
+				Assert.True(done.TryTake(out result, StandIn.Wait));
+				Assert.Equal("state", result.AsyncState);
+				int read = (int)type.GetMethod("EndRead").Invoke(gate, new object[] { result });
+				Assert.InRange(read, 1, 8);
+				Assert.Equal(new byte[4], buffer.Take(4));
+				Assert.Equal(Enumerable.Range(1, read).Select(i => (byte)i), buffer.Skip(4).Take(read));
+
+				type.GetMethod("Close").Invoke(gate, null);
+				Assert.False(connected());
 			}
 		}
 	}

@@ -38,6 +38,7 @@ namespace WelmeRel.Client
 		bool m_bBeginReadCalled = false;
 		AsyncCallback m_readCallback = null;
 		byte[] m_arrClientBuffer = null;
+		int m_iClientOffset = 0;
 		byte[] m_arrReadBuffer = new byte[1024];
 		
 		/// <summary>
@@ -131,9 +132,8 @@ namespace WelmeRel.Client
 			{
 				bool bConnected = true;
 				try {
-					// Reports true only when unread data is waiting, so an idle open connection
-					// gives false; any exception gives false too.
-					bConnected = m_tcpClient.GetStream().DataAvailable;
+					// A closed client gives false, and so does any exception.
+					bConnected = m_tcpClient.Connected;
 				} catch (Exception) {
 					bConnected = false;
 				}
@@ -153,13 +153,14 @@ namespace WelmeRel.Client
 		{
 			m_readCallback = callback;
 			m_arrClientBuffer = arrBuffer;
+			m_iClientOffset = iOffset;
 			
 			if (!m_bBeginReadCalled) 
 			{	
 				// The read goes into an internal buffer; EndRead copies the data into the caller's
-				// buffer, which must hold at least 1024 bytes.
+				// buffer at its offset. A read already pending keeps the size it was started with.
 				m_bBeginReadCalled = true;
-				m_stream.BeginRead(m_arrReadBuffer, 0, m_arrReadBuffer.Length, new AsyncCallback(m_Read), null);
+				m_stream.BeginRead(m_arrReadBuffer, 0, Math.Min(iSize, m_arrReadBuffer.Length), new AsyncCallback(m_Read), oState);
 			}
 		}
 		
@@ -174,7 +175,7 @@ namespace WelmeRel.Client
 			
 			// Copies into the buffer of the last BeginRead, which for a pooled stream belongs to
 			// the client that currently owns it.
-			Array.Copy(m_arrReadBuffer, 0, m_arrClientBuffer, 0, iLength);
+			Array.Copy(m_arrReadBuffer, 0, m_arrClientBuffer, m_iClientOffset, iLength);
 			return iLength;
 		}
 		
