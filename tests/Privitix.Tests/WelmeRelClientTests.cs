@@ -177,6 +177,19 @@ namespace Privitix.Tests
 		}
 
 		[Fact]
+		public void FailedAnonymousConnectCanBeDisconnected()
+		{
+			var closed = new TcpListener(IPAddress.Loopback, 0);
+			closed.Start();
+			int port = ((IPEndPoint)closed.LocalEndpoint).Port;
+			closed.Stop();
+			var client = new WelmeRelClient("127.0.0.1", port);
+			Assert.Throws<GateConnectException>(() => client.Connect());
+			Assert.True(Task.Run(() => client.Disconnect()).Wait(StandIn.Wait));
+		}
+
+
+		[Fact]
 		public void GateStreamReadsIntoTheCallersBufferWithItsState()
 		{
 			var listener = new TcpListener(IPAddress.Loopback, 0);

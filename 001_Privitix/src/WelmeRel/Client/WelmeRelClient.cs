@@ -279,6 +279,7 @@ namespace WelmeRel.Client
 				}
 				catch (Exception ex)
 				{
+					m_bConnecting = false;
 					m_ClearSession();
 					// wrap exception in GateConnectException
 					throw new GateConnectException("Could not connect to server", ex);
