@@ -190,6 +190,42 @@ namespace Privitix.Tests
 
 
 		[Fact]
+		public void PositionWithoutUserAfterBuddyListRequestIsPassedOver()
+		{
+			var listener = new TcpListener(IPAddress.Loopback, 0);
+			listener.Start();
+			new Thread(() =>
+			{
+				using (TcpClient server = listener.AcceptTcpClient())
+				{
+					listener.Stop();
+					NetworkStream stream = server.GetStream();
+					var read = new byte[4096];
+					stream.Read(read, 0, read.Length);
+					byte[] session = new FRSES("s1").ToByteArray();
+					stream.Write(session, 0, session.Length);
+					// after the buddy list request: an RMC, then a position with its user
+					stream.Read(read, 0, read.Length);
+					byte[] positions = new RMC(Point(1, 2)).ToByteArray().Concat(new FRPOS("walker", Point(3, 4)).ToByteArray()).ToArray();
+					stream.Write(positions, 0, positions.Length);
+					Thread.Sleep(StandIn.Wait);
+				}
+			}) { IsBackground = true }.Start();
+
+			var client = new WelmeRelClient("127.0.0.1", ((IPEndPoint)listener.LocalEndpoint).Port) { ConnectTimeout = StandIn.Wait };
+			var received = new BlockingCollection<string>();
+			client.TrackPointReceived += (c, tp, user) => received.Add(user);
+			client.Connect("relay", "secret");
+			client.RequestBuddyListTrackPoints(1);
+			string name;
+			Assert.True(received.TryTake(out name, StandIn.Wait));
+			Assert.Equal("walker", name);
+			Assert.True(client.IsConnected);
+			client.Disconnect();
+		}
+
+
+		[Fact]
 		public void GateStreamReadsIntoTheCallersBufferWithItsState()
 		{
 			var listener = new TcpListener(IPAddress.Loopback, 0);

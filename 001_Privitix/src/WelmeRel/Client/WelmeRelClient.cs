@@ -1183,13 +1183,13 @@ namespace WelmeRel.Client
 					TrackPoint tp = null;
 					string strUsername = null;
 
-                    if (RMC.IsRMC(sentence))
+                    if (RMC.IsRMC(sentence) && m_strBuddyUsername != null)
                     {
                         RMC rmc = new RMC(sentence);
                         tp = new TrackPoint(rmc.Position, rmc.Velocity, rmc.UTC);
                         // RMC carries no username; it is taken to come from the buddy named in
-                        // RequestTrackPoints, so the name is null after
-                        // RequestBuddyListTrackPoints, and ToLower below then throws.
+                        // RequestTrackPoints. With no buddy named (after only
+                        // RequestBuddyListTrackPoints) it goes on like other sentences.
                         strUsername = m_strBuddyUsername;
                     }
                     else if (FRPOS.IsFRPOS(sentence))
