@@ -188,7 +188,6 @@ namespace Privitix.Tests
 			Assert.True(Task.Run(() => client.Disconnect()).Wait(StandIn.Wait));
 		}
 
-
 		[Fact]
 		public void PositionWithoutUserAfterBuddyListRequestIsPassedOver()
 		{
@@ -224,6 +223,40 @@ namespace Privitix.Tests
 			client.Disconnect();
 		}
 
+		/// <summary>A client whose checks of the session from other threads than its creator's wait for Go.</summary>
+		class HeldClient : WelmeRelClient
+		{
+			readonly Thread m_owner = Thread.CurrentThread;
+			public readonly ManualResetEvent Go = new ManualResetEvent(true);
+			public HeldClient(int port) : base("127.0.0.1", port) { }
+			public override bool IsConnected { get { if (Thread.CurrentThread != m_owner) Go.WaitOne(); return base.IsConnected; } }
+		}
+
+		[Fact]
+		public void FailedAsyncSendDisconnects()
+		{
+			using (var server = StandIn.Start())
+			{
+				var client = new HeldClient(server.Port) { ConnectTimeout = StandIn.Wait };
+				client.Connect("relay", "secret");
+				client.RequestTrackPoints("walker", 1);
+				var errors = new BlockingCollection<Exception>();
+				var disconnected = new ManualResetEvent(false);
+				client.Error += (c, ex) => errors.Add(ex);
+				client.Disconnected += c => disconnected.Set();
+
+				// a send while reading fails; the asynchronous one fails after a synchronous one
+				client.Go.Reset();
+				client.SendTrackPointAsync(Point(1, 2));
+				Assert.Throws<InvalidOperationException>(() => client.SendTrackPoint(Point(1, 2)));
+				client.Go.Set();
+				Exception error;
+				Assert.True(errors.TryTake(out error, StandIn.Wait));
+				Assert.IsType<InvalidOperationException>(error);
+				Assert.True(disconnected.WaitOne(StandIn.Wait));
+				Assert.False(client.IsConnected);
+			}
+		}
 
 		[Fact]
 		public void GateStreamReadsIntoTheCallersBufferWithItsState()

@@ -165,9 +165,6 @@ namespace WelmeRel.Client
 		// indicate that Disconnect was called by user
 		private bool m_bDisconnectCalled = false;
 		
-		// indicates that TrackPoint was sent async
-		private bool m_bTrackPointAsync = false;
-		
 		// holds username of buddy when requesting single buddy positions
 		private string m_strBuddyUsername = null;
 		
@@ -722,10 +719,7 @@ namespace WelmeRel.Client
 		/// <param name="trackPoint">The Track Point to send</param>
 		public virtual void SendTrackPoint(TrackPoint trackPoint)
 		{
-			// The flag belongs to the instance, so a synchronous and an asynchronous send running
-			// together can change how each other's errors are handled.
-			m_bTrackPointAsync = false;
-			m_SendTrackPoint(trackPoint);
+			m_SendTrackPoint(trackPoint, false);
 		}
 		
 		/// <summary>
@@ -734,11 +728,10 @@ namespace WelmeRel.Client
 		/// <param name="trackPoint">The TrackPoint to send</param>
 		public virtual void SendTrackPointAsync(TrackPoint trackPoint)
 		{
-			m_bTrackPointAsync = true;
-			ThreadPool.QueueUserWorkItem(new WaitCallback(m_SendTrackPoint), trackPoint);
+			ThreadPool.QueueUserWorkItem(delegate(object objTrackPoint) { m_SendTrackPoint(objTrackPoint, true); }, trackPoint);
 		}
 		
-		private void m_SendTrackPoint(object objTrackPoint)
+		private void m_SendTrackPoint(object objTrackPoint, bool bAsync)
 		{
 			try
 			{
@@ -778,10 +771,10 @@ namespace WelmeRel.Client
                 m_nlog.ErrorException(ex.GetType().ToString(), ex);
 
 				// sent async, disconnect if error
-				if (m_bTrackPointAsync)
+				if (bAsync)
 				{
 					OnError(ex);
-					OnDisconnected();
+					Disconnect();
 				}
 				else
 				{
