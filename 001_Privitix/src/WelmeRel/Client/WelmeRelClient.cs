@@ -94,13 +94,13 @@ namespace WelmeRel.Client
 		{
 			get
 			{
-				// The check and the creation are not locked, so two threads reading Pool at the
-				// same moment can each create a pool. Turning ConnectionPoolEnabled off later does
+				// Only the first pool created is stored, so two threads reading Pool at the same
+				// moment share one pool. Turning ConnectionPoolEnabled off later does
 				// not clear an existing pool, but the getter returns null while no pool has been
 				// created.
 				if (ConnectionPoolEnabled && m_pool == null)
 				{
-					m_pool = new ConnectionPool();
+					Interlocked.CompareExchange(ref m_pool, new ConnectionPool(), null);
 				}
 				return m_pool;
 			}
@@ -422,10 +422,13 @@ namespace WelmeRel.Client
 							if (m_gateStream.Reused)
 							{
 								m_nlog.Info("No response from server, will try next in pool or new socket");
+								// The dropped stream's pending read must not reach this client.
+								m_gateStream.Detach();
+								m_gateStream.Close();
 								// Resets the connect state for another attempt. The mode is then
 								// forced to Disconnected because m_ConnectSetup sets it to NotSet,
 								// and the do-while condition needs Disconnected to try again.
-								m_ConnectSetup(m_strDomain, m_strUsername, m_strPassword, false);
+								m_ConnectSetup(m_strDomain, m_strUsername, m_strPassword, m_bIsConnectAsync);
 								m_clientMode = ClientMode.Disconnected;
 							}
 							else
@@ -444,7 +447,8 @@ namespace WelmeRel.Client
 							if (m_gateStream.Reused)
 							{
 								m_nlog.Info("Socket from pool was bad, will try next in pool or new socket");
-								m_ConnectSetup(m_strDomain, m_strUsername, m_strPassword, false);
+								m_gateStream.Close();
+								m_ConnectSetup(m_strDomain, m_strUsername, m_strPassword, m_bIsConnectAsync);
 								m_clientMode = ClientMode.Disconnected;
 							}
 							else
@@ -544,7 +548,15 @@ namespace WelmeRel.Client
 					}
 					
 					// connect to server
-					tcpClient.Connect(m_strHostname, m_iPort);
+					try
+					{
+						tcpClient.Connect(m_strHostname, m_iPort);
+					}
+					catch (Exception)
+					{
+						tcpClient.Close();
+						throw;
+					}
 
 					// get the stream
 					stream = tcpClient.GetStream();
