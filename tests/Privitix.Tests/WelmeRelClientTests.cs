@@ -5,8 +5,11 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
+using System.Reflection;
 using System.Threading;
+using System.Threading.Tasks;
 using Privitix.Geo;
+using Privitix.Nmea;
 using ServerStandIn;
 using WelmeRel.Client;
 using Xunit;
@@ -170,6 +173,119 @@ namespace Privitix.Tests
 			finally
 			{
 				WelmeRelClient.ConnectionPoolEnabled = false;
+			}
+		}
+
+		[Fact]
+		public void FailedAnonymousConnectCanBeDisconnected()
+		{
+			var closed = new TcpListener(IPAddress.Loopback, 0);
+			closed.Start();
+			int port = ((IPEndPoint)closed.LocalEndpoint).Port;
+			closed.Stop();
+			var client = new WelmeRelClient("127.0.0.1", port);
+			Assert.Throws<GateConnectException>(() => client.Connect());
+			Assert.True(Task.Run(() => client.Disconnect()).Wait(StandIn.Wait));
+		}
+
+		[Fact]
+		public void PositionWithoutUserAfterBuddyListRequestIsPassedOver()
+		{
+			var listener = new TcpListener(IPAddress.Loopback, 0);
+			listener.Start();
+			new Thread(() =>
+			{
+				using (TcpClient server = listener.AcceptTcpClient())
+				{
+					listener.Stop();
+					NetworkStream stream = server.GetStream();
+					var read = new byte[4096];
+					stream.Read(read, 0, read.Length);
+					byte[] session = new FRSES("s1").ToByteArray();
+					stream.Write(session, 0, session.Length);
+					// after the buddy list request: an RMC, then a position with its user
+					stream.Read(read, 0, read.Length);
+					byte[] positions = new RMC(Point(1, 2)).ToByteArray().Concat(new FRPOS("walker", Point(3, 4)).ToByteArray()).ToArray();
+					stream.Write(positions, 0, positions.Length);
+					Thread.Sleep(StandIn.Wait);
+				}
+			}) { IsBackground = true }.Start();
+
+			var client = new WelmeRelClient("127.0.0.1", ((IPEndPoint)listener.LocalEndpoint).Port) { ConnectTimeout = StandIn.Wait };
+			var received = new BlockingCollection<string>();
+			client.TrackPointReceived += (c, tp, user) => received.Add(user);
+			client.Connect("relay", "secret");
+			client.RequestBuddyListTrackPoints(1);
+			string name;
+			Assert.True(received.TryTake(out name, StandIn.Wait));
+			Assert.Equal("walker", name);
+			Assert.True(client.IsConnected);
+			client.Disconnect();
+		}
+
+		/// <summary>A client whose checks of the session from other threads than its creator's wait for Go.</summary>
+		class HeldClient : WelmeRelClient
+		{
+			readonly Thread m_owner = Thread.CurrentThread;
+			public readonly ManualResetEvent Go = new ManualResetEvent(true);
+			public HeldClient(int port) : base("127.0.0.1", port) { }
+			public override bool IsConnected { get { if (Thread.CurrentThread != m_owner) Go.WaitOne(); return base.IsConnected; } }
+		}
+
+		[Fact]
+		public void FailedAsyncSendDisconnects()
+		{
+			using (var server = StandIn.Start())
+			{
+				var client = new HeldClient(server.Port) { ConnectTimeout = StandIn.Wait };
+				client.Connect("relay", "secret");
+				client.RequestTrackPoints("walker", 1);
+				var errors = new BlockingCollection<Exception>();
+				var disconnected = new ManualResetEvent(false);
+				client.Error += (c, ex) => errors.Add(ex);
+				client.Disconnected += c => disconnected.Set();
+
+				// a send while reading fails; the asynchronous one fails after a synchronous one
+				client.Go.Reset();
+				client.SendTrackPointAsync(Point(1, 2));
+				Assert.Throws<InvalidOperationException>(() => client.SendTrackPoint(Point(1, 2)));
+				client.Go.Set();
+				Exception error;
+				Assert.True(errors.TryTake(out error, StandIn.Wait));
+				Assert.IsType<InvalidOperationException>(error);
+				Assert.True(disconnected.WaitOne(StandIn.Wait));
+				Assert.False(client.IsConnected);
+			}
+		}
+
+		[Fact]
+		public void GateStreamReadsIntoTheCallersBufferWithItsState()
+		{
+			var listener = new TcpListener(IPAddress.Loopback, 0);
+			listener.Start();
+			var tcpClient = new TcpClient("127.0.0.1", ((IPEndPoint)listener.LocalEndpoint).Port);
+			using (TcpClient server = listener.AcceptTcpClient())
+			{
+				listener.Stop();
+				Type type = typeof(WelmeRelClient).Assembly.GetType("WelmeRel.Client.GateStream");
+				object gate = Activator.CreateInstance(type, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic, null, new object[] { tcpClient.GetStream(), tcpClient }, null);
+				Func<bool> connected = () => (bool)type.GetProperty("Connected").GetValue(gate, null);
+				Assert.True(connected());
+
+				var buffer = new byte[16];
+				var done = new BlockingCollection<IAsyncResult>();
+				type.GetMethod("BeginRead").Invoke(gate, new object[] { buffer, 4, 8, new AsyncCallback(done.Add), "state" });
+				server.GetStream().Write(Enumerable.Range(1, 12).Select(i => (byte)i).ToArray(), 0, 12);
+				IAsyncResult result;
+				Assert.True(done.TryTake(out result, StandIn.Wait));
+				Assert.Equal("state", result.AsyncState);
+				int read = (int)type.GetMethod("EndRead").Invoke(gate, new object[] { result });
+				Assert.InRange(read, 1, 8);
+				Assert.Equal(new byte[4], buffer.Take(4));
+				Assert.Equal(Enumerable.Range(1, read).Select(i => (byte)i), buffer.Skip(4).Take(read));
+
+				type.GetMethod("Close").Invoke(gate, null);
+				Assert.False(connected());
 			}
 		}
 	}

@@ -94,13 +94,13 @@ namespace WelmeRel.Client
 		{
 			get
 			{
-				// The check and the creation are not locked, so two threads reading Pool at the
-				// same moment can each create a pool. Turning ConnectionPoolEnabled off later does
+				// Only the first pool created is stored, so two threads reading Pool at the same
+				// moment share one pool. Turning ConnectionPoolEnabled off later does
 				// not clear an existing pool, but the getter returns null while no pool has been
 				// created.
 				if (ConnectionPoolEnabled && m_pool == null)
 				{
-					m_pool = new ConnectionPool();
+					Interlocked.CompareExchange(ref m_pool, new ConnectionPool(), null);
 				}
 				return m_pool;
 			}
@@ -164,9 +164,6 @@ namespace WelmeRel.Client
 		
 		// indicate that Disconnect was called by user
 		private bool m_bDisconnectCalled = false;
-		
-		// indicates that TrackPoint was sent async
-		private bool m_bTrackPointAsync = false;
 		
 		// holds username of buddy when requesting single buddy positions
 		private string m_strBuddyUsername = null;
@@ -279,6 +276,7 @@ namespace WelmeRel.Client
 				}
 				catch (Exception ex)
 				{
+					m_bConnecting = false;
 					m_ClearSession();
 					// wrap exception in GateConnectException
 					throw new GateConnectException("Could not connect to server", ex);
@@ -424,10 +422,13 @@ namespace WelmeRel.Client
 							if (m_gateStream.Reused)
 							{
 								m_nlog.Info("No response from server, will try next in pool or new socket");
+								// The dropped stream's pending read must not reach this client.
+								m_gateStream.Detach();
+								m_gateStream.Close();
 								// Resets the connect state for another attempt. The mode is then
 								// forced to Disconnected because m_ConnectSetup sets it to NotSet,
 								// and the do-while condition needs Disconnected to try again.
-								m_ConnectSetup(m_strDomain, m_strUsername, m_strPassword, false);
+								m_ConnectSetup(m_strDomain, m_strUsername, m_strPassword, m_bIsConnectAsync);
 								m_clientMode = ClientMode.Disconnected;
 							}
 							else
@@ -446,7 +447,8 @@ namespace WelmeRel.Client
 							if (m_gateStream.Reused)
 							{
 								m_nlog.Info("Socket from pool was bad, will try next in pool or new socket");
-								m_ConnectSetup(m_strDomain, m_strUsername, m_strPassword, false);
+								m_gateStream.Close();
+								m_ConnectSetup(m_strDomain, m_strUsername, m_strPassword, m_bIsConnectAsync);
 								m_clientMode = ClientMode.Disconnected;
 							}
 							else
@@ -546,7 +548,15 @@ namespace WelmeRel.Client
 					}
 					
 					// connect to server
-					tcpClient.Connect(m_strHostname, m_iPort);
+					try
+					{
+						tcpClient.Connect(m_strHostname, m_iPort);
+					}
+					catch (Exception)
+					{
+						tcpClient.Close();
+						throw;
+					}
 
 					// get the stream
 					stream = tcpClient.GetStream();
@@ -721,10 +731,7 @@ namespace WelmeRel.Client
 		/// <param name="trackPoint">The Track Point to send</param>
 		public virtual void SendTrackPoint(TrackPoint trackPoint)
 		{
-			// The flag belongs to the instance, so a synchronous and an asynchronous send running
-			// together can change how each other's errors are handled.
-			m_bTrackPointAsync = false;
-			m_SendTrackPoint(trackPoint);
+			m_SendTrackPoint(trackPoint, false);
 		}
 		
 		/// <summary>
@@ -733,11 +740,10 @@ namespace WelmeRel.Client
 		/// <param name="trackPoint">The TrackPoint to send</param>
 		public virtual void SendTrackPointAsync(TrackPoint trackPoint)
 		{
-			m_bTrackPointAsync = true;
-			ThreadPool.QueueUserWorkItem(new WaitCallback(m_SendTrackPoint), trackPoint);
+			ThreadPool.QueueUserWorkItem(delegate(object objTrackPoint) { m_SendTrackPoint(objTrackPoint, true); }, trackPoint);
 		}
 		
-		private void m_SendTrackPoint(object objTrackPoint)
+		private void m_SendTrackPoint(object objTrackPoint, bool bAsync)
 		{
 			try
 			{
@@ -777,10 +783,10 @@ namespace WelmeRel.Client
                 m_nlog.ErrorException(ex.GetType().ToString(), ex);
 
 				// sent async, disconnect if error
-				if (m_bTrackPointAsync)
+				if (bAsync)
 				{
 					OnError(ex);
-					OnDisconnected();
+					Disconnect();
 				}
 				else
 				{
@@ -1182,13 +1188,13 @@ namespace WelmeRel.Client
 					TrackPoint tp = null;
 					string strUsername = null;
 
-                    if (RMC.IsRMC(sentence))
+                    if (RMC.IsRMC(sentence) && m_strBuddyUsername != null)
                     {
                         RMC rmc = new RMC(sentence);
                         tp = new TrackPoint(rmc.Position, rmc.Velocity, rmc.UTC);
                         // RMC carries no username; it is taken to come from the buddy named in
-                        // RequestTrackPoints, so the name is null after
-                        // RequestBuddyListTrackPoints, and ToLower below then throws.
+                        // RequestTrackPoints. With no buddy named (after only
+                        // RequestBuddyListTrackPoints) it goes on like other sentences.
                         strUsername = m_strBuddyUsername;
                     }
                     else if (FRPOS.IsFRPOS(sentence))
