@@ -139,6 +139,7 @@ namespace Privitix.Tests
             var read = new SmsProxyConfiguration(configFile);
             Assert.True(read.LoadConfiguration());
             Assert.Equal(config, read);
+            Assert.Equal(9600, read.BaudRate);
             File.WriteAllText(configFile, "<SmsProxyConfiguration><ServerPort>not a number");
             Assert.False(read.LoadConfiguration());
             Assert.Equal(config, read);

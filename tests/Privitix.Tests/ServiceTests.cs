@@ -147,6 +147,18 @@ namespace Privitix.Tests
         }
 
         [Fact]
+        public void ServiceStartsTheRelayAtTheConfiguredBaudRate()
+        {
+            StartService(1000);
+            // a baud rate below the port's maximum
+            var config = new WelmeRel.SmsProxy.SmsProxyConfiguration(Path.Combine(dir, "WelmeRel.SmsProxy.config"));
+            config.LoadConfiguration("127.0.0.1", server.Port, "relay", "secret", "0000", 9600, modem.PortName, "modem stand-in", 115200, 5000);
+            config.SaveConfiguration();
+            Assert.Contains("running=True", Eventually(() => Example("status"), output => output.Contains("running=True"), 60));
+            Assert.Contains("baud=9600", Example("status"));
+        }
+
+        [Fact]
         public void ConfigContextHostsTheObjectWithTheServicesConfiguration()
         {
             Directory.CreateDirectory(dir);

@@ -83,7 +83,7 @@ namespace WelmeRel.SmsProxy
         /// </remarks>
 		public int BaudRate
 		{
-            get { return m_serialPortInfo.MaxBaudRate; }
+            get { return m_iBaudRate; }
 			set { m_iBaudRate = value; }
 		}
 

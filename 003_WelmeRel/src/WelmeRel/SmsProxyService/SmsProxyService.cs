@@ -101,7 +101,7 @@ namespace WelmeRel.SmsProxyService
                                                         userName: config.UserName,
                                                         password: config.Password,
                                                         serialPortInfo: config.SerialPortInfo,
-                                                        baudrate: config.SerialPortInfo.MaxBaudRate,
+                                                        baudrate: config.BaudRate,
                                                         serialPortReadTimeout: config.SerialPortReadTimeout,
                                                         simPinCode: config.SimPinCode
                                                     );
@@ -223,7 +223,7 @@ namespace WelmeRel.SmsProxyService
                                                         userName: config.UserName,
                                                         password: config.Password,
                                                         serialPortInfo: config.SerialPortInfo,
-                                                        baudrate: config.SerialPortInfo.MaxBaudRate,
+                                                        baudrate: config.BaudRate,
                                                         serialPortReadTimeout: config.SerialPortReadTimeout,
                                                         simPinCode: config.SimPinCode
                                                     );
