@@ -129,6 +129,21 @@ namespace Privitix.Tests
         }
 
         [Fact]
+        public void PhoneTestOfAnotherModemLeavesTheRelaySending()
+        {
+            using (var other = new ModemStandInFixture())
+            using (var relay = new SmsProxy())
+            {
+                other.Start();
+                relay.Start("127.0.0.1", server.Port, "relay", "secret", Port(), 115200, 5000, "0000");
+                Assert.True(Phone.TestPhoneConnection(new SerialConnection.SerialPortInfo { Name = other.PortName, MaxBaudRate = 115200 }, 115200, 5000));
+
+                Assert.Equal("OK", server.Send("relay", "+46705550011", "After the test", PollWait));
+                Assert.Single(SentTo("+46705550011"));
+            }
+        }
+
+        [Fact]
         public void ConfigurationFileRoundTrip()
         {
             var config = new SmsProxyConfiguration(configFile);

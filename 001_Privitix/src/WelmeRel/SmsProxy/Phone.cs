@@ -267,6 +267,7 @@ namespace WelmeRel.SmsProxy
             // A baud rate of zero or less falls back to the port's reported maximum.
             if (!(iBaudRate > 0))
                 iBaudRate = portInfo.MaxBaudRate;
+            SerialPort previousPort = SerialIO.ms_serialPort;
             try
             {
                 using (SmsProxySerialPort port = new SmsProxySerialPort(portInfo.Name, iBaudRate))
@@ -274,7 +275,7 @@ namespace WelmeRel.SmsProxy
                     port.ReadTimeout = iSerialPortReadTimeout;
                     port.Open();
                     // This overwrites the shared static port, so any live Phone connection loses
-                    // it during the test.
+                    // it during the test; it is given back when the test ends.
                     SerialIO.ms_serialPort = port;
                     ATIO.Connect(port.BaseStream);
                     bool bSuccess = ATIO.Ping(port.BaseStream);
@@ -289,6 +290,10 @@ namespace WelmeRel.SmsProxy
                 // Every failure, including a port that cannot be opened, is logged and reported as
                 // false rather than thrown.
                 m_nlog.WarnException("Phone connection test failed:", e);
+            }
+            finally
+            {
+                SerialIO.ms_serialPort = previousPort;
             }
             return false;
         }
