@@ -89,7 +89,7 @@ namespace Privitix.Tests
             return Run(ExampleExe, clientConfig + " " + arguments, null);
         }
 
-        void StartService(int retryInterval)
+        void StartService(int retryInterval, string machineName = "127.0.0.1")
         {
             string bin = Path.Combine(Root, "003_WelmeRel/bin/Debug/net48");
             Directory.CreateDirectory(dir);
@@ -98,7 +98,7 @@ namespace Privitix.Tests
                     File.Copy(file, Path.Combine(dir, Path.GetFileName(file)));
             string port = FreePort().ToString();
             string serviceConfig = Path.Combine(dir, "WelmeRel.SmsProxyService.exe.config");
-            File.WriteAllText(serviceConfig, File.ReadAllText(serviceConfig).Replace("30180", port).Replace("\"10000\"", "\"" + retryInterval + "\""));
+            File.WriteAllText(serviceConfig, File.ReadAllText(serviceConfig).Replace("30180", port).Replace("\"10000\"", "\"" + retryInterval + "\"").Replace("machineName=\"127.0.0.1\"", "machineName=\"" + machineName + "\""));
             clientConfig = Path.Combine(dir, "SmsProxyClient.config");
             File.WriteAllText(clientConfig, File.ReadAllText(Path.Combine(Root, "002_Privitix/SmsProxyClient.config")).Replace("30180", port));
 
@@ -156,6 +156,15 @@ namespace Privitix.Tests
             config.SaveConfiguration();
             Assert.Contains("running=True", Eventually(() => Example("status"), output => output.Contains("running=True"), 60));
             Assert.Contains("baud=9600", Example("status"));
+        }
+
+        [Fact]
+        public void ServiceStaysUpWhenItCannotReachItsRelayAtStart()
+        {
+            // the channel's machine name does not resolve, so the service's own connection fails; a client's by address works
+            StartService(1000, "nowhere.invalid");
+            Example("save 127.0.0.1 " + server.Port + " relay secret " + modem.PortName + " 115200 5000 0000");
+            Assert.Contains("running=True", Example("start"));
         }
 
         [Fact]

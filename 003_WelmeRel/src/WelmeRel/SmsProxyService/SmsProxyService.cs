@@ -122,12 +122,22 @@ namespace WelmeRel.SmsProxyService
             }
 
             // The retry loop is armed only when a proxy object was obtained; if Connect itself
-            // failed there is nothing to retry against.
+            // failed there is nothing to retry against. A relay that cannot be reached counts as
+            // not running, so the retry loop is armed for it too.
             if (m_smsProxyRemotable != null)
             {
                 using (TimedLock.Lock(m_remotableLock))
                 {
-                    if (m_smsProxyRemotable.IsRunning == false)
+                    bool running = false;
+                    try
+                    {
+                        running = m_smsProxyRemotable.IsRunning;
+                    }
+                    catch (Exception ex)
+                    {
+                        m_nlog.Error("SmsProxyService: OnStart: Error:" + ex.Message);
+                    }
+                    if (running == false)
                     {
                         CheckForTimedSmsProxyStartRetry();
                     }
