@@ -168,6 +168,20 @@ namespace Privitix.Tests
         }
 
         [Fact]
+        public void InstallerTakesTheServiceNameFromTheServicesConfiguration()
+        {
+            string bin = Path.Combine(Root, "003_WelmeRel/bin/Debug/net48");
+            Directory.CreateDirectory(dir);
+            string exe = Path.Combine(dir, "WelmeRel.SmsProxyService.exe");
+            File.Copy(Path.Combine(bin, "WelmeRel.SmsProxyService.exe"), exe);
+            File.WriteAllText(exe + ".config", File.ReadAllText(Path.Combine(bin, "WelmeRel.SmsProxyService.exe.config")).Replace("<appSettings>", "<appSettings><add key=\"ServiceName\" value=\"SmsProxy2\" />"));
+            Type type = System.Reflection.Assembly.LoadFrom(exe).GetType("WelmeRel.SmsProxyService.ProjectInstaller");
+            var installers = (System.Collections.IList)type.GetProperty("Installers").GetValue(Activator.CreateInstance(type));
+            object serviceInstaller = installers[1];
+            Assert.Equal("SmsProxy2", serviceInstaller.GetType().GetProperty("ServiceName").GetValue(serviceInstaller));
+        }
+
+        [Fact]
         public void ConfigContextHostsTheObjectWithTheServicesConfiguration()
         {
             Directory.CreateDirectory(dir);

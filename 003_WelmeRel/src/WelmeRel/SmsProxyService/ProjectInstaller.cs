@@ -20,14 +20,15 @@ namespace WelmeRel.SmsProxyService
 
             // An app setting named ServiceName overrides the designer defaults so several copies
             // can be installed side by side; when the key is absent the name stays
-            // "SmsProxyService".
-            string serviceName = ConfigurationManager.AppSettings["ServiceName"];
+            // "SmsProxyService". The setting is read from the service's own configuration file,
+            // not from that of the program that runs the installer.
+            KeyValueConfigurationElement serviceName = ConfigurationManager.OpenExeConfiguration(GetType().Assembly.Location).AppSettings.Settings["ServiceName"];
             if (serviceName != null)
             {
                 // ServiceName and DisplayName are both set to the same value, so the designer's
                 // separate display text is replaced too.
-                serviceInstaller1.ServiceName = serviceName;
-                serviceInstaller1.DisplayName = serviceName;
+                serviceInstaller1.ServiceName = serviceName.Value;
+                serviceInstaller1.DisplayName = serviceName.Value;
             }
         }
 
