@@ -252,10 +252,10 @@ namespace WelmeRel.SmsProxy
 			//Start the pollling rutine
 			m_pollTimer = new System.Timers.Timer(); 
 
-			m_pollTimer.Interval = m_pollIntervalMs;
+			m_pollTimer.Interval = m_configuration.PollingFrequency;
 			// AutoReset is off and the handler restarts the timer only after m_PollSms returns, so
 			// polls never overlap, and a slow modem read stretches the gap instead of queuing
-			// polls. The gap is always m_pollIntervalMs (10000 ms).
+			// polls. The gap is the configured PollingFrequency.
 			m_pollTimer.AutoReset = false;
 			m_pollTimer.Elapsed += delegate(object a, ElapsedEventArgs b) {
 				m_PollSms();
@@ -557,6 +557,9 @@ namespace WelmeRel.SmsProxy
 				OnMessageToServer(sms);
 			} catch (Exception e) {
 				m_nlog.ErrorException("SmsToServer: ExecuteCommand failed", e);
+				// The server's failures go on to the poll's handlers.
+				if (e is GateException)
+					throw;
 			}
 		}
 

@@ -353,7 +353,8 @@ namespace WelmeRel.SmsProxy
         }
         public override int GetHashCode()
         {
-            return base.GetHashCode();
+            // Built from compared settings only, so equal configurations give equal hash codes.
+            return ServerPort ^ BaudRate ^ SerialPortReadTimeout ^ PollingFrequency;
         }
 
 
