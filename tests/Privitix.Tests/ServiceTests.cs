@@ -89,7 +89,7 @@ namespace Privitix.Tests
             return Run(ExampleExe, clientConfig + " " + arguments, null);
         }
 
-        void StartService(int retryInterval)
+        void StartService(int retryInterval, string machineName = "127.0.0.1")
         {
             string bin = Path.Combine(Root, "003_WelmeRel/bin/Debug/net48");
             Directory.CreateDirectory(dir);
@@ -98,7 +98,7 @@ namespace Privitix.Tests
                     File.Copy(file, Path.Combine(dir, Path.GetFileName(file)));
             string port = FreePort().ToString();
             string serviceConfig = Path.Combine(dir, "WelmeRel.SmsProxyService.exe.config");
-            File.WriteAllText(serviceConfig, File.ReadAllText(serviceConfig).Replace("30180", port).Replace("\"10000\"", "\"" + retryInterval + "\""));
+            File.WriteAllText(serviceConfig, File.ReadAllText(serviceConfig).Replace("30180", port).Replace("\"10000\"", "\"" + retryInterval + "\"").Replace("machineName=\"127.0.0.1\"", "machineName=\"" + machineName + "\""));
             clientConfig = Path.Combine(dir, "SmsProxyClient.config");
             File.WriteAllText(clientConfig, File.ReadAllText(Path.Combine(Root, "002_Privitix/SmsProxyClient.config")).Replace("30180", port));
 
@@ -144,6 +144,41 @@ namespace Privitix.Tests
             Assert.True(SpinWait.SpinUntil(() => File.Exists(log) && File.ReadAllText(log).Split(new[] { "Trying to start SmsProxy" }, StringSplitOptions.None).Length > 2, 40000));
             Thread.Sleep(1000);
             StopService();
+        }
+
+        [Fact]
+        public void ServiceStartsTheRelayAtTheConfiguredBaudRate()
+        {
+            StartService(1000);
+            // a baud rate below the port's maximum
+            var config = new WelmeRel.SmsProxy.SmsProxyConfiguration(Path.Combine(dir, "WelmeRel.SmsProxy.config"));
+            config.LoadConfiguration("127.0.0.1", server.Port, "relay", "secret", "0000", 9600, modem.PortName, "modem stand-in", 115200, 5000);
+            config.SaveConfiguration();
+            Assert.Contains("running=True", Eventually(() => Example("status"), output => output.Contains("running=True"), 60));
+            Assert.Contains("baud=9600", Example("status"));
+        }
+
+        [Fact]
+        public void ServiceStaysUpWhenItCannotReachItsRelayAtStart()
+        {
+            // the channel's machine name does not resolve, so the service's own connection fails; a client's by address works
+            StartService(1000, "nowhere.invalid");
+            Example("save 127.0.0.1 " + server.Port + " relay secret " + modem.PortName + " 115200 5000 0000");
+            Assert.Contains("running=True", Example("start"));
+        }
+
+        [Fact]
+        public void InstallerTakesTheServiceNameFromTheServicesConfiguration()
+        {
+            string bin = Path.Combine(Root, "003_WelmeRel/bin/Debug/net48");
+            Directory.CreateDirectory(dir);
+            string exe = Path.Combine(dir, "WelmeRel.SmsProxyService.exe");
+            File.Copy(Path.Combine(bin, "WelmeRel.SmsProxyService.exe"), exe);
+            File.WriteAllText(exe + ".config", File.ReadAllText(Path.Combine(bin, "WelmeRel.SmsProxyService.exe.config")).Replace("<appSettings>", "<appSettings><add key=\"ServiceName\" value=\"SmsProxy2\" />"));
+            Type type = System.Reflection.Assembly.LoadFrom(exe).GetType("WelmeRel.SmsProxyService.ProjectInstaller");
+            var installers = (System.Collections.IList)type.GetProperty("Installers").GetValue(Activator.CreateInstance(type));
+            object serviceInstaller = installers[1];
+            Assert.Equal("SmsProxy2", serviceInstaller.GetType().GetProperty("ServiceName").GetValue(serviceInstaller));
         }
 
         [Fact]

@@ -83,7 +83,7 @@ namespace WelmeRel.SmsProxy
         /// </remarks>
 		public int BaudRate
 		{
-            get { return m_serialPortInfo.MaxBaudRate; }
+            get { return m_iBaudRate; }
 			set { m_iBaudRate = value; }
 		}
 
@@ -353,7 +353,8 @@ namespace WelmeRel.SmsProxy
         }
         public override int GetHashCode()
         {
-            return base.GetHashCode();
+            // Built from compared settings only, so equal configurations give equal hash codes.
+            return ServerPort ^ BaudRate ^ SerialPortReadTimeout ^ PollingFrequency;
         }
 
 
