@@ -3,6 +3,7 @@ using System.Collections.Concurrent;
 using System.IO;
 using System.Linq;
 using System.Reflection;
+using System.Runtime.Remoting;
 using System.Threading;
 using Privitix.Nmea.Command;
 using Privitix.Sms.SmsLib;
@@ -48,6 +49,14 @@ namespace Privitix.Tests
             return modem.Sent().Where(line => line.StartsWith("to=" + number + " ")).ToArray();
         }
 
+        /// <summary>The modem's SMS store, once empty or after a poll's wait.</summary>
+        string StoreOnceEmptied()
+        {
+            for (int i = 0; i < PollWait / 100 && File.ReadAllText(Path.Combine(modem.Dir, "store.txt")).Trim().Length > 0; i++)
+                Thread.Sleep(100);
+            return File.ReadAllText(Path.Combine(modem.Dir, "store.txt")).Trim();
+        }
+
         [Fact]
         public void RelayCarriesSmsBothWays()
         {
@@ -67,9 +76,7 @@ namespace Privitix.Tests
                 Assert.Equal("Hej, server! Привет\nline two", inbound.Message);
                 Assert.True(inbound.Date.HasValue);
                 // deleted from the modem once the server took it
-                for (int i = 0; i < 50 && File.ReadAllText(Path.Combine(modem.Dir, "store.txt")).Trim().Length > 0; i++)
-                    Thread.Sleep(100);
-                Assert.Equal("", File.ReadAllText(Path.Combine(modem.Dir, "store.txt")).Trim());
+                Assert.Equal("", StoreOnceEmptied());
 
                 Assert.Equal("OK", server.Send("relay", "+46709876543", longText, PollWait));
                 string[] parts = SentTo("+46709876543");
@@ -94,6 +101,11 @@ namespace Privitix.Tests
                 remotable.OnServerConnected += events.ServerConnectedHandler;
                 remotable.OnMessageToPhone += events.MessageToPhoneHandler;
                 remotable.OnProxyStopped += events.ProxyStoppedHandler;
+                // a client gone away without unsubscribing: raising an event to it fails
+                remotable.OnServerConnected += text => { throw new RemotingException("Connection refused"); };
+                remotable.OnMessageToPhone += sms => { throw new RemotingException("Connection refused"); };
+                remotable.OnMessageToServer += sms => { throw new RemotingException("Connection refused"); };
+                modem.Receive("remotable-in", "+46701234567", "Hello once");
 
                 // values, then the file that SaveConfiguration writes, then a configuration object
                 remotable.LoadConfiguration("127.0.0.1", server.Port, "relay", "secret", "0000", 115200, modem.PortName, "modem stand-in", 115200, 5000);
@@ -115,6 +127,8 @@ namespace Privitix.Tests
                 var expected = new[] { "server connected", "started", "to phone +46701112233: Hello, relay" };
                 foreach (string step in expected)
                     Assert.True(seen.TryTake(out message, PollWait) && message == step, step);
+                // the SMS the server took is deleted from the modem
+                Assert.Equal("", StoreOnceEmptied());
 
                 Assert.True(remotable.TestServerConnection("127.0.0.1", server.Port, "relay", "secret"));
                 Assert.False(remotable.IsRunning);

@@ -122,7 +122,7 @@ namespace WelmeRel.SmsProxyRemotable
                     m_smsProxy.SaveConfiguration();
                 }
                 // Raised only after both the start and the save have completed.
-                OnProxyStarted("Proxy started");
+                Raise(OnProxyStarted, "Proxy started");
             }
             else
             {
@@ -166,7 +166,7 @@ namespace WelmeRel.SmsProxyRemotable
             {
                 m_nlog.Info("Stopping SmsProxy..");
                 m_smsProxy.Stop();
-                OnProxyStopped("Proxy stopped");
+                Raise(OnProxyStopped, "Proxy stopped");
             }
         }
 
@@ -178,6 +178,26 @@ namespace WelmeRel.SmsProxyRemotable
         {
             m_nlog.Info("ExecuteATCommand " + strATCommand);
             return m_smsProxy.ExecuteATCommand(strATCommand);
+        }
+
+        /// <summary>
+        /// Raises an event to each subscriber in turn. A subscriber that fails, such as a client
+        /// that went away without unsubscribing, is logged and passed over, so it keeps neither the
+        /// other subscribers nor the relay's own handlers after this one from running.
+        /// </summary>
+        private void Raise(Delegate handlers, params object[] args)
+        {
+            foreach (Delegate handler in handlers.GetInvocationList())
+            {
+                try
+                {
+                    handler.DynamicInvoke(args);
+                }
+                catch (Exception ex)
+                {
+                    m_nlog.Error("Subscriber " + handler.Method.Name + " failed: " + (ex.InnerException ?? ex).Message);
+                }
+            }
         }
 
         private void MessageToPhoneHandler(Privitix.Sms.SmsLib.OutboundMessage sms)
@@ -197,7 +217,7 @@ namespace WelmeRel.SmsProxyRemotable
             }
 
             m_nlog.Info(String.Format("Outgoing SMS: Number \t{0}, Content = {1}", strNr, strTxt));
-            OnMessageToPhone(sms);
+            Raise(OnMessageToPhone, sms);
         }
 
         private void MessageToServerHandler(Privitix.Sms.SmsLib.InboundMessage sms)
@@ -215,13 +235,13 @@ namespace WelmeRel.SmsProxyRemotable
             }
 
             m_nlog.Info(String.Format("Incoming SMS: Number \t{0}, Content = {1}", strNr, strTxt));
-            OnMessageToServer(sms);
+            Raise(OnMessageToServer, sms);
         }
 
         private void ServerConnectionErrorHandler(object sender, EventArgs e)
         {
             m_nlog.Info("Server connection error.");
-            OnServerConnectionError(sender, e);
+            Raise(OnServerConnectionError, sender, e);
 
         }
 
@@ -231,25 +251,25 @@ namespace WelmeRel.SmsProxyRemotable
         private void ServerConnectedHandler(WelmeRel.Client.SmsProxyClient conn)
         {
             m_nlog.Info("Server Connected");
-            OnServerConnected("");
+            Raise(OnServerConnected, "");
         }
 
         private void ServerDisconnectedHandler(WelmeRel.Client.SmsProxyClient conn)
         {
             m_nlog.Info("Server Disconnected");
-            OnServerDisconnected("");
+            Raise(OnServerDisconnected, "");
         }
 
         private void PhoneConnectedHandler(WelmeRel.SmsProxy.Phone phone)
         {
             m_nlog.Info("Phone Connected");
-            OnPhoneConnected(phone);
+            Raise(OnPhoneConnected, phone);
         }
 
         private void PhoneDisconnectedHandler(WelmeRel.SmsProxy.Phone phone)
         {
             m_nlog.Info("Phone Disconnected");
-            OnPhoneDisconnected(phone);
+            Raise(OnPhoneDisconnected, phone);
         }
 
         /// <summary>
@@ -265,13 +285,13 @@ namespace WelmeRel.SmsProxyRemotable
         private void PhoneDeleteSMSErrorHandler(WelmeRel.SmsProxy.Phone phone, Privitix.Sms.SmsLib.InboundMessage sms)
         {
             m_nlog.Error("Phone Failed to delete SMS.");
-            OnPhoneDeleteSMSError(phone, sms);
+            Raise(OnPhoneDeleteSMSError, phone, sms);
         }
 
         private void PhoneSendSMSTimeOutErrorHandler(WelmeRel.SmsProxy.Phone phone, Privitix.Sms.SmsLib.OutboundMessage sms)
         {
             m_nlog.Error("Phone Time out when sending SMS.");
-            OnPhoneSendSMSTimeOutError(phone, sms);
+            Raise(OnPhoneSendSMSTimeOutError, phone, sms);
         }
 
         public bool TestPhoneConnection(WelmeRel.SmsProxy.SerialConnection.SerialPortInfo serialPortInfo, int iBaudRate, int iSerialPortReadTimeout, string strSimPinCode)
