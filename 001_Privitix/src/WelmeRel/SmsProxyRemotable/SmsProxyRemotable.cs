@@ -183,10 +183,13 @@ namespace WelmeRel.SmsProxyRemotable
         /// <summary>
         /// Raises an event to each subscriber in turn. A subscriber that fails, such as a client
         /// that went away without unsubscribing, is logged and passed over, so it keeps neither the
-        /// other subscribers nor the relay's own handlers after this one from running.
+        /// other subscribers nor the relay's own handlers after this one from running. An event
+        /// caught empty while RemoveEventListeners puts its placeholder back is passed over.
         /// </summary>
         private void Raise(Delegate handlers, params object[] args)
         {
+            if (handlers == null)
+                return;
             foreach (Delegate handler in handlers.GetInvocationList())
             {
                 try
