@@ -144,20 +144,7 @@ namespace Privitix.Tests
 		/// </summary>
 		static SmsProxyClient ScriptedServer(Action<NetworkStream> script)
 		{
-			var listener = new TcpListener(IPAddress.Loopback, 0);
-			listener.Start();
-			new Thread(() =>
-			{
-				using (TcpClient server = listener.AcceptTcpClient())
-				{
-					listener.Stop();
-					NetworkStream stream = server.GetStream();
-					stream.Read(new byte[4096], 0, 4096);
-					script(stream);
-					Thread.Sleep(StandIn.Wait);
-				}
-			}) { IsBackground = true }.Start();
-			return new SmsProxyClient("127.0.0.1", ((IPEndPoint)listener.LocalEndpoint).Port, "relay", "secret", false);
+			return new SmsProxyClient("127.0.0.1", StandIn.Scripted(script), "relay", "secret", false);
 		}
 
 		[Fact]

@@ -28,6 +28,28 @@ namespace Privitix.Tests
 			server.Start();
 			return server;
 		}
+
+		/// <summary>
+		/// The port of a server for one connection: it reads the client's login and then runs the
+		/// script on the connection.
+		/// </summary>
+		public static int Scripted(Action<NetworkStream> script)
+		{
+			var listener = new TcpListener(IPAddress.Loopback, 0);
+			listener.Start();
+			new Thread(() =>
+			{
+				using (TcpClient server = listener.AcceptTcpClient())
+				{
+					listener.Stop();
+					NetworkStream stream = server.GetStream();
+					stream.Read(new byte[4096], 0, 4096);
+					script(stream);
+					Thread.Sleep(Wait);
+				}
+			}) { IsBackground = true }.Start();
+			return ((IPEndPoint)listener.LocalEndpoint).Port;
+		}
 	}
 
 	// The connection pool is static, so the clients' tests do not run alongside each other.
@@ -191,27 +213,17 @@ namespace Privitix.Tests
 		[Fact]
 		public void PositionWithoutUserAfterBuddyListRequestIsPassedOver()
 		{
-			var listener = new TcpListener(IPAddress.Loopback, 0);
-			listener.Start();
-			new Thread(() =>
+			int port = StandIn.Scripted(stream =>
 			{
-				using (TcpClient server = listener.AcceptTcpClient())
-				{
-					listener.Stop();
-					NetworkStream stream = server.GetStream();
-					var read = new byte[4096];
-					stream.Read(read, 0, read.Length);
-					byte[] session = new FRSES("s1").ToByteArray();
-					stream.Write(session, 0, session.Length);
-					// after the buddy list request: an RMC, then a position with its user
-					stream.Read(read, 0, read.Length);
-					byte[] positions = new RMC(Point(1, 2)).ToByteArray().Concat(new FRPOS("walker", Point(3, 4)).ToByteArray()).ToArray();
-					stream.Write(positions, 0, positions.Length);
-					Thread.Sleep(StandIn.Wait);
-				}
-			}) { IsBackground = true }.Start();
+				byte[] session = new FRSES("s1").ToByteArray();
+				stream.Write(session, 0, session.Length);
+				// after the buddy list request: an RMC, then a position with its user
+				stream.Read(new byte[4096], 0, 4096);
+				byte[] positions = new RMC(Point(1, 2)).ToByteArray().Concat(new FRPOS("walker", Point(3, 4)).ToByteArray()).ToArray();
+				stream.Write(positions, 0, positions.Length);
+			});
 
-			var client = new WelmeRelClient("127.0.0.1", ((IPEndPoint)listener.LocalEndpoint).Port) { ConnectTimeout = StandIn.Wait };
+			var client = new WelmeRelClient("127.0.0.1", port) { ConnectTimeout = StandIn.Wait };
 			var received = new BlockingCollection<string>();
 			client.TrackPointReceived += (c, tp, user) => received.Add(user);
 			client.Connect("relay", "secret");
