@@ -49,10 +49,10 @@ namespace Privitix.Tests
             return modem.Sent().Where(line => line.StartsWith("to=" + number + " ")).ToArray();
         }
 
-        /// <summary>The modem's SMS store, once empty or after a poll's wait.</summary>
-        string StoreOnceEmptied()
+        /// <summary>The modem's SMS store, once empty or after the wait.</summary>
+        string StoreOnceEmptied(int wait)
         {
-            for (int i = 0; i < PollWait / 100 && File.ReadAllText(Path.Combine(modem.Dir, "store.txt")).Trim().Length > 0; i++)
+            for (int i = 0; i < wait / 100 && File.ReadAllText(Path.Combine(modem.Dir, "store.txt")).Trim().Length > 0; i++)
                 Thread.Sleep(100);
             return File.ReadAllText(Path.Combine(modem.Dir, "store.txt")).Trim();
         }
@@ -76,7 +76,7 @@ namespace Privitix.Tests
                 Assert.Equal("Hej, server! Привет\nline two", inbound.Message);
                 Assert.True(inbound.Date.HasValue);
                 // deleted from the modem once the server took it
-                Assert.Equal("", StoreOnceEmptied());
+                Assert.Equal("", StoreOnceEmptied(5000));
 
                 Assert.Equal("OK", server.Send("relay", "+46709876543", longText, PollWait));
                 string[] parts = SentTo("+46709876543");
@@ -128,7 +128,7 @@ namespace Privitix.Tests
                 foreach (string step in expected)
                     Assert.True(seen.TryTake(out message, PollWait) && message == step, step);
                 // the SMS the server took is deleted from the modem
-                Assert.Equal("", StoreOnceEmptied());
+                Assert.Equal("", StoreOnceEmptied(PollWait));
 
                 Assert.True(remotable.TestServerConnection("127.0.0.1", server.Port, "relay", "secret"));
                 Assert.False(remotable.IsRunning);
