@@ -163,6 +163,10 @@ namespace Privitix.Tests
             Assert.Equal("a", iterator.Current);
         }
 
+        // The queue runs its dispatcher and its works on pool threads; in a full test run other
+        // tests hold pool threads, and Mono adds new ones slowly, so a work may start seconds late.
+        const int PoolWait = 10000;
+
         [Fact]
         public void WorkQueueRunsWorksInOrderWithTheirEvents()
         {
@@ -176,12 +180,12 @@ namespace Privitix.Tests
             queue.EndExecute += (s, w) => { lock (log) log.Add("end " + w); done.Signal(); };
 
             queue.EnqueueWork(new Work("1", log, () => gate.Wait(1000)));
-            Assert.True(begun.Wait(1000));
+            Assert.True(begun.Wait(PoolWait));
             queue.EnqueueWork(new Work("2", log, () => { throw new InvalidOperationException(); }));
             queue.EnqueueWork(new Work("3", log));
             gate.Set();
 
-            Assert.True(done.Wait(2000));
+            Assert.True(done.Wait(PoolWait));
             Assert.Equal(new[] { "begin 1", "run 1", "end 1", "begin 2", "run 2", "fail 2", "end 2", "begin 3", "run 3", "end 3" }, log);
         }
 
@@ -197,7 +201,7 @@ namespace Privitix.Tests
             for (int i = 0; i < 5000; i++)
             {
                 queue.EnqueueWork(new Work(i.ToString(), log));
-                Assert.True(ended.WaitOne(1000), "work " + i + " never ran");
+                Assert.True(ended.WaitOne(PoolWait), "work " + i + " never ran");
             }
         }
     }
