@@ -80,7 +80,7 @@ namespace Privitix.Tests
             return value;
         }
 
-        static readonly string ExampleExe = Path.Combine(Root, "002_Privitix/example/bin/Debug/net48/SmsProxyConfigExample.exe");
+        static readonly string ExampleExe = Path.Combine(Root, "WelmeRel.SmsProxyRemotingConfigContext/example/bin/Debug/net48/SmsProxyConfigExample.exe");
         string clientConfig;
 
         /// <summary>The configuration program: the example, as a user runs it.</summary>
@@ -91,7 +91,7 @@ namespace Privitix.Tests
 
         void StartService(int retryInterval, string machineName = "127.0.0.1")
         {
-            string bin = Path.Combine(Root, "003_WelmeRel/bin/Debug/net48");
+            string bin = Path.Combine(Root, "WelmeRel.SmsProxyService/bin/Debug/net48");
             Directory.CreateDirectory(dir);
             foreach (string file in Directory.GetFiles(bin))
                 if (Path.GetFileName(file) != "WelmeRel.SmsProxy.config")
@@ -100,7 +100,7 @@ namespace Privitix.Tests
             string serviceConfig = Path.Combine(dir, "WelmeRel.SmsProxyService.exe.config");
             File.WriteAllText(serviceConfig, File.ReadAllText(serviceConfig).Replace("30180", port).Replace("\"10000\"", "\"" + retryInterval + "\"").Replace("machineName=\"127.0.0.1\"", "machineName=\"" + machineName + "\""));
             clientConfig = Path.Combine(dir, "SmsProxyClient.config");
-            File.WriteAllText(clientConfig, File.ReadAllText(Path.Combine(Root, "002_Privitix/SmsProxyClient.config")).Replace("30180", port));
+            File.WriteAllText(clientConfig, File.ReadAllText(Path.Combine(Root, "WelmeRel.SmsProxyRemotingConfigContext/SmsProxyClient.config")).Replace("30180", port));
 
             var start = new ProcessStartInfo("mono-service", "--no-daemon -l:" + dir + "/service.lock -d:" + dir + " WelmeRel.SmsProxyService.exe") { UseShellExecute = false };
             start.EnvironmentVariables["MONO_IOMAP"] = "all";
@@ -170,7 +170,7 @@ namespace Privitix.Tests
         [Fact]
         public void InstallerTakesTheServiceNameFromTheServicesConfiguration()
         {
-            string bin = Path.Combine(Root, "003_WelmeRel/bin/Debug/net48");
+            string bin = Path.Combine(Root, "WelmeRel.SmsProxyService/bin/Debug/net48");
             Directory.CreateDirectory(dir);
             string exe = Path.Combine(dir, "WelmeRel.SmsProxyService.exe");
             File.Copy(Path.Combine(bin, "WelmeRel.SmsProxyService.exe"), exe);
@@ -186,7 +186,7 @@ namespace Privitix.Tests
         {
             Directory.CreateDirectory(dir);
             string config = Path.Combine(dir, "service.config");
-            File.WriteAllText(config, File.ReadAllText(Path.Combine(Root, "003_WelmeRel/App.config")).Replace("30180", FreePort().ToString()));
+            File.WriteAllText(config, File.ReadAllText(Path.Combine(Root, "WelmeRel.SmsProxyService/App.config")).Replace("30180", FreePort().ToString()));
             var context = new WelmeRel.SmsProxyRemotingConfigContext.SmsProxyRemotingConfigContext();
             context.ConfigureRemoting(config, false);
             context.ConnectToClientRemotable();
