@@ -128,12 +128,10 @@ namespace Privitix.Sms.SmsLib
         //---------------------------------------
         public static void Init(Stream stream)
         {
-            string str;
-
             //Caller-Id
-            str = SendATCommand(stream, "AT+CLIP=1");
+            SendATCommand(stream, "AT+CLIP=1");
 
-            str = SendATCommand(stream, "AT+COPS=0");
+            SendATCommand(stream, "AT+COPS=0");
         }
 
 
@@ -156,31 +154,31 @@ namespace Privitix.Sms.SmsLib
 
         public static bool EnterPin(Stream stream, string strPin)
         {
-            string str = SendATCommand(stream, "AT+CPIN=\"" + strPin + "\"");
+            SendATCommand(stream, "AT+CPIN=\"" + strPin + "\"");
             return ATIO.LastError == 0;
         }
 
 
         public static bool SetVerboseErrors(Stream stream)
         {
-            string str = SendATCommand(stream, "AT+CMEE=1");
+            SendATCommand(stream, "AT+CMEE=1");
             return ATIO.LastError == 0;
         }
 
         public static bool SetPduProtocol(Stream stream)
         {
-            string str = SendATCommand(stream, "AT+CMGF=0");
+            SendATCommand(stream, "AT+CMGF=0");
             return ATIO.LastError == 0;
             
         }
 
         public static bool SetTextProtocol(Stream stream)
         {
-            string str = SendATCommand(stream, "AT+CMGF=1");
+            SendATCommand(stream, "AT+CMGF=1");
 
             if(ATIO.LastError == 0)
             {
-                str = SendATCommand(stream, "AT+CSCS=\"8859-1\"");
+                SendATCommand(stream, "AT+CSCS=\"8859-1\"");
                 return ATIO.LastError == 0;
             }
 
@@ -189,15 +187,13 @@ namespace Privitix.Sms.SmsLib
 
         public static string GetSimStatus(Stream stream)
         {
-            string str = SendATCommand(stream, "AT+CPIN?");
-            return str;
+            return SendATCommand(stream, "AT+CPIN?");
         }
 
 
         public static string GetNetworkRegistration(Stream stream)
         {
-            string str = SendATCommand(stream, "AT+CREG?");
-            return str;
+            return SendATCommand(stream, "AT+CREG?");
         }
 
 
@@ -471,7 +467,7 @@ namespace Privitix.Sms.SmsLib
                     CNMIDetector detector = CNMIDetector.Detect(strCNMI);
                     // send CNMI
                     string strCnmiCommand = detector.GetATCommand();
-                    string stCnmiCommand = SendATCommand(stream, strCnmiCommand);
+                    SendATCommand(stream, strCnmiCommand);
                     // The detector is stored as soon as its command has been sent, even if the
                     // modem reports an error. The return value only reflects LastError.
                     ms_cnmiDetector = detector;
@@ -498,7 +494,7 @@ namespace Privitix.Sms.SmsLib
             if(strMemLocation == "--")
                 return true;
 
-            string str = SendATCommand(stream, "AT+CPMS=\"" + strMemLocation + "\"");
+            SendATCommand(stream, "AT+CPMS=\"" + strMemLocation + "\"");
             return ATIO.LastError == 0; 
         }
 
@@ -589,8 +585,7 @@ namespace Privitix.Sms.SmsLib
                 }
 
                 //break
-                var counter2 = Settings.SIM_STATUS_RETRIES;
-                if(counter >= counter2)
+                if(counter >= Settings.SIM_STATUS_RETRIES)
                 {
                     m_nlog.Error("WaitForSimStatus. Max number of retries reached, aborting."); break;
                 }
@@ -882,7 +877,7 @@ namespace Privitix.Sms.SmsLib
 
         public static bool Ping(Stream stream)
         {
-            string strResponse = ATIO.SendATCommand(stream, "AT");
+            ATIO.SendATCommand(stream, "AT");
             return ATIO.LastError == 0;
         }
 
@@ -944,7 +939,7 @@ namespace Privitix.Sms.SmsLib
             // Each delete switches storage first, because the index only means something within
             // the selected memory.
             Thread.Sleep(Settings.AT_WAIT);
-            string str = SendATCommand(stream, "AT+CMGD=" + iMemIndex);
+            SendATCommand(stream, "AT+CMGD=" + iMemIndex);
             return ATIO.LastError == 0;
         }
 
@@ -1374,7 +1369,6 @@ namespace Privitix.Sms.SmsLib
                 // it can still be listed and deleted.
                 if(pdu is SmsSubmitPdu)
                 {
-                    SmsSubmitPdu pdu3 = (SmsSubmitPdu) pdu;
                     m_nlog.Warn("SmsSubmitPdu, converted to Unknown message");
                     var unknownMsg =  new UnknownMessage(strPdu, iMemIndex, strStorageLocation);
                     return unknownMsg;
@@ -1690,8 +1684,7 @@ namespace Privitix.Sms.SmsLib
 
         public static string GetRawMessageByIndex(Stream stream, int iMsgIndex)
         {
-            var response = SendATCommand(stream, "AT+CMGR=" + iMsgIndex);
-            return response;
+            return SendATCommand(stream, "AT+CMGR=" + iMsgIndex);
         }
 
         public static InboundMessage GetMessageByIndex(Stream stream, string strStorageLocation, int iMsgIndex)
