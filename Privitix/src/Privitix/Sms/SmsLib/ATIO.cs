@@ -301,15 +301,13 @@ namespace Privitix.Sms.SmsLib
 
             string response;
             List<string> locs;
-            string loc;
 
             try
             {
                 response = ATIO.SendATCommand(stream, "AT+CPMS?");
                 locs = ms_ParseStorageLocations1(response);
-                foreach (string loc1 in locs)
+                foreach (string loc in locs)
                 {
-                    loc = loc1;
                     if (ATIO.StorageLocations.IndexOf(loc) < 0)
                         ATIO.StorageLocations.Add(loc);
                 }
@@ -342,9 +340,8 @@ namespace Privitix.Sms.SmsLib
                 // current-setting query above did not report.
                 response = ATIO.SendATCommand(stream, "AT+CPMS=?");
                 locs = ms_ParseStorageLocations2(response);
-                foreach (string loc2 in locs)
+                foreach (string loc in locs)
                 {
-                    loc = loc2;
                     if (ATIO.StorageLocations.IndexOf(loc) < 0)
                         ATIO.StorageLocations.Add(loc);
                 }
@@ -398,8 +395,7 @@ namespace Privitix.Sms.SmsLib
                 // appears as "name",used,total. For example, "SM",3,20,"ME",0,100 gives SM and ME.
                 for(int i=0; i < arrTokens.Length; i+=3)
                 {
-                    string item = arrTokens[i];
-                    string val = item.Replace("\"", "");
+                    string val = arrTokens[i].Replace("\"", "");
 
                     if( values.IndexOf(val) < 0 )
                         values.Add( val );
@@ -1542,8 +1538,7 @@ namespace Privitix.Sms.SmsLib
             // Check if this is a status report
             // +CMGL: 2,0,,111,"09/07/13,12:30:19+32","09/07/13,12:39:24+32",0
 
-            var strLine2 = strLine;
-            var arrTokens = strLine2.Split(new char[] { ',' });
+            var arrTokens = strLine.Split(new char[] { ',' });
 
             int iRightShift = 0;
 
@@ -1564,8 +1559,7 @@ namespace Privitix.Sms.SmsLib
                 // fix for some phones
                 strLine = strLine.Replace(",,", ", ,");
 
-                var strLine22 = strLine;
-                arrTokens = strLine22.Split(new char[] { ',' });
+                arrTokens = strLine.Split(new char[] { ',' });
 
                 iRightShift = 0;
 
@@ -1618,8 +1612,7 @@ namespace Privitix.Sms.SmsLib
             else
             {
                 strLine = strLine.Replace(",,", ", ,");
-                var strLine2222 = strLine;
-                arrTokens = strLine2222.Split(new char[] { ',' });
+                arrTokens = strLine.Split(new char[] { ',' });
 
                 iRightShift = 0;
 
