@@ -423,8 +423,8 @@ namespace Privitix.Sms.SmsLib
                 string str;
                 // Only two-letter quoted names are accepted, such as "SM", "ME" or "MT". Longer or
                 // unquoted names are ignored.
-                Regex myRegex2 = new Regex("\"[a-zA-Z]{2}\"");
-                MatchCollection matches = myRegex2.Matches( strResponse );
+                Regex rxName = new Regex("\"[a-zA-Z]{2}\"");
+                MatchCollection matches = rxName.Matches( strResponse );
                 foreach(Match mtch in matches)
                 {
                     str = mtch.Value;
@@ -971,9 +971,9 @@ namespace Privitix.Sms.SmsLib
                 // the joined message, and a later part without a part 1 before it is dropped.
                 for(var seqIndex=0; seqIndex < arrMessages.Count; seqIndex++)
                 {
-                    for(var seq2Index=0; seq2Index < arrMessages.Count; seq2Index++)
+                    for(var partIndex=0; partIndex < arrMessages.Count; partIndex++)
                     {
-                        var innerMsg = arrMessages[seq2Index];
+                        var innerMsg = arrMessages[partIndex];
                         
                         if(innerMsg.MpSeqNo == (seqIndex+1))
                         {
@@ -1062,38 +1062,38 @@ namespace Privitix.Sms.SmsLib
 
         public static string ListMessagesPDU(Stream stream, InboundMessage.MessageClasses messageClass)
         {          
-            string part = null;
+            string response = null;
             if (messageClass == InboundMessage.MessageClasses.ALL)
             {
-                part = SendATCommand(stream, "AT+CMGL=4");
+                response = SendATCommand(stream, "AT+CMGL=4");
             }
             else if (messageClass == InboundMessage.MessageClasses.UNREAD)
             {
-                part = SendATCommand(stream, "AT+CMGL=0");
+                response = SendATCommand(stream, "AT+CMGL=0");
             }
             else if (messageClass == InboundMessage.MessageClasses.READ )
             {
-                part = SendATCommand(stream, "AT+CMGL=1");
+                response = SendATCommand(stream, "AT+CMGL=1");
             }
-            return part;
+            return response;
         }
 
         public static string ListMessagesTEXT(Stream stream, InboundMessage.MessageClasses messageClass)
         {          
-            string part = null;
+            string response = null;
             if (messageClass == InboundMessage.MessageClasses.ALL)
             {
-                part = SendATCommand(stream, "AT+CMGL=\"ALL\"");
+                response = SendATCommand(stream, "AT+CMGL=\"ALL\"");
             }
             else if (messageClass == InboundMessage.MessageClasses.UNREAD)
             {
-                part = SendATCommand(stream, "AT+CMGL=\"REC UNREAD\"");
+                response = SendATCommand(stream, "AT+CMGL=\"REC UNREAD\"");
             }
             else if (messageClass == InboundMessage.MessageClasses.READ )
             {
-                part = SendATCommand(stream, "AT+CMGL=\"REC READ\"");
+                response = SendATCommand(stream, "AT+CMGL=\"REC READ\"");
             }
-            return part;
+            return response;
         }
 
         public static List<InboundMessage> ReadMessagesPDU(Stream stream, InboundMessage.MessageClasses msgClass)
@@ -1540,13 +1540,13 @@ namespace Privitix.Sms.SmsLib
 
             var arrTokens = strLine.Split(new char[] { ',' });
 
-            int iRightShift = 0;
+            int iToken = 0;
 
-            iRightShift++;
-            iRightShift++;
+            iToken++;
+            iToken++;
             
             // if is digit we have a This is a STATUS REPORT 
-            if(Char.IsDigit(arrTokens[iRightShift].Trim()[0]))
+            if(Char.IsDigit(arrTokens[iToken].Trim()[0]))
             {
                 // format STATUS REPORT
                 // 0:     Status
@@ -1561,19 +1561,19 @@ namespace Privitix.Sms.SmsLib
 
                 arrTokens = strLine.Split(new char[] { ',' });
 
-                iRightShift = 0;
+                iToken = 0;
 
-                iRightShift++;
-                iRightShift++;
-                iRightShift++;                
+                iToken++;
+                iToken++;
+                iToken++;                
 
-                var strStatus = arrTokens[iRightShift]; //status
-                iRightShift++;
+                var strStatus = arrTokens[iToken]; //status
+                iToken++;
 
-                iRightShift++;
+                iToken++;
                 // The quoted timestamp "yy/MM/dd,hh:mm:ss+zz" contains a comma, so the split puts
                 // the date and the time in separate tokens.
-                var str = arrTokens[iRightShift].Replace("\"", "");
+                var str = arrTokens[iToken].Replace("\"", "");
                 // The year field is "yy/MM/dd" with two digits, so for example "09/07/13" becomes
                 // 2009-07-13. The time field has its zone suffix cut off by taking only the first
                 // eight characters.
@@ -1581,8 +1581,8 @@ namespace Privitix.Sms.SmsLib
                 var month = int.Parse( str.Substring(3,2) );
                 var day = int.Parse( str.Substring(6,2) );
                 
-                iRightShift++;
-                str = arrTokens[iRightShift].Replace("\"", "");
+                iToken++;
+                str = arrTokens[iToken].Replace("\"", "");
                 var hour = int.Parse( str.Substring(0,2) );
                 var minute = int.Parse( str.Substring(3,2) );
                 var second = int.Parse( str.Substring(6,2) );
@@ -1590,14 +1590,14 @@ namespace Privitix.Sms.SmsLib
                 var dtTimeSmsRecv = new DateTime(year, month, day, hour, minute, second);
 
                 // st 
-                iRightShift++;
-                str = arrTokens[iRightShift].Replace("\"", "");
+                iToken++;
+                str = arrTokens[iToken].Replace("\"", "");
                 year = 2000 + int.Parse( str.Substring(0,2) );
                 month = int.Parse( str.Substring(3,2) );
                 day = int.Parse( str.Substring(6,2) );
 
-                iRightShift++;
-                str = arrTokens[iRightShift].Replace("\"", "");
+                iToken++;
+                str = arrTokens[iToken].Replace("\"", "");
                 hour = int.Parse( str.Substring(0,2) );
                 minute = int.Parse( str.Substring(3,2) );
                 second = int.Parse( str.Substring(6,2) );
@@ -1614,24 +1614,24 @@ namespace Privitix.Sms.SmsLib
                 strLine = strLine.Replace(",,", ", ,");
                 arrTokens = strLine.Split(new char[] { ',' });
 
-                iRightShift = 0;
+                iToken = 0;
 
-                iRightShift++;
-                iRightShift++;
+                iToken++;
+                iToken++;
 
 
-                var strPhone = arrTokens[iRightShift].Replace("\"", "");
+                var strPhone = arrTokens[iToken].Replace("\"", "");
                 
-                iRightShift++;
+                iToken++;
                 //
-                iRightShift++;
-                var str = arrTokens[iRightShift].Replace("\"", "");
+                iToken++;
+                var str = arrTokens[iToken].Replace("\"", "");
                 var year = 2000 + int.Parse( str.Substring(0,2) );
                 var month = int.Parse( str.Substring(3,2) );
                 var day = int.Parse( str.Substring(6,2) );
                 
-                iRightShift++;
-                str = arrTokens[iRightShift].Replace("\"", "");
+                iToken++;
+                str = arrTokens[iToken].Replace("\"", "");
                 var hour = int.Parse( str.Substring(0,2) );
                 var minute = int.Parse( str.Substring(3,2) );
                 var second = int.Parse( str.Substring(6,2) );
@@ -1641,11 +1641,11 @@ namespace Privitix.Sms.SmsLib
             
                 // In text mode the message body is the single line after the header. Multi-line
                 // bodies are not joined.
-                var strTextSmsType = reader.ReadLine();
-                if(strTextSmsType != null)
-                    strTextSmsType = strTextSmsType.Trim();
+                var strText = reader.ReadLine();
+                if(strText != null)
+                    strText = strText.Trim();
             
-                var message = new InboundMessage(dtTimeSmsRecv, strPhone, strTextSmsType, -1, "");
+                var message = new InboundMessage(dtTimeSmsRecv, strPhone, strText, -1, "");
                 return message;
             }    
         }
@@ -1668,8 +1668,8 @@ namespace Privitix.Sms.SmsLib
                 response = response.Substring(offset, response.Length - offset);
                 response = response.TrimStart(new char[]{ ' ', ',', '"', '/', '\\'});
 
-                string[] arrTokens2 = response.Split(new char[] { ' ', ',', '"', '/', '\\'});
-                indices.Add( int.Parse(arrTokens2[0]) );
+                string[] arrTokens = response.Split(new char[] { ' ', ',', '"', '/', '\\'});
+                indices.Add( int.Parse(arrTokens[0]) );
             }
 
             return indices.ToArray();
