@@ -271,7 +271,7 @@ namespace Privitix.Sms.SmsLib {
 				{
 					// Hands out a new DateTime built from the ticks, so the Kind is not kept and
 					// comes back as Unspecified.
-					return new DateTime(((DateTime) dispatchDate).Ticks);
+					return new DateTime(dispatchDate.Value.Ticks);
 				}
 				else return null;
 			}
@@ -426,7 +426,7 @@ namespace Privitix.Sms.SmsLib {
 				initPduObject(pdu, "");
 				System.Collections.Generic.List<string> pdus = gen.generatePduList(pdu, 1);
 				org.ajwcc.pduUtils.gsm3040.PduParser parser = new org.ajwcc.pduUtils.gsm3040.PduParser();
-				org.ajwcc.pduUtils.gsm3040.Pdu pduObj = parser.parsePdu((string) pdus[0]);
+				org.ajwcc.pduUtils.gsm3040.Pdu pduObj = parser.parsePdu(pdus[0]);
 				sbyte[] udhBytes = pduObj.UDHData;
 				// Only the first PDU's header is returned, and null when it has no UDH.
 				return ((udhBytes != null) ? PduUtils.bytesToPdu(udhBytes) : null);
@@ -476,7 +476,7 @@ namespace Privitix.Sms.SmsLib {
 			mystring += System.Environment.NewLine;
 			mystring += "-------------------------------------------------------------------------------";
 			mystring += System.Environment.NewLine;
-			mystring += " Encoding: " + ((int)base.Encoding == (int)Message.MessageEncodings.ENC7BIT ? "7-bit"
+			mystring += " Encoding: " + (base.Encoding == Message.MessageEncodings.ENC7BIT ? "7-bit"
 					: base.Encoding == Message.MessageEncodings.ENC8BIT ? "8-bit" : "UCS2 (Unicode)");
 			mystring += System.Environment.NewLine;
 			mystring += " Date: " + (Date != null ? Date.Value.ToString("r") : "[null]");
@@ -564,7 +564,7 @@ namespace Privitix.Sms.SmsLib {
 			}
 			// The length covers one type octet plus the BCD digits, packed two to an octet, e.g.
 			// "+31612345678" has 11 digits and gives 1 + 5 + 1 = 7.
-			pdu.SmscInfoLength = 1 + (int)(smscNumberTmp.Length / 2) + ((smscNumberTmp.Length % 2 == 1) ? 1 : 0);
+			pdu.SmscInfoLength = 1 + smscNumberTmp.Length / 2 + ((smscNumberTmp.Length % 2 == 1) ? 1 : 0);
 
 			pdu.SmscAddress = smscNumber;
 
@@ -583,37 +583,37 @@ namespace Privitix.Sms.SmsLib {
 				int myDCS = 0;
 				if (base.Encoding == Message.MessageEncodings.ENC7BIT)
 				{
-					myDCS = (int) 0;
+					myDCS = 0;
 				}
 				else if (base.Encoding == Message.MessageEncodings.ENC8BIT)
 				{
-					myDCS = (int) 4;
+					myDCS = 4;
 				}
 				else if (base.Encoding == Message.MessageEncodings.ENCUCS2)
 				{
-					myDCS = (int) 8;
+					myDCS = 8;
 				}
 				else if (base.Encoding == Message.MessageEncodings.ENCCUSTOM)
 				{
-					myDCS = (int) 0;
+					myDCS = 0;
 				}
 				if (DCSMessageClass == Message.MessageClasses.MSGCLASS_FLASH)
 				{
 					// 16 sets the class-present bit with class 0, and 17..19 add classes 1..3,
 					// e.g. UCS2 flash gives 8|16 = 24.
-					myDCS = myDCS | (int) 16;
+					myDCS = myDCS | 16;
 				}
 				else if (DCSMessageClass == Message.MessageClasses.MSGCLASS_ME)
 				{
-					myDCS = myDCS | (int) 17;
+					myDCS = myDCS | 17;
 				}
 				else if (DCSMessageClass == Message.MessageClasses.MSGCLASS_SIM)
 				{
-					myDCS = myDCS | (int) 18;
+					myDCS = myDCS | 18;
 				}
 				else if (DCSMessageClass == Message.MessageClasses.MSGCLASS_TE)
 				{
-					myDCS = myDCS | (int) 19;
+					myDCS = myDCS | 19;
 				}
 				pdu.DataCodingScheme = myDCS;
 			}
@@ -626,7 +626,7 @@ namespace Privitix.Sms.SmsLib {
 		public override Message.MessageEncodings Encoding {
 			get {	return base.Encoding; }
 			set {
-				Message.MessageEncodings encoding = (Message.MessageEncodings) value;
+				Message.MessageEncodings encoding = value;
 				if (encoding == Message.MessageEncodings.ENC8BIT) {
 					// 8-bit encoding is accepted only on the binary subclass; ordinary text
 					// messages throw.
