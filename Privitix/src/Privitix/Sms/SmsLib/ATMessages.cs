@@ -395,21 +395,21 @@ namespace Privitix.Sms.SmsLib {
 			get {
 				// Builds the PDUs with a blank SMSC and reference 1 only to read back the user
 				// data, so the result does not depend on the real SMSC.
-				org.ajwcc.pduUtils.gsm3040.PduGenerator gen = new org.ajwcc.pduUtils.gsm3040.PduGenerator();
+				PduGenerator gen = new PduGenerator();
 				SmsSubmitPdu pdu = createPduObject();
 				initPduObject(pdu, "");
-				System.Collections.Generic.List<string> pdus = gen.generatePduList(pdu, 1);
+				List<string> pdus = gen.generatePduList(pdu, 1);
 				// The check runs only after the PDUs are built, so a 7-bit message with a UDH
 				// still pays for generation before this throws.
 				if ((pdu.hasTpUdhi()) && (base.Encoding == Message.MessageEncodings.ENC7BIT))
 				{
 					throw new System.SystemException("getPduUserData() not supported for 7-bit messages with UDH");
 				}
-				System.Text.StringBuilder buff = new System.Text.StringBuilder();
-				org.ajwcc.pduUtils.gsm3040.PduParser parser = new org.ajwcc.pduUtils.gsm3040.PduParser();
+				StringBuilder buff = new StringBuilder();
+				PduParser parser = new PduParser();
 				foreach (string p in pdus)
 				{
-					org.ajwcc.pduUtils.gsm3040.Pdu pduObj = parser.parsePdu(p);
+					Pdu pduObj = parser.parsePdu(p);
 					// For a message split over several PDUs, the user data of every part is
 					// concatenated in order.
 					buff.Append(PduUtils.bytesToPdu(pduObj.UserDataAsBytes));
@@ -421,12 +421,12 @@ namespace Privitix.Sms.SmsLib {
 
 		public override String PduUserDataHeader {
 			get {
-				org.ajwcc.pduUtils.gsm3040.PduGenerator gen = new org.ajwcc.pduUtils.gsm3040.PduGenerator();
+				PduGenerator gen = new PduGenerator();
 				SmsSubmitPdu pdu = createPduObject();
 				initPduObject(pdu, "");
-				System.Collections.Generic.List<string> pdus = gen.generatePduList(pdu, 1);
-				org.ajwcc.pduUtils.gsm3040.PduParser parser = new org.ajwcc.pduUtils.gsm3040.PduParser();
-				org.ajwcc.pduUtils.gsm3040.Pdu pduObj = parser.parsePdu(pdus[0]);
+				List<string> pdus = gen.generatePduList(pdu, 1);
+				PduParser parser = new PduParser();
+				Pdu pduObj = parser.parsePdu(pdus[0]);
 				sbyte[] udhBytes = pduObj.UDHData;
 				// Only the first PDU's header is returned, and null when it has no UDH.
 				return ((udhBytes != null) ? PduUtils.bytesToPdu(udhBytes) : null);
@@ -529,7 +529,7 @@ namespace Privitix.Sms.SmsLib {
 
 		public List<String> getPdus(String smscNumber, int mpRefNo) {
 
-			org.ajwcc.pduUtils.gsm3040.PduGenerator pduGen = new org.ajwcc.pduUtils.gsm3040.PduGenerator();
+			PduGenerator pduGen = new PduGenerator();
 
 			SmsSubmitPdu pdu = createPduObject();
 
@@ -543,9 +543,9 @@ namespace Privitix.Sms.SmsLib {
 			if (statusReport) {
 				// With status reports requested, the submit PDU is created with first-octet flags
 				// 48 instead of the factory default.
-				pdu = org.ajwcc.pduUtils.gsm3040.PduFactory.newSmsSubmitPdu(48);
+				pdu = PduFactory.newSmsSubmitPdu(48);
 			} else {
-				pdu = org.ajwcc.pduUtils.gsm3040.PduFactory.newSmsSubmitPdu();
+				pdu = PduFactory.newSmsSubmitPdu();
 			}
 			return pdu;
 		}
