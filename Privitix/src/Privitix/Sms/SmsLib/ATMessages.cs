@@ -27,56 +27,47 @@ namespace Privitix.Sms.SmsLib {
 
 		// AT+CGMI
 		public static String GetManufacturer(Stream stream) {
-			String ret = ATIO.SendATCommand(stream, "AT+CGMI");
-			return ret;
+			return ATIO.SendATCommand(stream, "AT+CGMI");
 		}
 
 		// AT+CGMM
 		public static String GetModel(Stream stream) {
-			String ret = ATIO.SendATCommand(stream, "AT+CGMM");
-			return ret;
+			return ATIO.SendATCommand(stream, "AT+CGMM");
 		}
 
 		// AT+CGSN
 		public static String GetSerialNo(Stream stream) {
-			String resp = ATIO.SendATCommand(stream, "AT+CGSN");
-			return resp;
+			return ATIO.SendATCommand(stream, "AT+CGSN");
 		}
 
 		// AT+CIMI
 		public static String GetImsi(Stream stream) {
-			string resp = ATIO.SendATCommand(stream, "AT+CIMI");
-			return resp;
+			return ATIO.SendATCommand(stream, "AT+CIMI");
 		}
 
 		// AT+CGMR
 		public static String GetSwVersion(Stream stream) {
-			string resp = ATIO.SendATCommand(stream, "AT+CGMR");
-			return resp;
+			return ATIO.SendATCommand(stream, "AT+CGMR");
 		}
 
 		// AT+CBC
 		public static String GetBatteryLevel(Stream stream) {
-			string resp = ATIO.SendATCommand(stream, "AT+CBC");
-			return resp;
+			return ATIO.SendATCommand(stream, "AT+CBC");
 		}
 
 		// AT+CSQ
 		public static String GetSignalLevel(Stream stream) {
-			string resp = ATIO.SendATCommand(stream, "AT+CSQ");
-			return resp;
+			return ATIO.SendATCommand(stream, "AT+CSQ");
 		}
 
 		// GPRS ATTACHED
 		public static String GetGprsStatus(Stream stream) {
-			string resp = ATIO.SendATCommand(stream, "AT+CGATT?");
-			return resp;
+			return ATIO.SendATCommand(stream, "AT+CGATT?");
 		}
 
 		// AT+CNUM
 		public static String GetMSISDN(Stream stream) {
-			String resp = ATIO.SendATCommand(stream, "AT+CNUM");
-			return resp;
+			return ATIO.SendATCommand(stream, "AT+CNUM");
 		}
 
         private static Logger m_nlog = LogManager.GetCurrentClassLogger();
