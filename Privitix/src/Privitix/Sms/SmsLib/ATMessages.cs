@@ -84,15 +84,15 @@ namespace Privitix.Sms.SmsLib {
 			m_nlog.Info("Model: {0}", GetModel(stream));
 			Thread.Sleep(Settings.AT_WAIT);
 			m_nlog.Info("SW version: {0}", GetSwVersion(stream));
-			String resp = ATIO.SendATCommand(stream, "AT+GMI");
+			String gmi = ATIO.SendATCommand(stream, "AT+GMI");
 			Thread.Sleep(Settings.AT_WAIT);
-			m_nlog.Info("GMI: {0}", resp);
-			String resp1 = ATIO.SendATCommand(stream, "AT+GMM");
+			m_nlog.Info("GMI: {0}", gmi);
+			String gmm = ATIO.SendATCommand(stream, "AT+GMM");
 			Thread.Sleep(Settings.AT_WAIT);
-			m_nlog.Info("GMM: {0}", resp1);
-			String resp2 = ATIO.SendATCommand(stream, "ATI");
+			m_nlog.Info("GMM: {0}", gmm);
+			String ati = ATIO.SendATCommand(stream, "ATI");
 			Thread.Sleep(Settings.AT_WAIT);
-			m_nlog.Info("ATI: {0}", resp2);
+			m_nlog.Info("ATI: {0}", ati);
 			Thread.Sleep(Settings.AT_WAIT);
 			m_nlog.Info("GPRS Status: {0}",   GetGprsStatus(stream));
 			m_nlog.Info("Signal Level: {0}",  GetSignalLevel(stream));
@@ -167,11 +167,11 @@ namespace Privitix.Sms.SmsLib {
 			// Stays -1 when the modem answers without an ERROR but the +CSQ pattern does not
 			// match, while an ERROR gives 0.
 			int signalPercent = -1; // between 0-100% (see 3/4.7.5 pg. 244)
-			string resp = GetSignalLevel(stream);
-			if (resp.IndexOf("ERROR") >= 0) {
+			string csq = GetSignalLevel(stream);
+			if (csq.IndexOf("ERROR") >= 0) {
 				signalPercent = 0;
 			} else {
-				Match m = new Regex(@"\+CSQ: (\d+),\s*(\d+)").Match(resp);
+				Match m = new Regex(@"\+CSQ: (\d+),\s*(\d+)").Match(csq);
 				if (m.Success) {
 					// The first CSQ number runs 0..31 and is scaled to percent with integer
 					// division, e.g. 15 gives 1500/31 = 48 and 31 gives 100. The CSQ value 99
@@ -182,11 +182,11 @@ namespace Privitix.Sms.SmsLib {
 			}
 			
 			int battLevel = -1; // between 0-100%
-			string resp1 = GetBatteryLevel(stream);
-			if (resp1.IndexOf("ERROR") >= 0) {
+			string cbc = GetBatteryLevel(stream);
+			if (cbc.IndexOf("ERROR") >= 0) {
 				battLevel = 0;
 			} else {
-				Match m = new Regex(@"\+CBC: (\d+),\s*(\d+)").Match(resp1);
+				Match m = new Regex(@"\+CBC: (\d+),\s*(\d+)").Match(cbc);
 				if (m.Success) {
 					// The second CBC number is taken as the percent; both ERROR and a non-matching
 					// response give 0, so -1 is never returned here.
