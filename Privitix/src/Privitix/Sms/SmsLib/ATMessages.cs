@@ -22,8 +22,8 @@ namespace Privitix.Sms.SmsLib {
 		public String IMSI;
 
 		public bool GprsStatus;       // 3/4.7.32
-		public int  SignalLevel;      // 3/4.7.32 👎 signal in percent
-		public int  BatteryLevel;     // 3/4.7.33 👎 battery level in percent
+		public int  SignalLevel;      // 3/4.7.32 signal in percent
+		public int  BatteryLevel;     // 3/4.7.33 battery level in percent
 
 		// AT+CGMI
 		public static String GetManufacturer(Stream stream) {
@@ -216,7 +216,7 @@ namespace Privitix.Sms.SmsLib {
 		private bool statusReport;
 		private string from;
 
-		// message status constants ✘
+		// message status constants
 
 		public enum MessageStatuses {
 			UNSENT,
@@ -243,7 +243,7 @@ namespace Privitix.Sms.SmsLib {
 
 		private string refNo;
 
-		// get & set methods ✘
+		// get & set methods
 
 		public virtual String Recipient {
 			get {
@@ -424,7 +424,7 @@ namespace Privitix.Sms.SmsLib {
 			}
 		}
 
-		// constructors ✘
+		// constructors
 
 		public OutboundMessage() :
 			base(Message.MessageTypes.OUTBOUND, null, null) {
