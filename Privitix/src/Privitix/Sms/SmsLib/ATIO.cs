@@ -447,13 +447,12 @@ namespace Privitix.Sms.SmsLib
         {
             // HACK: there is a Sony Ericsson problem w CNMI detection 
             // http://www.numerex.com/developer/faq/sonyEricsson.pgp
-            int counter = Settings.CNMI_INDICATIONS_RETRIES;
             int count = 0;
 
             // Detection is retried because the modem may reply busy. Each failure waits
             // AT_WAIT_CNMI. If every try fails, ms_cnmiDetector stays null, so GetIndications
             // calls SetIndications again.
-            while(count < counter)
+            while(count < Settings.CNMI_INDICATIONS_RETRIES)
             {
                 // ask supported CNMI commandSettings
                 string strCNMI = SendATCommand(stream, "AT+CNMI=?");
@@ -1398,8 +1397,7 @@ namespace Privitix.Sms.SmsLib
         private static void ms_AddMultiPartMessage(List<InboundMessage> arrMessageList, InboundMessage message)
         { 
             bool bFound = false;
-            int i=0;
-            for(; i < ms_arrMultiPartMessageList.Count; i++)
+            for(int i=0; i < ms_arrMultiPartMessageList.Count; i++)
             {
                 var array = ms_arrMultiPartMessageList[i];
 
