@@ -463,7 +463,7 @@ namespace Privitix.Sms.SmsLib {
 			String mystring = "";
 			mystring += "===============================================================================";
 			mystring += System.Environment.NewLine;
-			mystring += "<< " + (this.GetType()).Name + " >>";
+			mystring += "<< " + this.GetType().Name + " >>";
 			mystring += System.Environment.NewLine;
 			mystring += "-------------------------------------------------------------------------------";
 			mystring += System.Environment.NewLine;

@@ -161,7 +161,7 @@ namespace Privitix.Sms.SmsLib {
 			String mystring = "";
 			mystring += "===============================================================================";
 			mystring += Environment.NewLine;
-			mystring += "<< " + (this.GetType()).Name + " >>";
+			mystring += "<< " + this.GetType().Name + " >>";
 			mystring += Environment.NewLine;
 			mystring += "-------------------------------------------------------------------------------";
 			mystring += Environment.NewLine;
