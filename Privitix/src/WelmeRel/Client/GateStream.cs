@@ -179,7 +179,7 @@ namespace WelmeRel.Client
 			return iLength;
 		}
 		
-		private void m_Read(IAsyncResult oState)
+		private void m_Read(IAsyncResult result)
 		{
 			// Cleared before the callback, because the callback calls BeginRead again and that
 			// call must start a new network read.
@@ -187,7 +187,7 @@ namespace WelmeRel.Client
 			
 			if (m_readCallback != null)
 			{
-				m_readCallback(oState);
+				m_readCallback(result);
 			}
 		}
 	}
