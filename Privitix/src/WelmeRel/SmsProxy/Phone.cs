@@ -227,7 +227,7 @@ namespace WelmeRel.SmsProxy
                         m_nlog.Debug("Checking that message was deleted: trying to read message at deleted location/index");
                         // Reading back the same memory location and index shows whether the
                         // message is really gone.
-                        Message firstListMessage = ATIO.ReadMessagePDU(m_serialConnection.GetStream(), sms.MemLocation,
+                        Message readBackMessage = ATIO.ReadMessagePDU(m_serialConnection.GetStream(), sms.MemLocation,
                             sms.MemIndex, false);
                         // A LastError of zero means the read at the deleted slot succeeded, so the
                         // delete is treated as failed.
@@ -241,9 +241,9 @@ namespace WelmeRel.SmsProxy
                         }
                         // An UnknownMessage or null counts as an empty slot; any other message
                         // still stored there means the delete did not happen.
-                        if (firstListMessage != null && !(firstListMessage is UnknownMessage))
+                        if (readBackMessage != null && !(readBackMessage is UnknownMessage))
                         {
-                            m_nlog.Debug("Could still read message after delete: {0}", firstListMessage);
+                            m_nlog.Debug("Could still read message after delete: {0}", readBackMessage);
                             bDeleted = false;
                         }
                     }
