@@ -263,7 +263,6 @@ namespace WelmeRel.SmsProxy
         public static bool TestPhoneConnection(SerialConnection.SerialPortInfo portInfo, int iBaudRate,
             int iSerialPortReadTimeout)
         {
-            string strPortname = portInfo.Name;
             // A baud rate of zero or less falls back to the port's reported maximum.
             if (!(iBaudRate > 0))
                 iBaudRate = portInfo.MaxBaudRate;
