@@ -41,22 +41,22 @@ namespace WelmeRel.SmsProxy
             try {
                 // The recipient number, SMSC and reference are placeholders; only the text decides
                 // whether the round trip matches.
-                OutboundMessage oldSms = new OutboundMessage("12345", strMessage);
-                oldSms.Encoding = messageEncoding;
-                List<string> oldSmsPdus = oldSms.getPdus("123", 123);
+                OutboundMessage testSms = new OutboundMessage("12345", strMessage);
+                testSms.Encoding = messageEncoding;
+                List<string> testSmsPdus = testSms.getPdus("123", 123);
 
                 PduParser pduParser = new PduParser();
 
-                string oldDecodedText = "";
-                foreach (String pdu in oldSmsPdus) {
+                string decodedText = "";
+                foreach (String pdu in testSmsPdus) {
                     Pdu p = pduParser.parsePdu(pdu);
                     // A long text becomes several PDUs, so the decoded parts are joined before
                     // comparing.
-                    oldDecodedText += p.DecodedText;
+                    decodedText += p.DecodedText;
                 }
 
 
-                if (oldDecodedText.Equals(strMessage)) {
+                if (decodedText.Equals(strMessage)) {
                     canSendMessageWithEncoding = true;
                 }
             }
