@@ -13,8 +13,8 @@ namespace WelmeRel.SmsProxy
     /// </remarks>
     public class SmsProxySerialPort : SerialPort
     {
-        public SmsProxySerialPort(System.ComponentModel.IContainer iC)
-            : base(iC)
+        public SmsProxySerialPort(System.ComponentModel.IContainer container)
+            : base(container)
         {
         }
         public SmsProxySerialPort(string strSerialPortName, int iSearialPortMaxBaudRate)
