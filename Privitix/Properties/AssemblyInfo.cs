@@ -1,5 +1,5 @@
 using System.Reflection;
 
-// The version comes from this part's ApplicationInformation, as its comment asks.
+// The version comes from this project's ApplicationInformation.
 [assembly: AssemblyVersion(Privitix.ApplicationInformation.Version)]
 [assembly: AssemblyFileVersion(Privitix.ApplicationInformation.Version)]
