@@ -16,19 +16,16 @@ namespace Privitix.Text
     {
         private readonly IVariableResolver resolver;
         private readonly ExpressionParser expressionParser;
-        /// <summary>
-        /// These const patterns repeat the ones compiled below.
-        /// </summary>
         private const string fncExpr = @"\$(?'func'\w+)\(\[\s*(?'variable'\w*)\s*(?:(?'operation'\*|/)\s*(?'literal'[1-9]+[0-9]*(?:\.[0-9]*)?|0\.[0-9]+))?\s*\]\)";
         private const string ifExpr = @"\[\$if\((?'condition'.*?)\)\](?'value'.*?)(?:\[\$else\](?'elsevalue'.*?))?\[\$end\]";
         private const string predicateExpr = @"\[\$if\(\s*\[(?'variable'\w+)\]\s*(?'predicate'[<>=])\s*(?'literal'[0-9]+(?:\.[0-9]+)?|\'\w+\')\s*\)\]";
         private const string printfExpr = @"\[\$printf\(\s*""(?'format'.*?)""(?:\s*,\s*(?'parameter'\[\w*(?:\s*(?:\*|/)\s*(?:[1-9]+[0-9]*(?:\.[0-9]*)?|0\.[0-9]+))?\]))*\)\s*\]";
         private const string varExpr = @"\[\s*(?'variable'\w*)\s*(?:(?'operation'\*|/)\s*(?'literal'[1-9]+[0-9]*(?:\.[0-9]*)?|0\.[0-9]+))?\s*\]";
-        private static readonly Regex fncRegex = new Regex(@"\$(?'func'\w+)\(\[\s*(?'variable'\w*)\s*(?:(?'operation'\*|/)\s*(?'literal'[1-9]+[0-9]*(?:\.[0-9]*)?|0\.[0-9]+))?\s*\]\)", RegexOptions.IgnoreCase);
-        private static readonly Regex ifRegex = new Regex(@"\[\$if\((?'condition'.*?)\)\](?'value'.*?)(?:\[\$else\](?'elsevalue'.*?))?\[\$end\]", RegexOptions.IgnoreCase | RegexOptions.Singleline);
-        private static readonly Regex predicateRegex = new Regex(@"\[\$if\(\s*\[(?'variable'\w+)\]\s*(?'predicate'[<>=])\s*(?'literal'[0-9]+(?:\.[0-9]+)?|\'\w+\')\s*\)\]", RegexOptions.IgnoreCase);
-        private static readonly Regex printfRegex = new Regex(@"\[\$printf\(\s*""(?'format'.*?)""(?:\s*,\s*(?'parameter'\[\w*(?:\s*(?:\*|/)\s*(?:[1-9]+[0-9]*(?:\.[0-9]*)?|0\.[0-9]+))?\]))*\)\s*\]", RegexOptions.IgnoreCase);
-        private static readonly Regex varRegex = new Regex(@"\[\s*(?'variable'\w*)\s*(?:(?'operation'\*|/)\s*(?'literal'[1-9]+[0-9]*(?:\.[0-9]*)?|0\.[0-9]+))?\s*\]");
+        private static readonly Regex fncRegex = new Regex(fncExpr, RegexOptions.IgnoreCase);
+        private static readonly Regex ifRegex = new Regex(ifExpr, RegexOptions.IgnoreCase | RegexOptions.Singleline);
+        private static readonly Regex predicateRegex = new Regex(predicateExpr, RegexOptions.IgnoreCase);
+        private static readonly Regex printfRegex = new Regex(printfExpr, RegexOptions.IgnoreCase);
+        private static readonly Regex varRegex = new Regex(varExpr);
 
         public ScriptParser() : this(new NullResolver())
         {
