@@ -69,26 +69,26 @@ namespace Privitix.Text
             // Non-greedy groups pair each "[$if(...)]" with the nearest "[$end]", so nested
             // conditionals do not match as whole blocks.
             strTemplate = ifRegex.Replace(strTemplate, new MatchEvaluator(delegate (Match m) {
-                string s = m.Groups["condition"].ToString();
-                string str3 = m.Groups["value"].ToString();
-                string str4 = m.Groups["elsevalue"].ToString();
+                string condition = m.Groups["condition"].ToString();
+                string value = m.Groups["value"].ToString();
+                string elseValue = m.Groups["elsevalue"].ToString();
                 // A condition holding a bracketed name is true only when the resolver knows the
                 // key and its value is non-empty. An empty condition picks the else text, and any
                 // other text keeps the main text.
-                Match varMatch = Regex.Match(s, @"\[(?'variable'\w*)\]");
+                Match varMatch = Regex.Match(condition, @"\[(?'variable'\w*)\]");
                 if (varMatch.Success)
                 {
                     string key = varMatch.Groups["variable"].ToString();
                     if (!this.resolver.ContainsKey(key) || string.IsNullOrEmpty(this.resolver[key].Value))
                     {
-                        str3 = str4;
+                        value = elseValue;
                     }
                 }
-                else if (s.Length == 0)
+                else if (condition.Length == 0)
                 {
-                    str3 = str4;
+                    value = elseValue;
                 }
-                return str3;
+                return value;
             }));
             // Runs before the plain variable pass, so printf parameters are still bracketed names
             // when they are read here.
@@ -109,12 +109,12 @@ namespace Privitix.Text
         {
             // A double is written with "%f" under the invariant culture, so the decimal separator
             // is always '.'.
-            object obj2 = this.expressionParser.ParseVariable(m.Value);
-            if (obj2 is double)
+            object value = this.expressionParser.ParseVariable(m.Value);
+            if (value is double)
             {
-                return Tools.sprintf(CultureInfo.InvariantCulture.NumberFormat, "%f", new object[] { obj2 });
+                return Tools.sprintf(CultureInfo.InvariantCulture.NumberFormat, "%f", new object[] { value });
             }
-            return obj2.ToString();
+            return value.ToString();
         }
 
         private object[] resolveParameters(Match m)
