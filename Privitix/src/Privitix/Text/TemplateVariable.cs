@@ -132,7 +132,7 @@ namespace Privitix.Text
         /// </summary>
         public static TemplateVariable FromFRVALValueString(string strKey, string strFRVALValueString)
         {
-            TemplateVariable local = null;
+            TemplateVariable templateVariable = null;
             if (strKey == null)
             {
                 throw new ArgumentException("Key may not be null");
@@ -144,50 +144,47 @@ namespace Privitix.Text
             try
             {
                 int index = strFRVALValueString.IndexOf(",");
-                string str = strFRVALValueString.Substring(0, index);
-                int num2 = int.Parse(str);
-                string str2 = strFRVALValueString.Substring(index + 1, (strFRVALValueString.Length - index) - 1);
-                string strValue = str2.Substring(0, num2);
-                string typeName = str2.Substring(strValue.Length, str2.Length - strValue.Length);
+                int iValueLength = int.Parse(strFRVALValueString.Substring(0, index));
+                string strValueAndType = strFRVALValueString.Substring(index + 1, strFRVALValueString.Length - index - 1);
+                string strValue = strValueAndType.Substring(0, iValueLength);
+                string typeName = strValueAndType.Substring(strValue.Length, strValueAndType.Length - strValue.Length);
                 // Type.GetType returns null for an unknown name. The constructor then throws, and
                 // that surfaces here as a FormatException.
                 Type tValueType = Type.GetType(typeName);
-                local = new TemplateVariable(strKey, strValue, tValueType);
+                templateVariable = new TemplateVariable(strKey, strValue, tValueType);
             }
             catch (Exception)
             {
                 throw new FormatException("The FRVAL value string has wrong format. Val = " + strFRVALValueString);
             }
-            return local;
+            return templateVariable;
         }
 
         public override bool Equals(object obj)
         {
-            bool flag = false;
+            bool bEquals = false;
             TemplateVariable variable = obj as TemplateVariable;
             // Two variables are equal only when the key, value, type and description are all
             // equal.
             if ((((variable != null) && (this.Key != null)) && (((variable.Key != null) && this.Key.Equals(variable.Key)) && ((this.Value != null) && (variable.Value != null)))) && ((this.Value.Equals(variable.Value) && (this.ValueType != null)) && (((variable.ValueType != null) && this.ValueType.Equals(variable.ValueType)) && ((this.Description != null) && (variable.Description != null)))))
             {
-                flag = this.Description.Equals(variable.Description);
+                bEquals = this.Description.Equals(variable.Description);
             }
-            return flag;
+            return bEquals;
         }
 
         public override int GetHashCode()
         {
             // Throws when ValueType is null. The constructors reject null, but the private
             // constructor leaves it unset.
-            return (((this.Key + this.Value) + this.ValueType.ToString()) + this.Description).GetHashCode();
+            return (this.Key + this.Value + this.ValueType.ToString() + this.Description).GetHashCode();
         }
 
         public string ToFRVALValueString()
         {
-            string str = "";
-            object obj2 = str;
             // The inverse of FromFRVALValueString: the value length, a comma, the value, then the
             // full type name.
-            return string.Concat(new object[] { obj2, this.Value.Length, ",", this.Value, this.ValueType.ToString() });
+            return this.Value.Length + "," + this.Value + this.ValueType.ToString();
         }
 
         public string Description
