@@ -104,13 +104,13 @@ namespace Privitix.Text {
         }
 
         public bool SupportFunction(string strFunc) {
-            bool bEquals = false;
+            bool bSupported = false;
 
             if (resolver is IFunctionVariableResolver) {
-                bEquals = ((IFunctionVariableResolver)resolver).SupportFunction(strFunc);
+                bSupported = ((IFunctionVariableResolver)resolver).SupportFunction(strFunc);
             }
 
-            return bEquals;
+            return bSupported;
         }
 
         /// <summary>
@@ -223,17 +223,17 @@ namespace Privitix.Text {
                 // numeric comparison
                 else
                 {
-                    double iTest;
+                    double dblLiteral;
                     // The literal and the variable are both parsed as doubles, so 7 > 5.5 is true.
-                    if (Double.TryParse(literal, NumberStyles.Float, NumberFormatInfo.InvariantInfo, out iTest))
+                    if (Double.TryParse(literal, NumberStyles.Float, NumberFormatInfo.InvariantInfo, out dblLiteral))
                     {
                         TemplateVariable tempVariable = resolver[strVariable];
                         if (tempVariable.ValueType == typeof(int) || tempVariable.ValueType == typeof(double))
                         {
                             double value = double.Parse(tempVariable.Value, NumberStyles.Float, NumberFormatInfo.InvariantInfo);
-                            if ((strPredicate == "=" && value == iTest) ||
-                                (strPredicate == "<" && value < iTest) ||
-                                (strPredicate == ">" && value > iTest))
+                            if ((strPredicate == "=" && value == dblLiteral) ||
+                                (strPredicate == "<" && value < dblLiteral) ||
+                                (strPredicate == ">" && value > dblLiteral))
                             {
                                 retValue = "1";
                             }
