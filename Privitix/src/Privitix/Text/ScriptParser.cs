@@ -98,7 +98,7 @@ namespace Privitix.Text
             }));
             // "[0x41]" becomes the single character with that code. The hex digits after the
             // lowercase "0x" match in either case.
-            strTemplate = Regex.Replace(strTemplate, @"\[(?'byte'0x[0-9A-Fa-f]{2})\]", m => new string((char) ((byte) int.Parse(m.Groups["byte"].ToString().Substring(2), NumberStyles.HexNumber)), 1));
+            strTemplate = Regex.Replace(strTemplate, @"\[(?'byte'0x[0-9A-Fa-f]{2})\]", m => new string((char) int.Parse(m.Groups["byte"].ToString().Substring(2), NumberStyles.HexNumber), 1));
             // Runs last, so any bracket pair left over, including "[]", goes to the expression
             // parser.
             strTemplate = varRegex.Replace(strTemplate, new MatchEvaluator(this.m_extractVariable));
