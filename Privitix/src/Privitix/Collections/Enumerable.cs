@@ -207,19 +207,19 @@ namespace Privitix.Collections
 
             if (enumerable is IList<T>)
             {
-                IList<T> ienumerable = enumerable as IList<T>;
-                if (ienumerable.Count > 0)
+                IList<T> list = enumerable as IList<T>;
+                if (list.Count > 0)
                 {
-                    return ienumerable[ienumerable.Count - 1];
+                    return list[list.Count - 1];
                 }
             }
 
-            T first = default(T);
+            T last = default(T);
             foreach (T item in enumerable)
             {
-                first = item;
+                last = item;
             }
-            return first;
+            return last;
         }
 
 #if !NETCF20 && !NETCF35
