@@ -10,7 +10,7 @@ namespace Privitix.Geo
     public class Velocity: IXmlSerializable
     {
         double m_dblGroundSpeed = 0;
-        double m_dblUint = 1;
+        double m_dblUnit = 1;
 
         double m_dblHeading = 0;
 
@@ -48,7 +48,7 @@ namespace Privitix.Geo
         {
             m_dblGroundSpeed = dblGroundSpeed;
             m_dblHeading = dblHeading;
-            m_dblUint = 1.0;
+            m_dblUnit = 1.0;
         }
 
         /// <summary>
@@ -58,13 +58,13 @@ namespace Privitix.Geo
         public Velocity(double dblGroundSpeed, double dblHeading, double dblUnit)
             : this(dblGroundSpeed, dblHeading)
         {
-            m_dblUint = dblUnit;
+            m_dblUnit = dblUnit;
         }
 
         [Serialize(Name="speed", numDecimals=2)]
         public double GroundSpeed
         {
-            get { return m_dblGroundSpeed / m_dblUint; }
+            get { return m_dblGroundSpeed / m_dblUnit; }
             private set { m_dblGroundSpeed = value; }
         }
 
@@ -74,7 +74,7 @@ namespace Privitix.Geo
         /// </summary>
         public double GroundSpeedWithUnit(double dblUnit)
         {
-            return (m_dblGroundSpeed / m_dblUint) * dblUnit;
+            return (m_dblGroundSpeed / m_dblUnit) * dblUnit;
         }
 
         [Serialize(Name="heading", numDecimals=1)]
