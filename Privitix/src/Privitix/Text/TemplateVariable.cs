@@ -166,7 +166,7 @@ namespace Privitix.Text
             TemplateVariable variable = obj as TemplateVariable;
             // Two variables are equal only when the key, value, type and description are all
             // equal.
-            if ((((variable != null) && (this.Key != null)) && (((variable.Key != null) && this.Key.Equals(variable.Key)) && ((this.Value != null) && (variable.Value != null)))) && ((this.Value.Equals(variable.Value) && (this.ValueType != null)) && (((variable.ValueType != null) && this.ValueType.Equals(variable.ValueType)) && ((this.Description != null) && (variable.Description != null)))))
+            if (variable != null && this.Key != null && variable.Key != null && this.Key.Equals(variable.Key) && this.Value != null && variable.Value != null && this.Value.Equals(variable.Value) && this.ValueType != null && variable.ValueType != null && this.ValueType.Equals(variable.ValueType) && this.Description != null && variable.Description != null)
             {
                 bEquals = this.Description.Equals(variable.Description);
             }
